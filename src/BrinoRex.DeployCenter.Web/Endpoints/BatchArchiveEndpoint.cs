@@ -1,0 +1,3 @@
+namespace BrinoRex.DeployCenter.Web;
+
+public sealed record BatchArchiveResultDto(int Requested, int Archived);

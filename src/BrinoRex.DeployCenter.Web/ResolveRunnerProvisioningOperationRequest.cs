@@ -1,0 +1,3 @@
+namespace BrinoRex.DeployCenter.Web;
+
+public sealed record ResolveRunnerProvisioningOperationRequest(bool ConfirmVmState);

@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace BrinoRex.DeployCenter.Web;
+
+public sealed record ApiMessage(string Message);
