@@ -105,7 +105,7 @@ public static partial class DeployCenterBundleEndpoints
                 pipeline.Name,
                 environmentKey,
                 pipeline.IsEnabled,
-                PipelineYamlSerializer.ExportPortable(pipeline, environmentKey, graph.Jobs, stepDefinitions, graph.Needs),
+                PipelineYamlSerializer.ExportPortable(pipeline, environmentKey, graph.Jobs, stepDefinitions, graph.StepOriginJobKeys),
                 bundleTriggers));
         }
 
@@ -113,7 +113,7 @@ public static partial class DeployCenterBundleEndpoints
         var accounts = (await db.StoreAccounts
                 .AsNoTracking()
                 .ToListAsync(ct))
-            .Where(item => item.ProjectId == projectId)
+            .Where(item => item.AllowedProjectIds.Contains(projectId))
             .ToList();
         var bundleAccounts = new List<BundleStoreAccount>();
         var accountApps = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -251,9 +251,9 @@ public static partial class DeployCenterBundleEndpoints
             .Select(target => new
             {
                 Target = target,
-                PipelineKeys = (target.AllowedPipelineKeys ?? [])
-                    .Where(key => !string.IsNullOrWhiteSpace(key))
-                    .Select(key => key.Trim())
+                PipelineKeys = (target.AllowedPipelineIds ?? [])
+                    .Where(pipelineKeyById.ContainsKey)
+                    .Select(id => pipelineKeyById[id])
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(key => key, StringComparer.OrdinalIgnoreCase)
                     .ToList()
@@ -295,5 +295,18 @@ public static partial class DeployCenterBundleEndpoints
                 provisioningOptions.AllowedRemoteVmNames,
                 runnerProvisioningTargets));
         return TypedResults.Ok(bundle);
+
+        void AddParameter(string name, string kind, string scope, bool secret)
+        {
+            var key = $"{scope}:{kind}:{name}";
+            parameterMap[key] = new BundleParameter(name, kind, scope, secret || (parameterMap.TryGetValue(key, out var known) && known.Required));
+        }
+
+        void AddReferencesFromDocument(string? json, string scope)
+        {
+            foreach (System.Text.RegularExpressions.Match match in Engine.Execution.TemplatePlaceholders.Pattern().Matches(json ?? ""))
+                if (match.Groups[1].Value is "secret" or "setting")
+                    AddParameter(match.Groups[2].Value, match.Groups[1].Value, scope, secret: match.Groups[1].Value == "secret");
+        }
     }
 }

@@ -91,7 +91,7 @@ public static partial class DeployCenterBundleEndpoints
             var settings = (JsonObject)source.Settings.DeepClone();
             if (request.SettingsOverrides?.TryGetValue(source.Key, out var overrides) == true)
                 foreach (var (name, value) in overrides) settings[name] = value?.DeepClone();
-            var literalSettings = FindLiteralSecrets(settings, $"environment '{source.Key}' settings");
+            var literalSettings = FindLiteralSecrets(settings, $"environment '{source.Key}' settings", true);
             if (literalSettings.Count > 0) return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["secrets"] = literalSettings.ToArray() });
             environment.SettingsJson = settings.ToJsonString();
             if (isNew) await environments.AddAsync(environment, ct); else await environments.UpdateAsync(environment, ct);
@@ -173,7 +173,7 @@ public static partial class DeployCenterBundleEndpoints
                 var sourceTrigger = source.Triggers[index];
                 if (!Enum.TryParse<PipelineTriggerKind>(sourceTrigger.Kind, true, out var kind))
                     return TypedResults.ValidationProblem(new Dictionary<string, string[]> { [$"pipeline.{source.Key}.triggers.{index}"] = ["Unknown trigger kind '" + sourceTrigger.Kind + "'."] });
-                var trigger = existingTriggers.FirstOrDefault(item => item.Kind == kind && string.Equals(item.Description, sourceTrigger.Description, StringComparison.OrdinalIgnoreCase)) ?? new PipelineTrigger { Id = Guid.NewGuid(), PipelineId = pipeline.Id, Kind = kind, Token = kind == PipelineTriggerKind.Manual ? PipelineTriggerEndpoints.NewToken() : null, CreatedAt = DateTimeOffset.UtcNow };
+                var trigger = existingTriggers.FirstOrDefault(item => item.Kind == kind && string.Equals(item.Description, sourceTrigger.Description, StringComparison.OrdinalIgnoreCase)) ?? new PipelineTrigger { Id = Guid.NewGuid(), PipelineId = pipeline.Id, Kind = kind, Token = kind == PipelineTriggerKind.Webhook ? PipelineTriggerEndpoints.NewToken() : null, CreatedAt = DateTimeOffset.UtcNow };
                 var existing = existingTriggers.Any(item => item.Id == trigger.Id);
                 trigger.Description = sourceTrigger.Description; trigger.CronExpression = sourceTrigger.CronExpression; trigger.RefPattern = sourceTrigger.RefPattern; trigger.EventFilter = sourceTrigger.EventFilter; trigger.UpdatedAt = DateTimeOffset.UtcNow;
                 if (kind == PipelineTriggerKind.Schedule)
@@ -205,7 +205,7 @@ public static partial class DeployCenterBundleEndpoints
             var account = await db.StoreAccounts.FirstOrDefaultAsync(item => item.Name == source.Name && item.Platform == platform, ct);
             if (account is null)
             {
-                account = new StoreAccount { Id = Guid.NewGuid(), Name = source.Name, Platform = platform };
+                account = new StoreAccount { Id = Guid.NewGuid(), Name = source.Name, Platform = platform, CreatedAt = DateTimeOffset.UtcNow };
                 db.StoreAccounts.Add(account);
             }
             if (!account.AllowedProjectIds.Contains(project.Id)) account.AllowedProjectIds.Add(project.Id);
@@ -237,15 +237,15 @@ public static partial class DeployCenterBundleEndpoints
                 }
                 switch (platform)
                 {
-                    case StorePlatform.Apple:
+                    case StorePlatform.AppleAppStore:
                         credentials.AppleIssuerId = source.AppleIssuerId;
                         credentials.AppleKeyId = source.AppleKeyId;
                         credentials.ApplePrivateKeyPemEncrypted = storeEncryption.Encrypt(secret!);
                         break;
-                    case StorePlatform.Google:
+                    case StorePlatform.GooglePlay:
                         credentials.GoogleServiceAccountJsonEncrypted = storeEncryption.Encrypt(secret!);
                         break;
-                    case StorePlatform.Microsoft:
+                    case StorePlatform.MicrosoftStore:
                         credentials.MicrosoftTenantId = source.MicrosoftTenantId;
                         credentials.MicrosoftClientId = source.MicrosoftClientId;
                         credentials.MicrosoftClientSecretEncrypted = storeEncryption.Encrypt(secret!);

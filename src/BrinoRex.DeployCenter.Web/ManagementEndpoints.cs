@@ -51,6 +51,8 @@ public static class ManagementEndpoints
         group.MapPost("/projects/{projectId:guid}/environments",
             async (Guid projectId, ProjectEnvironment env, IProjectEnvironmentRepository repo, CancellationToken ct) =>
             {
+                if (!string.IsNullOrWhiteSpace(env.SettingsJson) && !ManagementApiValidation.IsValidJson(env.SettingsJson))
+                    return ManagementApiValidation.ValidationError("settingsJson", "Invalid JSON format.");
                 env.Id = Guid.NewGuid();
                 env.ProjectId = projectId;
                 await repo.AddAsync(env, ct);
@@ -71,6 +73,8 @@ public static class ManagementEndpoints
                 if (existing.ProjectId != projectId)
                     return Results.BadRequest(new { error = "Environment does not belong to project", projectId, envId });
 
+                if (!string.IsNullOrWhiteSpace(input.SettingsJson) && !ManagementApiValidation.IsValidJson(input.SettingsJson))
+                    return ManagementApiValidation.ValidationError("settingsJson", "Invalid JSON format.");
                 existing.EnvironmentName = input.EnvironmentName;
                 existing.EnvironmentKey = input.EnvironmentKey;
                 existing.SettingsJson = input.SettingsJson;
@@ -190,6 +194,8 @@ public static class ManagementEndpoints
     internal static async Task<IResult> CreateProjectAsync(Project project, IProjectRepository repo, CancellationToken ct)
     {
         // 1) validate
+        if (string.IsNullOrWhiteSpace(project.Name))
+            return ManagementApiValidation.ValidationError("name", "Project name is required.");
         if (string.IsNullOrWhiteSpace(project.Key))
             return Results.ValidationProblem(new Dictionary<string, string[]>
             {

@@ -24,7 +24,7 @@ public sealed record PipelineJobGraphNodeDto(
 /// Response payload for the pipeline graph read endpoint.
 /// </summary>
 public sealed record PipelineGraphDto(
-    bool Implicit,
+    bool IsLegacyDefault,
     IReadOnlyList<PipelineJobGraphNodeDto> Jobs,
     IReadOnlyDictionary<Guid, string> StepAssignments);
 

@@ -43,7 +43,7 @@ public static class RunnerAuthentication
         return services;
     }
 
-    public static void AddRunnerOnlyPolicy(AuthorizationOptions options) => options.AddPolicy(PolicyName, policy =>
+    public static void AddRunnerOnlyPolicy(this AuthorizationOptions options) => options.AddPolicy(PolicyName, policy =>
     {
         policy.AuthenticationSchemes.Add(SchemeName);
         policy.RequireAuthenticatedUser();

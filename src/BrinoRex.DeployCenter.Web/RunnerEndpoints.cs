@@ -189,7 +189,7 @@ public static class RunnerEndpoints
             runnerId, request.ActiveJobIds ?? [], jobExecutions, executions, ct);
 
         var runner = await runners.GetByIdAsync(runnerId, ct);
-        return TypedResults.Ok(new RunnerHeartbeatResponse(cancelIds, DrainRequested: !(runner?.IsEnabled ?? false)));
+        return TypedResults.Ok(new RunnerHeartbeatResponse(cancelIds, Disabled: !(runner?.IsEnabled ?? false)));
     }
 
     internal static async Task<IResult> ClaimAsync(
@@ -297,7 +297,7 @@ public static class RunnerEndpoints
                         environmentContext.ResolveStep(step).HandlerConfigJson,
                         environmentContext.Resolve(step.AssertionsJson),
                         step.TimeoutMinutes,
-                        SucceededInPreviousAttempt: succeededStepIds.Contains(step.Id)))
+                        AlreadySucceeded: succeededStepIds.Contains(step.Id)))
                     .ToList()));
         }
 

@@ -169,7 +169,7 @@ internal sealed class RunnerPackageBuilder
         }
     }
 
-    private static string PackageFileName(string runtimeIdentifier) =>
+    internal static string PackageFileName(string runtimeIdentifier) =>
         runtimeIdentifier.StartsWith("win-", StringComparison.OrdinalIgnoreCase)
             ? runtimeIdentifier + ".zip"
             : runtimeIdentifier + ".tar.gz";

@@ -36,7 +36,7 @@ public sealed class RunnerProvisioningTopologyImportRecovery
                 .ConfigureAwait(false);
             _options.ClearDanglingTopologyImportJournal(
                 intents.Select(intent => intent.Id).ToHashSet(),
-                allowCommittedMappings: true);
+                topologyLeaseHeld: true);
         }
 
         foreach (var intent in intents)

@@ -4,11 +4,11 @@ public sealed record DeploymentStepExecutionDto(
     Guid Id,
     Guid PipelineStepId,
     int Order,
-    string StepName,
+    string? StepName,
     string Status,
     DateTimeOffset? StartedAt,
     DateTimeOffset? FinishedAt,
-    string Log);
+    string? Log);
 
 public sealed record DeploymentJobExecutionDto(
     Guid Id,
@@ -23,7 +23,7 @@ public sealed record DeploymentJobExecutionDto(
     DateTimeOffset? QueuedAt,
     DateTimeOffset? StartedAt,
     DateTimeOffset? FinishedAt,
-    string Error,
+    string? Error,
     bool Ready,
     bool NoMatchingRunner,
     IReadOnlyList<DeploymentStepExecutionDto> Steps,

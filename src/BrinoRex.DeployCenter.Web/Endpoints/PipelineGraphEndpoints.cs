@@ -59,7 +59,8 @@ public static class PipelineGraphEndpoints
                         Order: 1,
                         DependsOn: Array.Empty<string>(),
                         Requirements: Array.Empty<RequirementDefinition>(),
-                        ArtifactInputs: Array.Empty<ArtifactInputDefinition>()),
+                        ArtifactInputs: Array.Empty<ArtifactInputDefinition>(),
+                        TimeoutMinutes: null, RetryOnRunnerLoss: false),
                 },
                 StepAssignments: defaultAssignments));
         }
@@ -90,7 +91,7 @@ public static class PipelineGraphEndpoints
             return TypedResults.NotFound();
         }
 
-        IReadOnlyList<PipelineJobGraphNodeDto> nodes = request.Jobs ?? Array.Empty<PipelineJobGraphNodeDto>();
+        IReadOnlyList<PipelineJobGraphNodeDto> nodes = (request.Jobs ?? Array.Empty<PipelineJobGraphNodeDto>()).Select(n => n with { Key = n.Key ?? "" }).ToList();
         IReadOnlyDictionary<Guid, string> assignments = request.StepAssignments
             ?? new Dictionary<Guid, string>();
 

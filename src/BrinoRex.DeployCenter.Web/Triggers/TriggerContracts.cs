@@ -27,4 +27,4 @@ public sealed record ProviderWebhookSyncDto(
 /// The answer to an inbound delivery: the trigger run it produced, or
 /// "accepted but not for us" for a ping or an event the filter rejects.
 /// </summary>
-public sealed record WebhookAcceptedDto(Guid? ExecutionId, bool Ignored = false);
+public sealed record WebhookAcceptedDto(Guid? ExecutionId, bool Skipped = false);

@@ -59,7 +59,7 @@ public static partial class DeployCenterBundleEndpoints
 
         async Task<IReadOnlyList<PipelineTrigger>> IPipelineTriggerRepository.GetDueSchedulesAsync(DateTimeOffset now, CancellationToken ct)
             => await db.PipelineTriggers
-                .Where(trigger => trigger.Kind == TriggerKind.Schedule && trigger.IsEnabled && trigger.NextDueAt != null && trigger.NextDueAt <= now)
+                .Where(trigger => trigger.Kind == PipelineTriggerKind.Schedule && trigger.IsEnabled && trigger.NextDueAt != null && trigger.NextDueAt <= now)
                 .OrderBy(trigger => trigger.NextDueAt)
                 .ToListAsync(ct);
 
@@ -111,7 +111,8 @@ public static partial class DeployCenterBundleEndpoints
             => await db.StepTemplateVersions.Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).ToListAsync(ct);
 
         async Task<StepTemplateVersion?> IStepTemplateRepository.GetLatestVersionAsync(Guid templateId, CancellationToken ct)
-            => await db.StepTemplateVersions.Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).FirstOrDefaultAsync(ct);
+            => Current(db.StepTemplateVersions).Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).FirstOrDefault()
+                ?? await db.StepTemplateVersions.Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).FirstOrDefaultAsync(ct);
 
         async Task<StepTemplateVersion> IStepTemplateRepository.AddVersionAsync(Guid templateId, StepTemplateVersion versionDraft, CancellationToken ct)
         {
@@ -126,5 +127,45 @@ public static partial class DeployCenterBundleEndpoints
 
         private bool IsTracked<T>(T entity) where T : class
             => db.Entry(entity).State != EntityState.Deleted;
+
+        private readonly DeployCenterDbContext db;
+
+        public BundleImportRepositories(DeployCenterDbContext db) => this.db = db;
+
+        private DeployCenterDbContext bhh => db;
+
+        /// <summary>Rows this unit of work already tracks (added or loaded, not deleted), so lookups see unsaved imports.</summary>
+        private IEnumerable<T> Current<T>(DbSet<T> set) where T : class => set.Local.Where(IsTracked);
+
+        async Task<IReadOnlyList<Project>> IProjectRepository.GetAllAsync(CancellationToken ct)
+            => await db.Projects.Where(project => project.IsActive).OrderBy(project => project.Key).ToListAsync(ct);
+
+        async Task<IReadOnlyList<Project>> IProjectRepository.GetAllIncludingArchivedAsync(CancellationToken ct)
+            => await db.Projects.OrderBy(project => project.Key).ToListAsync(ct);
+
+        async Task<Project?> IProjectRepository.GetByIdAsync(Guid id, CancellationToken ct)
+            => Current(db.Projects).FirstOrDefault(project => project.Id == id)
+                ?? await db.Projects.FirstOrDefaultAsync(project => project.Id == id, ct);
+
+        async Task<Project?> IProjectRepository.GetByKeyAsync(string key, CancellationToken ct)
+            => Current(db.Projects).FirstOrDefault(project => project.Key == key)
+                ?? await db.Projects.FirstOrDefaultAsync(project => project.Key == key, ct);
+
+        Task IProjectRepository.AddAsync(Project project, CancellationToken ct)
+        {
+            db.Projects.Add(project);
+            return Task.CompletedTask;
+        }
+
+        Task IProjectRepository.UpdateAsync(Project project, CancellationToken ct)
+        {
+            if (db.Entry(project).State == EntityState.Detached) db.Projects.Update(project);
+            return Task.CompletedTask;
+        }
+
+        async Task IProjectRepository.ArchiveAsync(Guid id, CancellationToken ct)
+        {
+            if (await ((IProjectRepository)this).GetByIdAsync(id, ct) is { } project) project.IsActive = false;
+        }
     }
 }

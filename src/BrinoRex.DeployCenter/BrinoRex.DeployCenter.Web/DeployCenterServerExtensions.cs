@@ -288,7 +288,7 @@ public static class DeployCenterServerExtensions
                     var deployment = await service.TriggerDeploymentAsync(manualRequest, cancellationToken).ConfigureAwait(false);
                     return Results.Ok(deployment);
                 }
-                catch (ReleaseTagTriggerPolicyException ex)
+                catch (Exception ex) when (ex is ReleaseTagTriggerPolicyException or InvalidOperationException)
                 {
                     return Results.BadRequest(new ApiMessage(ex.Message));
                 }

@@ -338,7 +338,7 @@ public sealed class RunnerProvisioningOptions
     /// Exposes the durable settings-write boundary for Admin import reconciliation.
     /// </summary>
     internal IDisposable AcquireTopologyImportRecoveryLease() =>
-        this.AcquireTopologyLease() ?? NoopDisposable.Instance;
+        (IDisposable?)this.AcquireTopologyLease() ?? NoopDisposable.Instance;
 
     private StagedPortableSettings CreateStagedPortableSettings(
         string? remoteProvisionerName,

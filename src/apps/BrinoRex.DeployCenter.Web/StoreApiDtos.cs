@@ -17,13 +17,13 @@ public sealed record StoreAccountDto(
     string? LastSyncError);
 
 public sealed record StoreCredentialsStatusDto(
-    bool AppleIssuerIdConfigured,
-    bool AppleKeyIdConfigured,
-    bool ApplePrivateKeyConfigured,
-    bool GoogleServiceAccountJsonConfigured,
-    bool MicrosoftTenantIdConfigured,
-    bool MicrosoftClientIdConfigured,
-    bool MicrosoftClientSecretConfigured);
+    bool HasAppleIssuerId,
+    bool HasAppleKeyId,
+    bool HasApplePrivateKey,
+    bool HasGoogleServiceAccount,
+    bool HasMicrosoftTenantId,
+    bool HasMicrosoftClientId,
+    bool HasMicrosoftClientSecret);
 
 public sealed record StoreAccountDetailsDto(
     StoreAccountDto Account,

@@ -395,9 +395,9 @@ public static class PipelineTriggerEndpoints
                     "webhook:" + sender,
                     BuildNote(push),
                     "webhook",
-                    SourceRef: push.Ref,
-                    SourceSha: push.CommitSha,
-                    SourceEvent: eventType,
+                    TriggerRef: push.Ref,
+                    TriggerCommitSha: push.CommitSha,
+                    TriggerEvent: eventType,
                     IdempotencyKey: idempotencyKey,
                     SignatureVerified: signatureVerified), ct);
         }

@@ -81,7 +81,7 @@ public static class DeployLogStreamEndpoints
                         await WriteEventAsync(context, "status", JsonSerializer.Serialize(new { status }, Json), ct);
                     }
 
-                    if (execution.Status is DeploymentStatus.Completed or DeploymentStatus.Failed or DeploymentStatus.Cancelled)
+                    if (execution.Status is DeploymentStatus.Succeeded or DeploymentStatus.Failed or DeploymentStatus.Cancelled)
                     {
                         await WriteEventAsync(context, "done", JsonSerializer.Serialize(new { status }, Json), ct);
                         break;

@@ -59,18 +59,18 @@ public static class DeployApprovalEndpoints
 
         if (approve)
         {
-            gate.Status = DeploymentStatus.Completed;
+            gate.Status = DeploymentStatus.Succeeded;
             gate.FinishedAt = now;
             gate.Log += $"\nApproved by {actor} at {now:u}.{comment}";
             await stepExecutions.UpdateAsync(gate, ct);
 
             // Without a gate job the execution is requeued directly; otherwise only if the job update wins.
             var noMorePending = gateJob is null || jobExecutions is null;
-            if (gateJob is not null && jobExecutions is not null && gateJob.Status == JobExecutionStatus.AwaitingApproval)
+            if (gateJob is not null && jobExecutions is not null && gateJob.Status == JobExecutionStatus.WaitingApproval)
             {
                 // Resume the gated job: with no runner it is finished; otherwise it goes back to Queued.
                 if (!gateJob.RunnerId.HasValue)
-                    { gateJob.Status = JobExecutionStatus.Completed; gateJob.FinishedAt = now; }
+                    { gateJob.Status = JobExecutionStatus.Succeeded; gateJob.FinishedAt = now; }
                 else
                     { gateJob.Status = JobExecutionStatus.Queued; gateJob.LeaseUntil = null; }
                 // If another actor won the conditional update, it owns the transition and the
@@ -98,7 +98,7 @@ public static class DeployApprovalEndpoints
                 // Cancel the gated job and skip its dependents. The gate job is only cancelled while it is
                 // still AwaitingApproval and the update wins; then the full job set is re-read, skips are
                 // propagated against it, and the execution status is recomputed from the jobs.
-                if (gateJob.Status == JobExecutionStatus.AwaitingApproval)
+                if (gateJob.Status == JobExecutionStatus.WaitingApproval)
                 {
                     gateJob.Status = JobExecutionStatus.Cancelled;
                     gateJob.FinishedAt = now;
@@ -111,7 +111,7 @@ public static class DeployApprovalEndpoints
                             await jobExecutions.TryUpdateAsync(j, ct);
                         var status = JobGraphStatusEvaluator.Evaluate(jobs);
                         execution.Status = status;
-                        if (status is DeploymentStatus.Completed or DeploymentStatus.Failed or DeploymentStatus.Cancelled)
+                        if (status is DeploymentStatus.Succeeded or DeploymentStatus.Failed or DeploymentStatus.Cancelled)
                             execution.FinishedAt = now;
                         await executions.UpdateAsync(execution, ct);
                     }

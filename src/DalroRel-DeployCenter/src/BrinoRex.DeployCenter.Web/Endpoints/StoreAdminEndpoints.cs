@@ -389,7 +389,7 @@ public static class StoreAdminEndpoints
         {
             Id = Guid.NewGuid(),
             Type = jobType,
-            Status = StoreJobStatus.Pending,
+            Status = StoreJobStatus.Queued,
             StoreAccountId = accountId,
             StoreAppId = storeAppId,
             NextRunAt = now,

@@ -273,7 +273,7 @@ public static class NotificationChannelEndpoints
         channel.Kind.ToString(),
         channel.IsEnabled,
         channel.ConfigJson,
-        HasStoredSecret: !string.IsNullOrEmpty(channel.SecretCipher),
+        HasSecret: !string.IsNullOrEmpty(channel.SecretCipher),
         channel.Events?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? Array.Empty<string>(),
         ParseReceipt(channel.LastDeliveryReceiptJson),
         channel.CreatedAt,

@@ -26,8 +26,8 @@ internal sealed record RunnerProvisioningTopologyImportJournal(
     Guid IntentId,
     RunnerProvisioningTopologyImportPayload Payload);
 
-internal sealed class RunnerProvisioningTopologyConflictException(string message, long expectedRevision, long actualRevision)
-    : InvalidOperationException(message)
+internal sealed class RunnerProvisioningTopologyConflictException(long expectedRevision, long actualRevision)
+    : InvalidOperationException($"Runner topology revision {expectedRevision} is stale; the current revision is {actualRevision}. Reload the configuration and retry.")
 {
     public long ExpectedRevision { get; } = expectedRevision;
 

@@ -1,0 +1,8 @@
+namespace BrinoRex.DeployCenter.Application;
+
+public enum ExternalReleaseCheckpointState
+{
+    Uploaded,
+    Processing,
+    Submitted,
+}

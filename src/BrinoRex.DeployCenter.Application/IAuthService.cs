@@ -1,0 +1,6 @@
+namespace BrinoRex.DeployCenter.Application;
+
+/// <summary>Registered by the composition root; no caller uses a member yet (DESIGN: declared with no members).</summary>
+public interface IAuthService
+{
+}

@@ -1,0 +1,7 @@
+namespace BrinoRex.DeployCenter.Application;
+
+public interface ISecretCipher
+{
+    string Protect(string plaintext);
+    string Unprotect(string cipherText);
+}

@@ -1,0 +1,3 @@
+namespace BrinoRex.DeployCenter.Application.StoreConnectors;
+
+public sealed record StoreAppInfo(string ExternalAppId, string DisplayName);

@@ -1,0 +1,8 @@
+namespace BrinoRex.DeployCenter.Domain;
+
+public enum PipelineTriggerKind
+{
+    Manual,
+    Webhook,
+    Schedule
+}

@@ -1,0 +1,9 @@
+namespace BrinoRex.DeployCenter.Domain;
+
+public enum StoreJobStatus
+{
+    Queued,
+    Running,
+    Succeeded,
+    Failed,
+}

@@ -1,0 +1,9 @@
+namespace BrinoRex.DeployCenter.Domain;
+
+public enum StoreJobType
+{
+    TestConnection,
+    SyncApps,
+    SyncReleaseStatus,
+    BrinoRexGetInformation,
+}

@@ -1,0 +1,8 @@
+namespace BrinoRex.DeployCenter.Domain;
+
+public enum StorePlatform
+{
+    AppleAppStore,
+    GooglePlay,
+    MicrosoftStore,
+}

@@ -1,0 +1,9 @@
+namespace BrinoRex.DeployCenter.Domain;
+
+public enum StoreReleaseState
+{
+    Uploaded,
+    Submitted,
+    ReadyForDistribution,
+    Rejected,
+}

@@ -1,0 +1,3 @@
+namespace BrinoRex.DeployCenter.Engine.ArtifactStorage;
+
+public sealed record ObjectEntry(string Key, long Size, DateTimeOffset LastModified);

@@ -1,0 +1,50 @@
+using BrinoRex.DeployCenter.Application;
+
+namespace BrinoRex.DeployCenter.Engine.Handlers;
+
+/// <summary>
+/// <c>git.checkout</c>: clones <c>repository</c> into <c>target</c> (work directory relative, default "source") at
+/// <c>branch</c> (a branch or tag; default: the execution's trigger ref, else the remote's default) and, when given,
+/// <c>commit</c> (default: the trigger's commit). <c>depth</c> makes a shallow clone; <c>username</c>/<c>password</c> are
+/// used for http(s) remotes. Uses the installed <c>git</c> (config <c>gitPath</c> to override).
+/// </summary>
+public sealed class GitCheckoutHandler : IDeploymentHandler
+{
+    public string Type => "git.checkout";
+
+    public async Task<HandlerResult> ExecuteAsync(HandlerExecutionContext context, CancellationToken ct = default)
+    {
+        var config = context.Config;
+        var repository = HandlerSettings.Text(config, "repository") ?? HandlerSettings.Required(config, "url", Type);
+        var branch = HandlerSettings.Text(config, "branch") ?? HandlerSettings.Text(config, "ref") ?? ShortRef(context.Execution.TriggerRef);
+        var commit = HandlerSettings.Text(config, "commit") ?? context.Execution.TriggerCommitSha;
+        var target = HandlerSettings.LocalPath(context, HandlerSettings.Text(config, "target") ?? "source");
+        var git = HandlerSettings.Text(config, "gitPath") ?? "git";
+        if (HandlerSettings.Text(config, "username") is { } user && Uri.TryCreate(repository, UriKind.Absolute, out var uri)
+            && uri.Scheme is "http" or "https")
+        {
+            repository = new UriBuilder(uri) { UserName = Uri.EscapeDataString(user), Password = Uri.EscapeDataString(HandlerSettings.Text(config, "password") ?? "") }.Uri.ToString();
+        }
+        if (Directory.Exists(target) && Directory.EnumerateFileSystemEntries(target).Any())
+            return HandlerResult.Fail($"git.checkout: target '{target}' exists and is not empty.");
+        var environment = new Dictionary<string, string> { ["GIT_TERMINAL_PROMPT"] = "0" };
+
+        List<string> clone = ["clone", "--no-progress"];
+        if (branch is not null) clone.AddRange(["--branch", branch]);
+        if (HandlerSettings.Int(config, "depth", 0) is > 0 and var depth && commit is null) clone.AddRange(["--depth", depth.ToString()]);
+        clone.AddRange([repository, target]);
+        if (await HandlerSettings.RunProcessAsync(context, git, clone, context.WorkDirectory, ct, environment) is not 0 and var code)
+            return HandlerResult.Fail($"git.checkout: cloning {context.Mask(repository)}{(branch is null ? "" : $" at '{branch}'")} failed (git exit code {code}); see the log.");
+        if (commit is not null
+            && await HandlerSettings.RunProcessAsync(context, git, ["checkout", "--detach", commit], target, ct, environment) is not 0)
+            return HandlerResult.Fail($"git.checkout: commit '{commit}' cannot be checked out.");
+        await HandlerSettings.RunProcessAsync(context, git, ["log", "-1", "--format=Checked out %H %s"], target, ct, environment);
+        return HandlerResult.Ok();
+    }
+
+    private static string? ShortRef(string? triggerRef) =>
+        triggerRef is null ? null
+        : triggerRef.StartsWith("refs/heads/", StringComparison.Ordinal) ? triggerRef["refs/heads/".Length..]
+        : triggerRef.StartsWith("refs/tags/", StringComparison.Ordinal) ? triggerRef["refs/tags/".Length..]
+        : triggerRef;
+}

@@ -1,0 +1,3 @@
+namespace BrinoRex.DeployCenter.Engine.Scheduling;
+
+public sealed record GraphValidationError(string Field, string Message);

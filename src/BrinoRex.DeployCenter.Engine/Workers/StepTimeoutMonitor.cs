@@ -1,0 +1,56 @@
+using BrinoRex.DeployCenter.Application;
+using BrinoRex.DeployCenter.Domain;
+using BrinoRex.DeployCenter.Engine.Notifications;
+using BrinoRex.DeployCenter.Engine.Scheduling;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace BrinoRex.DeployCenter.Engine.Workers;
+
+/// <summary>
+/// Closes running step slices that outlived their step's TimeoutMinutes: the slice is marked Cancelled with a
+/// timeout line. Runners treat a slice closed this way as a cancel (remote runners through their cancel ids, the
+/// embedded runner through its watcher) and fail the job.
+/// </summary>
+public sealed class StepTimeoutMonitor(
+    IDeploymentStepExecutionRepository stepExecutions,
+    IPipelineStepRepository pipelineSteps,
+    IDeploymentExecutionRepository executions,
+    JobScheduler scheduler,
+    ILogger<StepTimeoutMonitor> logger) : BackgroundService
+{
+    private static readonly TimeSpan SweepInterval = TimeSpan.FromSeconds(5);
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            try { await SweepAsync(DateTimeOffset.UtcNow, stoppingToken); }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
+            catch (Exception ex) { logger.LogError(ex, "Step timeout sweep failed."); }
+            try { await Task.Delay(SweepInterval, stoppingToken); }
+            catch (OperationCanceledException) { break; }
+        }
+    }
+
+    /// <summary>Closes every running slice overdue at <paramref name="now"/>; returns how many.</summary>
+    public async Task<int> SweepAsync(DateTimeOffset now, CancellationToken ct = default)
+    {
+        var closed = 0;
+        foreach (var slice in await stepExecutions.GetRunningAsync(ct))
+        {
+            if (slice.StartedAt is not { } startedAt) continue;
+            var step = await pipelineSteps.GetByIdAsync(slice.PipelineStepId, ct);
+            if (step?.TimeoutMinutes is not > 0 || now - startedAt < TimeSpan.FromMinutes(step.TimeoutMinutes.Value)) continue;
+
+            if (!await stepExecutions.TryCloseRunningAsync(slice.Id, DeploymentStatus.Cancelled, now, ct)) continue;
+            await stepExecutions.AppendLogAsync(slice.Id, $"Step timed out after {step.TimeoutMinutes} minute(s) at {now:u}.\n", ct);
+            closed++;
+            logger.LogWarning("Step {StepName} of execution {ExecutionId} timed out.", step.Name, slice.DeploymentExecutionId);
+            if (await executions.GetByIdAsync(slice.DeploymentExecutionId, ct) is { } execution)
+                scheduler.Notify(new DeploymentEvent(execution.Id, execution.PipelineId, DeploymentEventKind.Timeout,
+                    execution.TriggeredBy, $"Step '{step.Name}' timed out after {step.TimeoutMinutes} minute(s).", now));
+        }
+        return closed;
+    }
+}

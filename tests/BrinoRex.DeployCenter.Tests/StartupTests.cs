@@ -1,0 +1,101 @@
+using System.Net;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text.Json;
+using BrinoRex.DeployCenter.Domain;
+using BrinoRex.DeployCenter.Storage;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+
+namespace BrinoRex.DeployCenter.Tests;
+
+public class StartupTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
+{
+    [Fact]
+    public async Task Health_reports_healthy_after_start()
+    {
+        var response = await app.CreateClient().GetAsync("/health");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal("healthy", body.RootElement.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Readiness_is_unavailable_when_a_stored_secret_cannot_be_decrypted()
+    {
+        using var broken = new DeployCenterApp(new() { ["DeployCenter:BackgroundWorkers"] = "false" });
+        Directory.CreateDirectory(broken.DataDirectory);
+        var options = new DbContextOptionsBuilder<DeployCenterDbContext>()
+            .UseSqlite($"Data Source={Path.Combine(broken.DataDirectory, "deploycenter.db")};Pooling=False").Options;
+        await using (var db = new DeployCenterDbContext(options))
+        {
+            await db.Database.EnsureCreatedAsync();
+            db.EnvironmentSecrets.Add(new EnvironmentSecret { Id = Guid.NewGuid(), ProjectEnvironmentId = Guid.NewGuid(), Name = "TOKEN", CipherText = "not-protected" });
+            await db.SaveChangesAsync();
+        }
+
+        var response = await broken.CreateClient().GetAsync("/health");
+
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+        Assert.Contains("storage-or-encryption-unavailable", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Alipay_challenge_and_callback_against_the_stand_in_sign_in_with_a_cookie()
+    {
+        using var rsa = RSA.Create(2048);
+        var publicKey = Path.GetTempFileName();
+        await File.WriteAllTextAsync(publicKey, rsa.ExportSubjectPublicKeyInfoPem());
+        using var gateway = DeployCenterApp.StartStub("stubs/alipay-gateway/server.py", "--port", "0", "--app-id", "2021000000000001",
+            "--app-public-key", publicKey, "--user-id", "2088000000000042", "--nick-name", "Ada");
+        var gatewayUrl = $"http://127.0.0.1:{await gateway.StandardOutput.ReadLineAsync()}";
+        try
+        {
+            using var signIn = new DeployCenterApp(new()
+            {
+                ["Authentication:Alipay:AppId"] = "2021000000000001",
+                ["Authentication:Alipay:PrivateKeyPem"] = rsa.ExportRSAPrivateKeyPem(),
+                ["Authentication:Alipay:GatewayEndpoint"] = gatewayUrl + "/gateway.do",
+                ["Authentication:Alipay:AuthorizationEndpoint"] = gatewayUrl + "/oauth2/publicAppAuthorize.htm"
+            });
+            var client = signIn.CreateClient(allowAutoRedirect: false);
+            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+
+            var challenge = await client.GetAsync("/api/auth/login/alipay?returnUrl=/health");
+            Assert.Equal(HttpStatusCode.Redirect, challenge.StatusCode);
+            Assert.StartsWith(gatewayUrl + "/oauth2/publicAppAuthorize.htm?app_id=2021000000000001", challenge.Headers.Location!.ToString());
+            var consent = await browser.GetAsync(challenge.Headers.Location);
+            Assert.Equal(HttpStatusCode.Redirect, consent.StatusCode);
+            Assert.Equal("/signin-alipay", consent.Headers.Location!.AbsolutePath);
+            var callback = await client.GetAsync(consent.Headers.Location);
+
+            Assert.Equal(HttpStatusCode.Redirect, callback.StatusCode);
+            Assert.Equal("/health", callback.Headers.Location!.ToString());
+            var cookie = callback.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith(".AspNetCore.Cookies="));
+            var ticket = signIn.Services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>()
+                .Get(CookieAuthenticationDefaults.AuthenticationScheme).TicketDataFormat
+                .Unprotect(cookie[".AspNetCore.Cookies=".Length..cookie.IndexOf(';')]);
+            Assert.Equal("Ada", ticket!.Principal.Identity!.Name);
+            Assert.Equal("2088000000000042", ticket.Principal.FindFirstValue(ClaimTypes.NameIdentifier));
+        }
+        finally
+        {
+            gateway.Kill();
+            File.Delete(publicKey);
+        }
+    }
+
+    [Fact]
+    public void Start_refuses_seed_data_and_a_missing_data_directory_outside_Development()
+    {
+        using var seeding = new DeployCenterApp(new() { ["DeployCenter:SeedData"] = "true" }, environment: "Production");
+        Assert.Contains("development-only", Assert.Throws<InvalidOperationException>(() => seeding.CreateClient()).Message);
+
+        using var noDataDirectory = new DeployCenterApp(new() { ["DeployCenter:DataDirectory"] = "" }, environment: "Production");
+        Assert.Contains("DeployCenter:DataDirectory must be configured outside Development",
+            Assert.Throws<InvalidOperationException>(() => noDataDirectory.CreateClient()).Message);
+    }
+}
