@@ -5,7 +5,6 @@ using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
 using BrinoRex.DeployCenter.Engine;
 using BrinoRex.DeployCenter.Engine.Scheduling;
-using BrinoRex.DeployCenter.Engine.Triggers;
 using BrinoRex.DeployCenter.Storage;
 
 namespace BrinoRex.DeployCenter.Web;

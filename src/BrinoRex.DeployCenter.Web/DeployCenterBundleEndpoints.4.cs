@@ -7,12 +7,10 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Authorization;
 using BrinoRex.DeployCenter.Application;
-using BrinoRex.DeployCenter.Web.Security;
 using BrinoRex.DeployCenter.Domain;
 using BrinoRex.DeployCenter.Storage;
 using YamlDotNet.Core;
 using YamlDotNet.RepresentationModel;
-using BrinoRex.DeployCenter.Application.Configuration;
 using Placeholders = BrinoRex.DeployCenter.Engine.Execution.TemplatePlaceholders;
 
 namespace BrinoRex.DeployCenter.Web;

@@ -52,7 +52,7 @@ public sealed partial class RunnerProvisioningService(
             target.PackageFileName,
             BootstrapFileName(target),
             target.OperatingSystem == "windows" ? ["powershell", "Expand-Archive"] : ["sh", "curl", "tar"],
-            HostCommands(target, AssetUrl(host, "{asset-token}", BootstrapFileName(target)))
+            HostCommands(target, $"{host}/api/runner/provisioning/assets/{{asset-token}}/{BootstrapFileName(target)}")
                 .Select(command => string.Join(' ', command.Prepend(options.PrlctlPath).Select(
                     part => part.Contains(' ') ? $"\"{part}\"" : part)))
                 .ToList(),

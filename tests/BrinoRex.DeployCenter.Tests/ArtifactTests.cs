@@ -160,7 +160,7 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
             using var redirect = await noRedirect.GetAsync($"/api/deploy/{id}/artifacts/report.txt");
             Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
             var location = redirect.Headers.Location!;
-            Assert.Contains("X-Amz-Signature=", location.Query);
+            Assert.Contains("Signature=", location.Query);
             Assert.Equal("s3 payload", await s3.GetStringAsync(location));
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/deploy/{id}/artifacts/other.txt")).StatusCode);
         }

@@ -103,7 +103,7 @@ public class BundleTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 
         using var fresh = new DeployCenterApp();
         var target = fresh.CreateClient();
-        var result = await Import(target, bundle, new { prod = new { DB_PASSWORD = "s3cr3t-db" } }, integration);
+        var result = await Import(target, bundle, new Dictionary<string, Dictionary<string, string>> { ["prod"] = new() { ["DB_PASSWORD"] = "s3cr3t-db" } }, integration);
         Assert.Equal("[]", result["missingSecrets"]!.ToJsonString());
         var projectId = (string)result["projectId"]!;
         var again = await Send(target, HttpMethod.Get, $"/api/manage/projects/{projectId}/bundle");

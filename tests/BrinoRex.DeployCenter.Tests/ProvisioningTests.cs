@@ -71,7 +71,7 @@ public sealed class ProvisioningTests
             {
                 var runner = await RunnerAsync(client, name);
                 Assert.True(runner?.GetProperty("online").GetBoolean());
-                Assert.Equal([pipeline], runner!.Value.GetProperty("allowedPipelineIds").Deserialize<Guid[]>());
+                Assert.Equal([pipeline], runner!.Value.GetProperty("allowedPipelineIds").Deserialize<Guid[]>()!);
             }
 
             Assert.Equal("build", (await RunnerAsync(client, "runner-a"))!.Value.GetProperty("capabilities").GetProperty("label:tier").GetString());
@@ -83,7 +83,7 @@ public sealed class ProvisioningTests
     }
 
     [Fact]
-    public async Task TopologyAndPinningRulesAreEnforced()
+    public async Task TopologyPinningAndOfflineProvisionerRulesAreEnforced()
     {
         using var app = new DeployCenterApp(Settings());
         var client = app.CreateClient();
@@ -108,16 +108,8 @@ public sealed class ProvisioningTests
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Base}/parallels/plan", new { engineBaseUrl = "ftp://x", hostBaseUrl = url })).StatusCode);
         var plan = await ReadAsync(await client.PostAsJsonAsync($"{Base}/parallels/plan", new { engineBaseUrl = url, hostBaseUrl = url, runnerNames = new[] { "runner-b" } }));
         Assert.Equal("runner-b-bootstrap.ps1", Assert.Single(plan.GetProperty("targets").EnumerateArray()).GetProperty("bootstrapFileName").GetString());
-    }
 
-    [Fact]
-    public async Task RunWithAnOfflineProvisionerFailsWithoutIssuingTokens()
-    {
-        using var app = new DeployCenterApp(Settings());
-        var client = app.CreateClient();
-        var url = client.BaseAddress!.ToString().TrimEnd('/');
-        await client.PutAsJsonAsync($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"));
-
+        // "mac-host" never enrolled: the run fails before any registration token is issued.
         Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsJsonAsync($"{Base}/parallels/run", new { engineBaseUrl = url, hostBaseUrl = url })).StatusCode);
         var operation = await WaitForOperationAsync(client, status => status is "Succeeded" or "Failed");
         Assert.Equal("Failed", operation.GetProperty("status").GetString());

@@ -2,7 +2,9 @@ using System.Net;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Json;
+using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
+using BrinoRex.DeployCenter.Engine.Services;
 using BrinoRex.DeployCenter.Storage;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.EntityFrameworkCore;
@@ -21,6 +23,61 @@ public class StartupTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         Assert.Equal("healthy", body.RootElement.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Built_in_step_templates_cover_every_handler_and_resynchronizing_adds_nothing()
+    {
+        app.CreateClient();
+        using var scope = app.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<SeedDataService>().EnsureBuiltInStepTemplatesAsync();
+
+        var templates = scope.ServiceProvider.GetRequiredService<IStepTemplateRepository>();
+        var handlerTypes = scope.ServiceProvider.GetServices<IDeploymentHandler>().Select(h => h.Type).Distinct().Order();
+        var builtIns = (await templates.GetAllAsync()).Where(t => t.Key.StartsWith(SeedDataService.BuiltInKeyPrefix)).ToList();
+        Assert.Equal(handlerTypes, builtIns.Select(t => t.HandlerType).Order());
+        foreach (var template in builtIns)
+            Assert.Single(await templates.GetVersionsAsync(template.Id));
+    }
+
+    [Fact]
+    public async Task Development_seed_adds_the_sample_project_in_the_background()
+    {
+        using var seeded = new DeployCenterApp(new() { ["DeployCenter:SeedData"] = "true" });
+        seeded.CreateClient();
+        var projects = seeded.Services.GetRequiredService<IProjectRepository>();
+        Project? sample = null;
+        for (var i = 0; i < 100 && sample is null; i++, await Task.Delay(200))
+            sample = await projects.GetByKeyAsync("sample");
+
+        var environment = Assert.Single(await seeded.Services.GetRequiredService<IProjectEnvironmentRepository>().GetByProjectAsync(sample!.Id));
+        var pipeline = Assert.Single(await seeded.Services.GetRequiredService<IPipelineRepository>().GetByProjectAsync(sample.Id));
+        Assert.Equal(environment.Id, pipeline.TargetEnvironmentId);
+        Assert.Equal("mock", Assert.Single(await seeded.Services.GetRequiredService<IPipelineStepRepository>().GetByPipelineAsync(pipeline.Id)).HandlerType);
+    }
+
+    [Fact]
+    public async Task Start_up_redaction_masks_secret_values_in_stored_step_logs_and_job_errors()
+    {
+        app.CreateClient();
+        var cipher = app.Services.GetRequiredService<ISecretCipher>();
+        var (environmentId, pipelineId, executionId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var (stepId, jobId) = (Guid.NewGuid(), Guid.NewGuid());
+        await using (var db = await app.Services.GetRequiredService<IDbContextFactory<DeployCenterDbContext>>().CreateDbContextAsync())
+        {
+            db.EnvironmentSecrets.Add(new EnvironmentSecret { Id = Guid.NewGuid(), ProjectEnvironmentId = environmentId, Name = "PW", CipherText = cipher.Protect("hunter22") });
+            db.Pipelines.Add(new Pipeline { Id = pipelineId, ProjectId = Guid.NewGuid(), Key = "redact-" + pipelineId, Name = "r", TargetEnvironmentId = environmentId });
+            db.DeploymentExecutions.Add(new DeploymentExecution { Id = executionId, PipelineId = pipelineId, Status = DeploymentStatus.Failed, CreatedAt = DateTimeOffset.UtcNow });
+            db.DeploymentStepExecutions.Add(new DeploymentStepExecution { Id = stepId, DeploymentExecutionId = executionId, Status = DeploymentStatus.Failed, Log = "login hunter22 ok" });
+            db.DeploymentJobExecutions.Add(new DeploymentJobExecution { Id = jobId, DeploymentExecutionId = executionId, Status = JobExecutionStatus.Failed, Error = "bad hunter22" });
+            await db.SaveChangesAsync();
+        }
+
+        await app.Services.GetRequiredService<DeployCenterPersistentTextRedactor>().RedactAsync();
+
+        await using var check = await app.Services.GetRequiredService<IDbContextFactory<DeployCenterDbContext>>().CreateDbContextAsync();
+        Assert.Equal("login *** ok", (await check.DeploymentStepExecutions.FindAsync(stepId))!.Log);
+        Assert.Equal("bad ***", (await check.DeploymentJobExecutions.FindAsync(jobId))!.Error);
     }
 
     [Fact]

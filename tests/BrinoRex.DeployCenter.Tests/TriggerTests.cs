@@ -220,11 +220,18 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     {
         var (_, _, pipelineId) = await Pipeline(client);
         var (_, hook) = await WebhookTrigger(pipelineId, new { });
+        Assert.True((bool)(await Accepted(await Deliver(hook, """{"zen":"hi"}""", ("X-GitHub-Event", "ping"))))["skipped"]!);
         var a = await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "b1")));
         Assert.Equal((string)a["executionId"]!, (string)(await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "b1"))))["executionId"]!);
         var b = await Accepted(await Deliver(hook, GitHubPush("refs/heads/dev", "b1")));
         var c = await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "b2")));
         Assert.Equal(3, new[] { a, b, c }.Select(r => (string)r["executionId"]!).Distinct().Count());
+        Assert.Equal(3, (await Runs(pipelineId)).Count);
+
+        // Release-tag policy: an unsigned delivery cannot deploy a tag.
+        Assert.True((bool)(await Accepted(await Deliver(hook, GitHubPush("refs/tags/v1.0.0", "b3"))))["skipped"]!);
+        var trigger = (await Send(client, HttpMethod.Get, $"/api/manage/pipelines/{pipelineId}/triggers")).AsArray().Single()!;
+        Assert.Equal("Webhook was rejected by the release-tag policy.", (string)trigger["lastError"]!);
         Assert.Equal(3, (await Runs(pipelineId)).Count);
     }
 

@@ -48,7 +48,7 @@ public sealed class EmailNotificationSender : INotificationSender
         using var client = new SmtpClient { Timeout = 15000 };
         try
         {
-            await client.ConnectAsync(config.Host, config.Port ?? 25, mode switch
+            await client.ConnectAsync(config.Host!, config.Port ?? 25, mode switch
             {
                 SecurityMode.None => SecureSocketOptions.None,
                 SecurityMode.StartTls => SecureSocketOptions.StartTls,

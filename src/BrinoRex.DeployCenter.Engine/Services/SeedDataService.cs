@@ -26,6 +26,12 @@ public sealed class SeedDataService(
         ["ftp.upload"] = ("Upload over FTP", """{"host":"","port":21,"username":"","password":"{{ secret:FTP_PASSWORD }}","source":"out","remoteDirectory":"/"}"""),
         ["ssh.exec"] = ("Run over SSH", """{"host":"","port":22,"username":"","privateKey":"{{ secret:SSH_KEY }}","command":"uptime"}"""),
         ["ssh.scp"] = ("Copy over SCP", """{"host":"","port":22,"username":"","privateKey":"{{ secret:SSH_KEY }}","source":"out","target":"/srv/app"}"""),
+        ["svn.checkout"] = ("Check out from Subversion", """{"url":"","revision":"HEAD","target":"source"}"""),
+        ["git.checkout"] = ("Check out from Git", """{"repository":"","branch":"main","target":"source","depth":1}"""),
+        ["docker.run"] = ("Run a container", """{"image":"alpine:3","command":["echo","hello"],"pull":false}"""),
+        ["strategy.blue-green"] = ("Blue-green deploy", """{"slots":["blue","green"],"deployUrl":"http://127.0.0.1/deploy/{slot}","healthUrl":"http://127.0.0.1/{slot}/health","switchUrl":"http://127.0.0.1/switch/{slot}"}"""),
+        ["strategy.canary"] = ("Canary deploy", """{"deployUrl":"http://127.0.0.1/deploy/{slot}","trafficUrl":"http://127.0.0.1/traffic/{slot}/{percent}","checkUrl":"http://127.0.0.1/{slot}/health","stages":[10,50,100],"stageDelaySeconds":30}"""),
+        ["strategy.rollback"] = ("Roll back", """{"switchUrl":"http://127.0.0.1/switch/{slot}"}"""),
         ["brinorex.app.publish"] = ("Publish app build", """{"store":"GooglePlay","applicationIdentifier":"","package":"out/app.aab","version":"1.0.0","buildNumber":"1"}"""),
         ["brinorex.app.verify"] = ("Verify app release", """{"store":"GooglePlay","applicationIdentifier":"","expectedState":"ReadyForDistribution"}"""),
     };

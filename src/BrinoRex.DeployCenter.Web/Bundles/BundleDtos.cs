@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using BrinoRex.DeployCenter.Domain;
-using BrinoRex.DeployCenter.Domain.Entities;
 
 namespace BrinoRex.DeployCenter.Web;
 

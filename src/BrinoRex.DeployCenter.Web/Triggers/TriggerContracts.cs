@@ -16,7 +16,7 @@ public sealed record PipelineTriggerDto(
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt);
 
-public sealed record PipelineTriggerCreatedDto(PipelineTriggerDto Trigger, string Token, string HookUrl);
+public sealed record PipelineTriggerCreatedDto(PipelineTriggerDto Trigger, string? Token, string? HookUrl);
 
 public sealed record TriggerTokenDto(Guid Id, string Token, string HookUrl);
 

@@ -376,7 +376,7 @@ public static class PipelineTriggerEndpoints
             ?? FirstHeader(headers, "X-Event-Key")
             ?? "push";
 
-        if (!MatchesEventFilter(trigger.EventFilter, eventType) || !MatchesRefPattern(trigger.RefPattern, push.Ref))
+        if (eventType is "ping" or "diagnostics:ping" || !MatchesEventFilter(trigger.EventFilter, eventType) || !MatchesRefPattern(trigger.RefPattern, push.Ref))
         {
             return TypedResults.Accepted<WebhookAcceptedDto>((string?)null, new WebhookAcceptedDto(null, Skipped: true));
         }

@@ -4,8 +4,6 @@ using System.Text.Json.Serialization;
 using Microsoft.EntityFrameworkCore;
 using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
-using BrinoRex.DeployCenter.Engine.Audit;
-using BrinoRex.DeployCenter.Engine.Encryption;
 using BrinoRex.DeployCenter.Storage;
 
 namespace BrinoRex.DeployCenter.Web;
