@@ -1,4 +1,3 @@
-using BrinoRex.DeployCenter.Application.Operations;
 using BrinoRex.DeployCenter.Domain;
 
 namespace BrinoRex.DeployCenter.Web;

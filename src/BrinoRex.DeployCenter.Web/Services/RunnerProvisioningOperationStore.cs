@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using BrinoRex.DeployCenter.Web.Contracts;
 
 namespace BrinoRex.DeployCenter.Web;
 
