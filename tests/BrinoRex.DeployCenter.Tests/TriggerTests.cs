@@ -76,6 +76,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     {
         var request = new HttpRequestMessage(HttpMethod.Post, hookUrl) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
         foreach (var (name, value) in headers) request.Headers.Add(name, value);
+        request.Headers.ExpectContinue = true; // a body refused by its Content-Length is then never sent
         return await client.SendAsync(request);
     }
 
