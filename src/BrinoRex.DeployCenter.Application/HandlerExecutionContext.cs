@@ -14,17 +14,10 @@ public sealed class HandlerExecutionContext
     public required DeploymentStepExecution StepExecution { get; init; }
     /// <summary>The step's HandlerConfigJson with variables and <c>{{ secret:NAME }}</c> references resolved.</summary>
     public required string ConfigJson { get; init; }
-    /// <summary>The step's AssertionsJson, resolved like the config.</summary>
-    public string? AssertionsJson { get; init; }
     /// <summary>Job work directory (exists; shared by the job's steps).</summary>
     public required string WorkDirectory { get; init; }
-    /// <summary>Environment variables and secrets of the target environment (names as written).</summary>
-    public IReadOnlyDictionary<string, string> Variables { get; init; } = new Dictionary<string, string>();
     /// <summary>Services of the step's DI scope (artifact store, repositories, ...).</summary>
     public required IServiceProvider Services { get; init; }
-    /// <summary>True when the step runs on the embedded (in-process) runner.</summary>
-    public bool IsEmbeddedRunner { get; init; } = true;
-    public CancellationToken CancellationToken { get; init; }
 
     /// <summary>Replaces secret values with ***.</summary>
     public required Func<string, string> Mask { get; init; }

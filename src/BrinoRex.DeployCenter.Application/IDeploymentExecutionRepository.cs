@@ -12,8 +12,6 @@ public interface IDeploymentExecutionRepository
     Task<IReadOnlyList<DeploymentExecution>> GetRecentByPipelineAsync(Guid pipelineId, int limit, CancellationToken ct = default);
     /// <summary>The whole retry chain of <paramref name="rootId"/>, root included, oldest first.</summary>
     Task<IReadOnlyList<DeploymentExecution>> GetChainByRootIdAsync(Guid rootId, CancellationToken ct = default);
-    /// <summary>Ids of executions not yet in a terminal status.</summary>
-    Task<IReadOnlyList<Guid>> GetActiveIdsAsync(CancellationToken ct = default);
     Task AddAsync(DeploymentExecution execution, CancellationToken ct = default);
     Task UpdateAsync(DeploymentExecution execution, CancellationToken ct = default);
     /// <summary>

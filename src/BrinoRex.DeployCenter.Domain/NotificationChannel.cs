@@ -12,8 +12,6 @@ public sealed class NotificationChannel
     /// <summary>Comma-separated subscribed event names (DeploymentEventKind names).</summary>
     public string? Events { get; set; }
     public string? LastDeliveryReceiptJson { get; set; }
-    public DateTimeOffset? LastDeliveryAt { get; set; }
-    public bool? LastDeliverySucceeded { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset UpdatedAt { get; set; }
 }

@@ -38,17 +38,4 @@ public sealed class DeployCenterDbContext(DbContextOptions<DeployCenterDbContext
         configurationBuilder.Properties<DateTimeOffset>().HaveConversion<DateTimeOffsetToBinaryConverter>();
         configurationBuilder.Properties<DateTimeOffset?>().HaveConversion<DateTimeOffsetToBinaryConverter>();
     }
-
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
-    {
-        // Project, EnvironmentSecret, StepTemplate(Version), Publisher, PipelineStep, PipelineJob, ExportBlacklist: keys the code keeps unique, lookups
-        modelBuilder.Entity<Project>().HasIndex(p => p.Key).IsUnique();
-        modelBuilder.Entity<EnvironmentSecret>().HasIndex(s => new { s.ProjectEnvironmentId, s.Name }).IsUnique();
-        modelBuilder.Entity<StepTemplate>().HasIndex(t => t.Key).IsUnique();
-        modelBuilder.Entity<StepTemplateVersion>().HasIndex(v => new { v.TemplateId, v.Version }).IsUnique();
-        modelBuilder.Entity<Publisher>().HasIndex(p => p.ShortName).IsUnique();
-        modelBuilder.Entity<PipelineStep>().HasIndex(s => s.PipelineId);
-        modelBuilder.Entity<PipelineJob>().HasIndex(j => j.PipelineId);
-        modelBuilder.Entity<ExportBlacklist>().HasIndex(b => b.PublisherId);
-    }
 }

@@ -10,8 +10,6 @@ public static class DeployCenterStorageExtensions
     {
         var options = new DeployCenterStorageOptions();
         configure(options);
-        if (string.IsNullOrWhiteSpace(options.ConnectionString))
-            throw new InvalidOperationException("Storage:ConnectionString (or ConnectionStrings:BrinoRex) is not configured.");
 
         services.AddDbContextFactory<DeployCenterDbContext>(db => db.UseSqlite(options.ConnectionString));
         services.AddSingleton<DeployCenterPersistentTextRedactor>();

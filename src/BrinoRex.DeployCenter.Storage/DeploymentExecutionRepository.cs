@@ -6,8 +6,6 @@ namespace BrinoRex.DeployCenter.Storage;
 
 public sealed class DeploymentExecutionRepository(IDbContextFactory<DeployCenterDbContext> factory) : IDeploymentExecutionRepository
 {
-    private static readonly DeploymentStatus[] Terminal = [DeploymentStatus.Succeeded, DeploymentStatus.Failed, DeploymentStatus.Cancelled];
-
     public async Task<DeploymentExecution?> GetByIdAsync(Guid id, CancellationToken ct = default)
     {
         await using var db = await factory.CreateDbContextAsync(ct);
@@ -44,12 +42,6 @@ public sealed class DeploymentExecutionRepository(IDbContextFactory<DeployCenter
         return await db.DeploymentExecutions.AsNoTracking()
             .Where(e => e.Id == rootId || e.RootExecutionId == rootId)
             .OrderBy(e => e.CreatedAt).ToListAsync(ct);
-    }
-
-    public async Task<IReadOnlyList<Guid>> GetActiveIdsAsync(CancellationToken ct = default)
-    {
-        await using var db = await factory.CreateDbContextAsync(ct);
-        return await db.DeploymentExecutions.Where(e => !Terminal.Contains(e.Status)).Select(e => e.Id).ToListAsync(ct);
     }
 
     public async Task AddAsync(DeploymentExecution execution, CancellationToken ct = default)

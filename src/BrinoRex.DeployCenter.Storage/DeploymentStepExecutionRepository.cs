@@ -15,9 +15,8 @@ public sealed class DeploymentStepExecutionRepository(IDbContextFactory<DeployCe
     public async Task<IReadOnlyList<DeploymentStepExecution>> GetByDeploymentAsync(Guid executionId, CancellationToken ct = default)
     {
         await using var db = await factory.CreateDbContextAsync(ct);
-        var rows = await db.DeploymentStepExecutions.AsNoTracking()
-            .Where(s => s.DeploymentExecutionId == executionId).OrderBy(s => s.Order).ToListAsync(ct);
-        return rows.OrderBy(s => s.Order).ThenBy(s => s.StartedAt).ToList();
+        return await db.DeploymentStepExecutions.AsNoTracking()
+            .Where(s => s.DeploymentExecutionId == executionId).OrderBy(s => s.Order).ThenBy(s => s.StartedAt).ToListAsync(ct);
     }
 
     public async Task<IReadOnlyList<DeploymentStepExecution>> GetRunningAsync(CancellationToken ct = default)

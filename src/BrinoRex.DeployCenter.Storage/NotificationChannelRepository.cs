@@ -63,8 +63,6 @@ public sealed class NotificationChannelRepository(IDbContextFactory<DeployCenter
     {
         await using var db = await factory.CreateDbContextAsync(ct);
         await db.NotificationChannels.Where(c => c.Id == channelId).ExecuteUpdateAsync(set => set
-            .SetProperty(c => c.LastDeliveryAt, attemptedAt)
-            .SetProperty(c => c.LastDeliverySucceeded, successful)
             .SetProperty(c => c.LastDeliveryReceiptJson, receiptJson), ct);
     }
 }

@@ -40,7 +40,6 @@ public sealed class StoreAccountRepository(IDbContextFactory<DeployCenterDbConte
         await db.StoreReleases.Where(r => appIds.Contains(r.StoreAppId)).ExecuteDeleteAsync(ct);
         await db.StoreJobs.Where(j => j.StoreAccountId == id).ExecuteDeleteAsync(ct);
         await db.StoreApps.Where(a => a.StoreAccountId == id).ExecuteDeleteAsync(ct);
-        await db.StoreAccountCredentials.Where(c => c.StoreAccountId == id).ExecuteDeleteAsync(ct);
         await db.StoreAccounts.Where(a => a.Id == id).ExecuteDeleteAsync(ct);
         await tx.CommitAsync(ct);
     }

@@ -21,7 +21,7 @@ public sealed partial class RunnerProvisioningService(
     IWebHostEnvironment environment,
     ILogger<RunnerProvisioningService> logger) : IRunnerProvisioningService
 {
-    internal const string RegistrationTokenNamePrefix = "parallels-runner-provisioning-";
+    private const string RegistrationTokenNamePrefix = "parallels-runner-provisioning-";
 
     public sealed record NormalizedProvisioningTarget(
         string VmName,
@@ -30,7 +30,6 @@ public sealed partial class RunnerProvisioningService(
         string RuntimeIdentifier,
         string PackageFileName,
         int Slots,
-        string? Description,
         IReadOnlyDictionary<string, string> Labels,
         IReadOnlyList<Guid> AllowedPipelineIds,
         string GuestUser,
@@ -310,7 +309,6 @@ public sealed partial class RunnerProvisioningService(
                     runtimeIdentifier,
                     RunnerPackageBuilder.PackageFileName(runtimeIdentifier),
                     target.Slots,
-                    target.Description,
                     target.Labels!,
                     target.AllowedPipelineIds!,
                     target.GuestUser ?? (windows ? "Administrator" : "root"),

@@ -141,11 +141,8 @@ public partial class Program
             {
                 o.Authority = "https://appleid.apple.com";
                 o.CallbackPath = "/signin-apple";
-                o.SignedOutCallbackPath = "/signout-callback-apple";
-                o.RemoteSignOutPath = "/signout-apple";
                 o.ResponseType = "code";
                 o.ResponseMode = "form_post";
-                o.GetClaimsFromUserInfoEndpoint = false;
                 o.Scope.Clear();
                 o.Scope.Add("openid");
                 o.Scope.Add("name");

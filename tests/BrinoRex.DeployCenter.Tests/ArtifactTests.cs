@@ -1,81 +1,17 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using BrinoRex.DeployCenter.Engine.ArtifactStorage;
 using Microsoft.Extensions.Logging.Abstractions;
+
+using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
 /// <summary>Job 13 (artifacts: publish, list, download, inputs between jobs, retries, S3, retention), then the rules.</summary>
 public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 {
-    internal static async Task<JsonNode> Send(HttpClient client, HttpMethod method, string url, object? body = null, HttpStatusCode expect = HttpStatusCode.OK)
-    {
-        using var request = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body) };
-        using var response = await client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expect, $"{method} {url}: {(int)response.StatusCode} {text}");
-        return string.IsNullOrEmpty(text) ? new JsonObject() : JsonNode.Parse(text)!;
-    }
-
-    /// <summary>A pipeline on a fresh project/environment with the given (job key, dependsOn, inputs, steps) jobs; returns its id.</summary>
-    internal static async Task<string> Pipeline(HttpClient client, params (string Key, string[] DependsOn, object[] Inputs, (string Handler, string Config)[] Steps)[] jobs)
-    {
-        var key = Guid.NewGuid().ToString("N")[..8];
-        var projectId = (string)(await Send(client, HttpMethod.Post, "/api/manage/projects", new { key = "a" + key, name = "Art " + key }))["id"]!;
-        var envId = (string)(await Send(client, HttpMethod.Post, $"/api/manage/projects/{projectId}/environments",
-            new { environmentName = "Prod", environmentKey = "prod" }))["id"]!;
-        await Send(client, HttpMethod.Put, $"/api/manage/environments/{envId}/secrets/DEPLOY_PASSWORD", new { value = "dctest-pass" }, HttpStatusCode.NoContent);
-        var pipelineId = (string)(await Send(client, HttpMethod.Post, $"/api/manage/projects/{projectId}/pipelines",
-            new { key = "pl" + key, name = "Artifacts", targetEnvironmentId = envId, isEnabled = true }))["id"]!;
-        var assignments = new Dictionary<string, string>();
-        var order = 0;
-        foreach (var job in jobs)
-            foreach (var (handler, config) in job.Steps)
-            {
-                order++;
-                var step = await Send(client, HttpMethod.Post, $"/api/manage/pipelines/{pipelineId}/steps",
-                    new { order, name = $"{job.Key}-{order}-{handler}", handlerType = handler, handlerConfigJson = config });
-                assignments[(string)step["id"]!] = job.Key;
-            }
-        if (jobs.Length > 1 || jobs[0].Key != "default")
-            await Send(client, HttpMethod.Put, $"/api/manage/pipelines/{pipelineId}/graph", new
-            {
-                jobs = jobs.Select((j, i) => new { key = j.Key, name = j.Key, order = i + 1, dependsOn = j.DependsOn, requirements = Array.Empty<object>(), artifactInputs = j.Inputs }),
-                stepAssignments = assignments,
-            });
-        return pipelineId;
-    }
-
-    internal static async Task<JsonNode> WaitFor(HttpClient client, string executionId, int seconds = 60)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            var details = await Send(client, HttpMethod.Get, $"/api/deploy/{executionId}");
-            if ((string)details["execution"]!["status"]! is "Succeeded" or "Failed" or "Cancelled") return details;
-            Assert.True(DateTime.UtcNow < deadline, $"Execution did not finish: {details.ToJsonString()}");
-            await Task.Delay(200);
-        }
-    }
-
-    internal static async Task<(string Id, JsonNode Details)> Deploy(HttpClient client, string pipelineId)
-    {
-        var id = (string)(await Send(client, HttpMethod.Post, "/api/deploy", new { pipelineId, triggeredBy = "tester" }))["id"]!;
-        return (id, await WaitFor(client, id));
-    }
-
     private static string Shell(string script) => new JsonObject { ["script"] = script }.ToJsonString();
-
-    internal static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     private static (string, string[], object[], (string, string)[])[] BuildAndShipJobs(string marker) =>
     [
@@ -93,7 +29,7 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     {
         var client = app.CreateClient();
         var marker = Path.Combine(app.DataDirectory, "ship-ok-" + Guid.NewGuid().ToString("N"));
-        var pipelineId = await Pipeline(client, BuildAndShipJobs(marker));
+        var (_, _, pipelineId, _) = await Pipeline(client, "{}", BuildAndShipJobs(marker));
 
         var (first, details) = await Deploy(client, pipelineId);
         Assert.Equal("Failed", (string)details["execution"]!["status"]!);
@@ -102,7 +38,7 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         Assert.Contains("ship got alpha", logs);
         Assert.Contains("audit-no-inputs", logs);
 
-        var listed = (await Send(client, HttpMethod.Get, $"/api/deploy/{first}/artifacts")).AsArray();
+        var listed = (await client.Get($"/api/deploy/{first}/artifacts")).AsArray();
         Assert.Equal(["build/a.txt/5", "build/b.bin/10"], listed.Select(a => $"{a!["jobKey"]}/{a["name"]}/{a["sizeBytes"]}"));
         Assert.Equal("alpha", await client.GetStringAsync($"/api/deploy/{first}/artifacts/build/a.txt"));
         Assert.Equal("beta bytes", await client.GetStringAsync($"/api/deploy/{first}/artifacts/b.bin"));
@@ -112,11 +48,11 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 
         // Retry the failed job only: build is copied from the first run, its artifacts still listed, served and handed to ship.
         File.WriteAllText(marker, "ok");
-        var retry = (string)(await Send(client, HttpMethod.Post, $"/api/deploy/{first}/retry-failed-jobs"))["id"]!;
+        var retry = (string)(await client.Post($"/api/deploy/{first}/retry-failed-jobs"))["id"]!;
         details = await WaitFor(client, retry);
         Assert.Equal("Succeeded", (string)details["execution"]!["status"]!);
         Assert.Contains("ship got alpha", string.Join("\n", details["steps"]!.AsArray().Select(s => (string?)s!["log"])));
-        listed = (await Send(client, HttpMethod.Get, $"/api/deploy/{retry}/artifacts")).AsArray();
+        listed = (await client.Get($"/api/deploy/{retry}/artifacts")).AsArray();
         Assert.Equal(["build/a.txt", "build/b.bin"], listed.Select(a => $"{a!["jobKey"]}/{a["name"]}"));
         Assert.Equal("beta bytes", await client.GetStringAsync($"/api/deploy/{retry}/artifacts/build/b.bin"));
     }
@@ -130,12 +66,11 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         try
         {
             using var s3 = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-            for (var i = 0; ; i++)
+            await Until(async () =>
             {
-                try { if ((await s3.PutAsync("/deploy-artifacts", null)).IsSuccessStatusCode) break; }
-                catch (HttpRequestException) when (i < 300) { }
-                await Task.Delay(100);
-            }
+                try { return (await s3.PutAsync("/deploy-artifacts", null)).IsSuccessStatusCode; }
+                catch (HttpRequestException) { return false; }
+            }, "moto");
             using var s3App = new DeployCenterApp(new()
             {
                 ["Artifacts:Backend"] = "s3",
@@ -146,15 +81,15 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
                 ["Artifacts:S3:SecretKey"] = "test",
             });
             var client = s3App.CreateClient();
-            var pipelineId = await Pipeline(client, ("default", [], [], [
+            var (_, _, pipelineId, _) = await Pipeline(client,
                 ("local.shell", Shell("printf 's3 payload' > report.txt")),
-                ("artifact.publish", """{"path":"report.txt"}""")]));
+                ("artifact.publish", """{"path":"report.txt"}"""));
             var (id, details) = await Deploy(client, pipelineId);
             Assert.Equal("Succeeded", (string)details["execution"]!["status"]!);
 
             var listing = await s3.GetStringAsync("/deploy-artifacts?list-type=2&prefix=artifacts/");
             Assert.Contains($"<Key>artifacts/{Guid.Parse(id):N}/default/report.txt</Key>", listing);
-            Assert.Equal("default/report.txt/10", (await Send(client, HttpMethod.Get, $"/api/deploy/{id}/artifacts")).AsArray()
+            Assert.Equal("default/report.txt/10", (await client.Get($"/api/deploy/{id}/artifacts")).AsArray()
                 .Select(a => $"{a!["jobKey"]}/{a["name"]}/{a["sizeBytes"]}").Single());
             using var noRedirect = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false }) { BaseAddress = client.BaseAddress };
             using var redirect = await noRedirect.GetAsync($"/api/deploy/{id}/artifacts/report.txt");
@@ -185,8 +120,7 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         }
         var (expired, recent) = (Seed(10), Seed(2));
         retentionApp.CreateClient();
-        for (var i = 0; Directory.Exists(expired) && i < 100; i++) await Task.Delay(100);
-        Assert.False(Directory.Exists(expired));
+        await Until(() => Task.FromResult(!Directory.Exists(expired)), "the expired artifacts removed");
         Assert.True(Directory.Exists(recent));
     }
 

@@ -2,9 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Text.Json.Nodes;
 using BrinoRex.DeployCenter.Domain;
-using BrinoRex.DeployCenter.Engine.Handlers;
 using BrinoRex.DeployCenter.Engine.Scheduling;
-using static BrinoRex.DeployCenter.Tests.ArtifactTests;
+using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
@@ -29,7 +28,7 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     /// <summary>Runs a one-job pipeline of the given steps; returns (status, all step logs, job error).</summary>
     private async Task<(string Status, string Log, string? Error)> Run(params (string Handler, object Config)[] steps)
     {
-        var pipelineId = await Pipeline(client, ("default", [], [], steps.Select(s => (s.Handler, Json(s.Config))).ToArray()));
+        var (_, _, pipelineId, _) = await Pipeline(client, steps.Select(s => (s.Handler, Json(s.Config))).ToArray());
         var (_, details) = await Deploy(client, pipelineId);
         return ((string)details["execution"]!["status"]!,
             string.Join("\n", details["steps"]!.AsArray().Select(s => (string?)s!["log"])),
@@ -204,7 +203,7 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     {
         using var service = new SlotService();
         var config = Json(new { deployUrl = service.Url + "/deploy?slot={slot}", healthUrl = service.Url + "/health?slot={slot}", switchUrl = service.Url + "/switch?slot={slot}" });
-        var pipelineId = await Pipeline(client, ("default", [], [], [("strategy.blue-green", config)]));
+        var (_, _, pipelineId, _) = await Pipeline(client, ("strategy.blue-green", config));
         Assert.Null(await ReleaseState(pipelineId));
 
         var (first, _) = await Deploy(client, pipelineId);
@@ -222,7 +221,7 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     {
         using var service = new SlotService();
         var config = Json(new { stages = new[] { 25, 50, 100 }, checkRetries = 1, trafficUrl = service.Url + "/traffic?slot={slot}&percent={percent}", checkUrl = service.Url + "/check?slot={slot}&percent={percent}" });
-        var pipelineId = await Pipeline(client, ("default", [], [], [("strategy.canary", config)]));
+        var (_, _, pipelineId, _) = await Pipeline(client, ("strategy.canary", config));
         var (first, details) = await Deploy(client, pipelineId);
         Assert.Equal("Succeeded", (string)details["execution"]!["status"]!);
         Assert.Equal(["25", "50", "100"], service.Calls.Where(c => c.StartsWith("GET /check")).Select(c => c.Split("percent=")[1]));
@@ -243,7 +242,7 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     {
         using var service = new SlotService();
         var switchOnly = Json(new { switchUrl = service.Url + "/switch?slot={slot}" });
-        var pipelineId = await Pipeline(client, ("default", [], [], [("strategy.blue-green", switchOnly), ("strategy.blue-green", switchOnly), ("strategy.rollback", switchOnly)]));
+        var (_, _, pipelineId, _) = await Pipeline(client, ("strategy.blue-green", switchOnly), ("strategy.blue-green", switchOnly), ("strategy.rollback", switchOnly));
         var (id, details) = await Deploy(client, pipelineId);
         Assert.Equal("Succeeded", (string)details["execution"]!["status"]!);
         var state = await ReleaseState(pipelineId);
@@ -264,6 +263,5 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         Assert.False(JobScheduler.IsEligible(remote, job, steps));
         Assert.True(JobScheduler.IsEligible(embedded, job, steps));
         Assert.True(JobScheduler.IsEligible(remote, job, [new() { HandlerType = "mock" }]));
-        Assert.True(DeploymentStrategyHandlerBase.IsStrategyHandler("Strategy.Blue-Green"));
     }
 }

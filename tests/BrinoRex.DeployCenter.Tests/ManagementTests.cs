@@ -1,10 +1,11 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
 using BrinoRex.DeployCenter.Domain;
 using BrinoRex.DeployCenter.Engine.Scheduling;
 using BrinoRex.DeployCenter.Web;
+
+using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
@@ -13,32 +14,19 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
 {
     private readonly HttpClient client = app.CreateClient();
 
-    private async Task<JsonNode> Send(HttpMethod method, string url, object? body = null, HttpStatusCode expect = HttpStatusCode.OK)
-    {
-        using var request = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body) };
-        using var response = await client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expect, $"{method} {url}: {(int)response.StatusCode} {text}");
-        return string.IsNullOrEmpty(text) ? new JsonObject() : JsonNode.Parse(text)!;
-    }
 
-    private Task<JsonNode> Get(string url, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Get, url, null, expect);
-    private Task<JsonNode> Post(string url, object? body, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Post, url, body, expect);
-    private Task<JsonNode> Put(string url, object? body, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Put, url, body, expect);
-
-    private static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..8];
 
     private async Task<(string ProjectId, string EnvId, string PipelineId, string[] StepIds)> PipelineWithThreeSteps()
     {
-        var project = await Post("/api/manage/projects", new { key = Unique("p"), name = "Pipeline project" });
+        var project = await client.Post("/api/manage/projects", new { key = Unique("p"), name = "Pipeline project" });
         var projectId = (string)project["id"]!;
-        var env = await Post($"/api/manage/projects/{projectId}/environments", new { environmentName = "Prod", environmentKey = "prod", settingsJson = "{\"region\":\"eu\"}" });
-        var pipeline = await Post($"/api/manage/projects/{projectId}/pipelines", new { key = Unique("pl"), name = "Web", targetEnvironmentId = (string)env["id"]!, isEnabled = true });
+        var env = await client.Post($"/api/manage/projects/{projectId}/environments", new { environmentName = "Prod", environmentKey = "prod", settingsJson = "{\"region\":\"eu\"}" });
+        var pipeline = await client.Post($"/api/manage/projects/{projectId}/pipelines", new { key = Unique("pl"), name = "Web", targetEnvironmentId = (string)env["id"]!, isEnabled = true });
         var pipelineId = (string)pipeline["id"]!;
         var steps = new List<string>();
         foreach (var (order, name) in new[] { (1, "build"), (2, "approve"), (3, "ship") })
         {
-            var step = await Post($"/api/manage/pipelines/{pipelineId}/steps", new { order, name, handlerType = "manual.approval", handlerConfigJson = "{\"n\":" + order + "}" });
+            var step = await client.Post($"/api/manage/pipelines/{pipelineId}/steps", new { order, name, handlerType = "manual.approval", handlerConfigJson = "{\"n\":" + order + "}" });
             steps.Add((string)step["id"]!);
         }
         return (projectId, (string)env["id"]!, pipelineId, steps.ToArray());
@@ -48,30 +36,30 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     public async Task Job3_ProjectsAndEnvironments()
     {
         var key = Unique("shop");
-        var a = await Post("/api/manage/projects", new { key, name = "Shop", projectType = "Web" });
-        var b = await Post("/api/manage/projects", new { key = Unique("blog"), name = "Blog" });
+        var a = await client.Post("/api/manage/projects", new { key, name = "Shop", projectType = "Web" });
+        var b = await client.Post("/api/manage/projects", new { key = Unique("blog"), name = "Blog" });
         var id = (string)a["id"]!;
-        var list = (await Get("/api/manage/projects")).AsArray().Select(p => (string)p!["id"]!).ToList();
+        var list = (await client.Get("/api/manage/projects")).AsArray().Select(p => (string)p!["id"]!).ToList();
         Assert.Contains(id, list);
         Assert.Contains((string)b["id"]!, list);
-        Assert.Equal("Shop", (string)(await Get($"/api/manage/projects/{id}"))["name"]!);
-        var updated = await Put($"/api/manage/projects/{id}", new { name = "Shop 2", key, projectType = "", description = "d" });
+        Assert.Equal("Shop", (string)(await client.Get($"/api/manage/projects/{id}"))["name"]!);
+        var updated = await client.Put($"/api/manage/projects/{id}", new { name = "Shop 2", key, projectType = "", description = "d" });
         Assert.Equal("Web", (string)updated["projectType"]!);
-        await Post("/api/manage/projects", new { key = Unique("x"), name = "" }, HttpStatusCode.BadRequest);
-        await Post("/api/manage/projects", new { key, name = "dup" }, HttpStatusCode.BadRequest);
+        await client.Post("/api/manage/projects", new { key = Unique("x"), name = "" }, HttpStatusCode.BadRequest);
+        await client.Post("/api/manage/projects", new { key, name = "dup" }, HttpStatusCode.BadRequest);
 
-        var env = await Post($"/api/manage/projects/{id}/environments", new { environmentName = "Staging", environmentKey = "stg", settingsJson = "{\"url\":\"http://x\"}" });
+        var env = await client.Post($"/api/manage/projects/{id}/environments", new { environmentName = "Staging", environmentKey = "stg", settingsJson = "{\"url\":\"http://x\"}" });
         var envId = (string)env["id"]!;
-        await Post($"/api/manage/projects/{id}/environments", new { environmentName = "Bad", environmentKey = "bad", settingsJson = "{not json" }, HttpStatusCode.BadRequest);
-        await Put($"/api/manage/projects/{id}/environments/{envId}", new { environmentName = "Staging", environmentKey = "stg", settingsJson = "{\"url\":\"http://y\"}" });
-        var envs = (await Get($"/api/manage/projects/{id}/environments")).AsArray();
+        await client.Post($"/api/manage/projects/{id}/environments", new { environmentName = "Bad", environmentKey = "bad", settingsJson = "{not json" }, HttpStatusCode.BadRequest);
+        await client.Put($"/api/manage/projects/{id}/environments/{envId}", new { environmentName = "Staging", environmentKey = "stg", settingsJson = "{\"url\":\"http://y\"}" });
+        var envs = (await client.Get($"/api/manage/projects/{id}/environments")).AsArray();
         Assert.Equal("{\"url\":\"http://y\"}", (string)envs.Single()!["settingsJson"]!);
-        await Send(HttpMethod.Delete, $"/api/manage/projects/{id}/environments/{envId}");
-        Assert.Empty((await Get($"/api/manage/projects/{id}/environments")).AsArray());
+        await client.Delete($"/api/manage/projects/{id}/environments/{envId}");
+        Assert.Empty((await client.Get($"/api/manage/projects/{id}/environments")).AsArray());
 
-        await Post($"/api/manage/projects/{id}/archive", null);
-        Assert.DoesNotContain(id, (await Get("/api/manage/projects")).AsArray().Select(p => (string)p!["id"]!));
-        Assert.Contains(id, (await Get("/api/manage/projects?includeArchived=true")).AsArray().Select(p => (string)p!["id"]!));
+        await client.Post($"/api/manage/projects/{id}/archive", null);
+        Assert.DoesNotContain(id, (await client.Get("/api/manage/projects")).AsArray().Select(p => (string)p!["id"]!));
+        Assert.Contains(id, (await client.Get("/api/manage/projects?includeArchived=true")).AsArray().Select(p => (string)p!["id"]!));
     }
 
     [Fact]
@@ -79,11 +67,11 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     {
         var (_, envId, _, _) = await PipelineWithThreeSteps();
         var url = $"/api/manage/environments/{envId}/secrets";
-        await Put($"{url}/DB_PASSWORD", new { value = "s3cr3t-value-1" }, HttpStatusCode.NoContent);
-        await Put($"{url}/api.key", new { value = "s3cr3t-value-2" }, HttpStatusCode.NoContent);
-        await Put($"{url}/DB_PASSWORD", new { value = "s3cr3t-value-3" }, HttpStatusCode.NoContent);
-        await Put($"{url}/bad name", new { value = "x" }, HttpStatusCode.BadRequest);
-        await Put($"{url}/EMPTY", new { value = "" }, HttpStatusCode.BadRequest);
+        await client.Put($"{url}/DB_PASSWORD", new { value = "s3cr3t-value-1" }, HttpStatusCode.NoContent);
+        await client.Put($"{url}/api.key", new { value = "s3cr3t-value-2" }, HttpStatusCode.NoContent);
+        await client.Put($"{url}/DB_PASSWORD", new { value = "s3cr3t-value-3" }, HttpStatusCode.NoContent);
+        await client.Put($"{url}/bad name", new { value = "x" }, HttpStatusCode.BadRequest);
+        await client.Put($"{url}/EMPTY", new { value = "" }, HttpStatusCode.BadRequest);
 
         var listed = await client.GetStringAsync(url);
         Assert.DoesNotContain("s3cr3t", listed);
@@ -91,30 +79,30 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
         var names = JsonNode.Parse(listed)!.AsArray().Select(s => (string)s!["name"]!).ToList();
         Assert.Equal(["DB_PASSWORD", "api.key"], names);
 
-        await Send(HttpMethod.Delete, $"{url}/api.key", expect: HttpStatusCode.NoContent);
-        Assert.Single((await Get(url)).AsArray());
+        await client.Delete($"{url}/api.key", expect: HttpStatusCode.NoContent);
+        Assert.Single((await client.Get(url)).AsArray());
     }
 
     [Fact]
     public async Task Job5_PipelinesAndSteps()
     {
         var (projectId, envId, pipelineId, stepIds) = await PipelineWithThreeSteps();
-        await Put($"/api/manage/pipelines/{pipelineId}", new { name = "Web renamed", key = Unique("pl"), targetEnvironmentId = envId, isEnabled = false });
-        var pipeline = await Get($"/api/manage/pipelines/{pipelineId}");
+        await client.Put($"/api/manage/pipelines/{pipelineId}", new { name = "Web renamed", key = Unique("pl"), targetEnvironmentId = envId, isEnabled = false });
+        var pipeline = await client.Get($"/api/manage/pipelines/{pipelineId}");
         Assert.Equal("Web renamed", (string)pipeline["name"]!);
         Assert.False((bool)pipeline["isEnabled"]!);
-        Assert.Single((await Get($"/api/manage/projects/{projectId}/pipelines")).AsArray());
+        Assert.Single((await client.Get($"/api/manage/projects/{projectId}/pipelines")).AsArray());
 
-        await Put($"/api/manage/pipelines/{pipelineId}/steps/{stepIds[0]}", new { order = 9, name = "build-last", handlerType = "manual.approval" });
-        var names = (await Get($"/api/manage/pipelines/{pipelineId}/steps")).AsArray().Select(s => (string)s!["name"]!).ToList();
+        await client.Put($"/api/manage/pipelines/{pipelineId}/steps/{stepIds[0]}", new { order = 9, name = "build-last", handlerType = "manual.approval" });
+        var names = (await client.Get($"/api/manage/pipelines/{pipelineId}/steps")).AsArray().Select(s => (string)s!["name"]!).ToList();
         Assert.Equal(["approve", "ship", "build-last"], names);
-        await Send(HttpMethod.Delete, $"/api/manage/pipelines/{pipelineId}/steps/{stepIds[1]}");
-        Assert.Equal(2, (await Get($"/api/manage/pipelines/{pipelineId}/steps")).AsArray().Count);
+        await client.Delete($"/api/manage/pipelines/{pipelineId}/steps/{stepIds[1]}");
+        Assert.Equal(2, (await client.Get($"/api/manage/pipelines/{pipelineId}/steps")).AsArray().Count);
 
-        await Send(HttpMethod.Delete, $"/api/manage/projects/{projectId}/environments/{envId}", expect: HttpStatusCode.BadRequest);
-        await Send(HttpMethod.Delete, $"/api/manage/projects/{projectId}/pipelines/{pipelineId}");
-        await Get($"/api/manage/pipelines/{pipelineId}", HttpStatusCode.NotFound);
-        Assert.Empty((await Get($"/api/manage/pipelines/{pipelineId}/steps")).AsArray());
+        await client.Delete($"/api/manage/projects/{projectId}/environments/{envId}", expect: HttpStatusCode.BadRequest);
+        await client.Delete($"/api/manage/projects/{projectId}/pipelines/{pipelineId}");
+        await client.Get($"/api/manage/pipelines/{pipelineId}", HttpStatusCode.NotFound);
+        Assert.Empty((await client.Get($"/api/manage/pipelines/{pipelineId}/steps")).AsArray());
     }
 
     [Fact]
@@ -122,7 +110,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     {
         var (_, _, pipelineId, s) = await PipelineWithThreeSteps();
         var url = $"/api/manage/pipelines/{pipelineId}/graph";
-        var legacy = await Get(url);
+        var legacy = await client.Get(url);
         Assert.True((bool)legacy["isLegacyDefault"]!);
         Assert.Equal("default", (string)legacy["jobs"]![0]!["key"]!);
 
@@ -136,18 +124,18 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
             jobs = new[] { Node("build", []), Node("deploy", ["build"], [new { fromJob = "build", name = "app.zip" }]) },
             stepAssignments = new Dictionary<string, string> { [s[0]] = "build", [s[1]] = "deploy", [s[2]] = "deploy" },
         };
-        var saved = await Put(url, body);
+        var saved = await client.Put(url, body);
         Assert.False((bool)saved["isLegacyDefault"]!);
-        var read = await Get(url);
+        var read = await client.Get(url);
         var deploy = read["jobs"]!.AsArray().Single(j => (string)j!["key"]! == "deploy")!;
         Assert.Equal("build", (string)deploy["dependsOn"]![0]!);
         Assert.Equal("app.zip", (string)deploy["artifactInputs"]![0]!["name"]!);
         Assert.Equal("deploy", (string)read["stepAssignments"]![s[2]]!);
 
         var cyclic = new { jobs = new[] { Node("build", ["deploy"]), Node("deploy", ["build"]) }, body.stepAssignments };
-        var problem = await Put(url, cyclic, HttpStatusCode.BadRequest);
+        var problem = await client.Put(url, cyclic, HttpStatusCode.BadRequest);
         Assert.Contains("cycle", problem["errors"]!.ToJsonString());
-        Assert.Equal(read.ToJsonString(), (await Get(url)).ToJsonString());
+        Assert.Equal(read.ToJsonString(), (await client.Get(url)).ToJsonString());
     }
 
     [Fact]
@@ -165,7 +153,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
         var put = await client.PutAsync(url, new StringContent(changed, Encoding.UTF8, "text/yaml"));
         Assert.Equal(HttpStatusCode.OK, put.StatusCode);
         Assert.Equal(changed, await client.GetStringAsync(url));
-        Assert.Contains("approve-prod", (await Get($"/api/manage/pipelines/{pipelineId}/steps")).ToJsonString());
+        Assert.Contains("approve-prod", (await client.Get($"/api/manage/pipelines/{pipelineId}/steps")).ToJsonString());
 
         var bad = await client.PutAsync(url, new StringContent(changed.Replace("handler: manual.approval", "handler: no.such.handler"), Encoding.UTF8, "text/yaml"));
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
@@ -175,28 +163,28 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     public async Task Job8_StepTemplates()
     {
         var key = Unique("tpl");
-        var created = await Post("/api/manage/step-templates/", new { key, name = "Approve", handlerType = "manual.approval", defaultStepName = "approve", handlerConfigJson = "{}", timeoutMinutes = 5 });
+        var created = await client.Post("/api/manage/step-templates/", new { key, name = "Approve", handlerType = "manual.approval", defaultStepName = "approve", handlerConfigJson = "{}", timeoutMinutes = 5 });
         var templateId = (string)created["template"]!["id"]!;
         Assert.Equal(1, (int)created["firstVersion"]!["version"]!);
-        var v2 = await Post($"/api/manage/step-templates/{templateId}/versions", new { defaultStepName = "approve-2", handlerConfigJson = "{\"a\":1}" });
+        var v2 = await client.Post($"/api/manage/step-templates/{templateId}/versions", new { defaultStepName = "approve-2", handlerConfigJson = "{\"a\":1}" });
         Assert.Equal(2, (int)v2["version"]!);
-        await Post($"/api/manage/step-templates/{templateId}/versions", new { defaultStepName = "x", handlerConfigJson = "{bad" }, HttpStatusCode.BadRequest);
-        await Post("/api/manage/step-templates/", new { key, name = "Dup", handlerType = "manual.approval", defaultStepName = "d", handlerConfigJson = "{}" }, HttpStatusCode.BadRequest);
+        await client.Post($"/api/manage/step-templates/{templateId}/versions", new { defaultStepName = "x", handlerConfigJson = "{bad" }, HttpStatusCode.BadRequest);
+        await client.Post("/api/manage/step-templates/", new { key, name = "Dup", handlerType = "manual.approval", defaultStepName = "d", handlerConfigJson = "{}" }, HttpStatusCode.BadRequest);
 
-        Assert.Equal(templateId, (string)(await Get($"/api/manage/step-templates/by-key/{key}"))["id"]!);
-        var latest = await Get($"/api/manage/step-templates/by-key/{key}/latest");
+        Assert.Equal(templateId, (string)(await client.Get($"/api/manage/step-templates/by-key/{key}"))["id"]!);
+        var latest = await client.Get($"/api/manage/step-templates/by-key/{key}/latest");
         Assert.Equal("approve-2", (string)latest["version"]!["defaultStepName"]!);
-        Assert.Equal(2, (int)(await Get($"/api/manage/step-templates/{templateId}/versions/latest"))["version"]!);
-        Assert.Equal([2, 1], (await Get($"/api/manage/step-templates/{templateId}/versions")).AsArray().Select(v => (int)v!["version"]!));
-        Assert.Contains(key, (await Get("/api/manage/step-templates")).ToJsonString());
+        Assert.Equal(2, (int)(await client.Get($"/api/manage/step-templates/{templateId}/versions/latest"))["version"]!);
+        Assert.Equal([2, 1], (await client.Get($"/api/manage/step-templates/{templateId}/versions")).AsArray().Select(v => (int)v!["version"]!));
+        Assert.Contains(key, (await client.Get("/api/manage/step-templates")).ToJsonString());
     }
 
     [Fact]
     public async Task Job9_DashboardSummaryCounts()
     {
-        var before = await Get("/api/dashboard/summary");
-        await Post("/api/manage/projects", new { key = Unique("dash"), name = "Dash" });
-        var after = await Get("/api/dashboard/summary");
+        var before = await client.Get("/api/dashboard/summary");
+        await client.Post("/api/manage/projects", new { key = Unique("dash"), name = "Dash" });
+        var after = await client.Get("/api/dashboard/summary");
         Assert.Equal("ready", (string)after["status"]!);
         Assert.Equal((int)before["projects"]! + 1, (int)after["projects"]!);
     }
@@ -206,46 +194,46 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     {
         var shortName = Unique("pub");
         object Body(string s, string? pass, bool? isActive = null) => new { fullName = "Publisher " + s, shortName = s, miFtpHost = "127.0.0.1", miFtpUser = "ftp", miFtpPass = pass, groupId = 1, groupLevel = 2, isActive };
-        var created = await Post("/api/manage/publishers/", Body(shortName, "pw-1"));
+        var created = await client.Post("/api/manage/publishers/", Body(shortName, "pw-1"));
         var id = (string)created["id"]!;
         Assert.True((bool)created["hasMiFtpPass"]!);
         Assert.DoesNotContain("pw-1", created.ToJsonString());
-        await Post("/api/manage/publishers/", Body(Unique("pub2"), null));
-        await Post("/api/manage/publishers/", Body(shortName, "x"), HttpStatusCode.BadRequest);
+        await client.Post("/api/manage/publishers/", Body(Unique("pub2"), null));
+        await client.Post("/api/manage/publishers/", Body(shortName, "x"), HttpStatusCode.BadRequest);
 
-        await Put($"/api/manage/publishers/{id}", Body(shortName, ""));
-        Assert.True((bool)(await Get($"/api/manage/publishers/{id}"))["hasMiFtpPass"]!);
-        await Put($"/api/manage/publishers/{id}", Body(shortName, "pw-2"));
-        Assert.True((bool)(await Get($"/api/manage/publishers/{id}"))["hasMiFtpPass"]!);
+        await client.Put($"/api/manage/publishers/{id}", Body(shortName, ""));
+        Assert.True((bool)(await client.Get($"/api/manage/publishers/{id}"))["hasMiFtpPass"]!);
+        await client.Put($"/api/manage/publishers/{id}", Body(shortName, "pw-2"));
+        Assert.True((bool)(await client.Get($"/api/manage/publishers/{id}"))["hasMiFtpPass"]!);
 
-        await Post($"/api/manage/publishers/{id}/archive", null);
-        Assert.DoesNotContain(id, (await Get("/api/manage/publishers/")).ToJsonString());
-        Assert.Contains(id, (await Get("/api/manage/publishers/?includeArchived=true")).ToJsonString());
+        await client.Post($"/api/manage/publishers/{id}/archive", null);
+        Assert.DoesNotContain(id, (await client.Get("/api/manage/publishers/")).ToJsonString());
+        Assert.Contains(id, (await client.Get("/api/manage/publishers/?includeArchived=true")).ToJsonString());
     }
 
     [Fact]
     public async Task Job23_ExportBlacklists()
     {
-        async Task<string> NewPublisher() => (string)(await Post("/api/manage/publishers/", new { fullName = "F", shortName = Unique("bl"), miFtpHost = "h", miFtpUser = "u" }))["id"]!;
+        async Task<string> NewPublisher() => (string)(await client.Post("/api/manage/publishers/", new { fullName = "F", shortName = Unique("bl"), miFtpHost = "h", miFtpUser = "u" }))["id"]!;
         var pub = await NewPublisher();
         var other = await NewPublisher();
         var url = $"/api/manage/publishers/{pub}/blacklists";
-        var entry = await Post(url + "/", new { pathPattern = "  logs\\*.log ", description = "logs" });
+        var entry = await client.Post(url + "/", new { pathPattern = "  logs\\*.log ", description = "logs" });
         Assert.Equal("logs/*.log", (string)entry["pathPattern"]!);
-        await Post(url + "/", new { pathPattern = " " }, HttpStatusCode.BadRequest);
+        await client.Post(url + "/", new { pathPattern = " " }, HttpStatusCode.BadRequest);
 
-        var replaced = (await Put(url + "/", new { paths = new[] { "a/b", "c\\d", " ", "a/b" } })).AsArray();
+        var replaced = (await client.Put(url + "/", new { paths = new[] { "a/b", "c\\d", " ", "a/b" } })).AsArray();
         Assert.Equal(["a/b", "c/d"], replaced.Select(e => (string)e!["pathPattern"]!));
         var id = (string)replaced[0]!["id"]!;
-        Assert.False((bool)(await Post($"{url}/{id}/toggle", null))["isActive"]!);
-        var updated = await Put($"{url}/{id}", new { pathPattern = "x/y", description = "why", isActive = true });
+        Assert.False((bool)(await client.Post($"{url}/{id}/toggle", null))["isActive"]!);
+        var updated = await client.Put($"{url}/{id}", new { pathPattern = "x/y", description = "why", isActive = true });
         Assert.True((bool)updated["isActive"]!);
-        await Put($"/api/manage/publishers/{other}/blacklists/{id}", new { pathPattern = "z" }, HttpStatusCode.BadRequest);
-        await Post($"/api/manage/publishers/{other}/blacklists/{id}/toggle", null, HttpStatusCode.BadRequest);
-        await Send(HttpMethod.Delete, $"/api/manage/publishers/{other}/blacklists/{id}", expect: HttpStatusCode.BadRequest);
-        await Send(HttpMethod.Delete, $"{url}/{id}");
-        Assert.Single((await Get(url + "/")).AsArray());
-        Assert.Empty((await Put(url + "/", new { paths = Array.Empty<string>() })).AsArray());
+        await client.Put($"/api/manage/publishers/{other}/blacklists/{id}", new { pathPattern = "z" }, HttpStatusCode.BadRequest);
+        await client.Post($"/api/manage/publishers/{other}/blacklists/{id}/toggle", null, HttpStatusCode.BadRequest);
+        await client.Delete($"/api/manage/publishers/{other}/blacklists/{id}", expect: HttpStatusCode.BadRequest);
+        await client.Delete($"{url}/{id}");
+        Assert.Single((await client.Get(url + "/")).AsArray());
+        Assert.Empty((await client.Put(url + "/", new { paths = Array.Empty<string>() })).AsArray());
     }
 
     [Fact]
@@ -293,18 +281,6 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
         Assert.Contains("unknown op", Errors(Job("a", requirements: [new("os", "like", "x")])));
         Assert.Contains("needs a value", Errors(Job("a", requirements: [new("os", "eq", null)])));
         Assert.Empty(Errors(Job("a", requirements: [new("label:embedded", "exists", null)])));
-    }
-
-    [Fact]
-    public void JobGraphJson_NullIsEmpty_AndRoundTripsText()
-    {
-        Assert.Empty(JobGraphJson.ParseDependsOn(null));
-        Assert.Empty(JobGraphJson.ParseRequirements(""));
-        Assert.Empty(JobGraphJson.ParseArtifactInputs(null));
-        var reqs = JobGraphJson.SerializeRequirements([new("os", "eq", "linux"), new("docker", "exists", null)]);
-        Assert.Equal(reqs, JobGraphJson.SerializeRequirements(JobGraphJson.ParseRequirements(reqs)));
-        var inputs = JobGraphJson.SerializeArtifactInputs([new("build", null), new("build", "app.zip")]);
-        Assert.Equal(inputs, JobGraphJson.SerializeArtifactInputs(JobGraphJson.ParseArtifactInputs(inputs)));
     }
 
     [Fact]

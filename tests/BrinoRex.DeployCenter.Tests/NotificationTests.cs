@@ -1,9 +1,10 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+
+using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
@@ -18,15 +19,6 @@ public sealed class NotificationApp : IDisposable
 public class NotificationTests(NotificationApp fixture) : IClassFixture<NotificationApp>
 {
     private readonly HttpClient client = fixture.App.CreateClient();
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 
     /// <summary>A local HTTP listener (webhook target, monitored service) that records requests and answers <see cref="Status"/>.</summary>
     private sealed class Listener : IDisposable
@@ -103,23 +95,10 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         public void Dispose() => listener.Stop();
     }
 
-    private Task<JsonNode> Send(HttpMethod method, string url, object? body = null, HttpStatusCode expect = HttpStatusCode.OK)
-        => TriggerTests.Send(client, method, url, body, expect);
 
-    private Task<JsonNode> Post(string url, object? body, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Post, url, body, expect);
-
-    private static async Task Until(Func<Task<bool>> condition, string what)
-    {
-        for (var i = 0; i < 200; i++)
-        {
-            if (await condition()) return;
-            await Task.Delay(100);
-        }
-        Assert.Fail("Timed out waiting for " + what);
-    }
 
     private Task<JsonNode> Channel(string projectId, string kind, object config, string? secret, params string[] events)
-        => Post("/api/manage/notification-channels", new
+        => client.Post("/api/manage/notification-channels", new
         {
             name = kind + "-" + Guid.NewGuid().ToString("N")[..6],
             kind,
@@ -129,13 +108,13 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
             projectId
         });
 
-    private async Task<JsonNode> Test(JsonNode channel) => await Post($"/api/manage/notification-channels/{channel["id"]}/test", null);
+    private async Task<JsonNode> Test(JsonNode channel) => await client.Post($"/api/manage/notification-channels/{channel["id"]}/test", null);
 
     [Fact]
     public async Task Job20_TestSendAndDeploymentOutcomesReachSubscribedChannelsOnly()
     {
         using var target = new Listener();
-        var (projectId, _, pipelineId) = await TriggerTests.Pipeline(client);
+        var (projectId, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var onSuccess = await Channel(projectId, "Webhook", new { url = target.Url("/ok") }, "sign-key", "Succeeded");
         var onFailure = await Channel(projectId, "webhook", new { url = target.Url("/failed") }, null, "Failed");
         Assert.True((bool)onSuccess["hasSecret"]!);
@@ -146,22 +125,22 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         Assert.True((bool)test["receipt"]!["success"]!);
         Assert.Equal("HTTP 200", (string)test["receipt"]!["detail"]!);
         var (_, signature, body) = Assert.Single(target.Received);
-        Assert.Equal(Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes("sign-key"), Encoding.UTF8.GetBytes(body))), signature);
+        Assert.Equal(Hmac("sign-key", body), signature);
         Assert.Equal("Started", (string)JsonNode.Parse(body)!["event"]!);
-        Assert.True((bool)(await Send(HttpMethod.Get, $"/api/manage/notification-channels/{onSuccess["id"]}"))["lastDelivery"]!["success"]!);
+        Assert.True((bool)(await client.Get($"/api/manage/notification-channels/{onSuccess["id"]}"))["lastDelivery"]!["success"]!);
 
-        var run = await Post("/api/deploy", new { pipelineId });
+        var run = await client.Post("/api/deploy", new { pipelineId });
         await Until(() => Task.FromResult(target.Bodies("/ok").Any(b => (string)b["event"]! == "Succeeded")), "the Succeeded notification");
         Assert.Equal((string)run["id"]!, (string)target.Bodies("/ok").Last()["sourceId"]!);
 
-        var (failingProjectId, _, failingPipelineId) = await TriggerTests.Pipeline(client, failing: true);
+        var (failingProjectId, _, failingPipelineId, _) = await Pipeline(client, ("mock", "{\"fail\":true}"));
         var otherProject = await Channel(failingProjectId, "Webhook", new { url = target.Url("/other") }, null, "Failed");
-        await Post("/api/deploy", new { pipelineId = failingPipelineId });
+        await client.Post("/api/deploy", new { pipelineId = failingPipelineId });
         await Until(() => Task.FromResult(target.Bodies("/other").Any()), "the Failed notification");
         Assert.Equal("Failed", (string)target.Bodies("/other").Single()["event"]!);
         Assert.Empty(target.Bodies("/failed"));
         Assert.Single(target.Bodies("/ok"), b => (string)b["event"]! == "Succeeded");
-        await Until(async () => (bool?)(await Send(HttpMethod.Get, $"/api/manage/notification-channels/{otherProject["id"]}"))["lastDelivery"]?["success"] == true,
+        await Until(async () => (bool?)(await client.Get($"/api/manage/notification-channels/{otherProject["id"]}"))["lastDelivery"]?["success"] == true,
             "the recorded receipt");
     }
 
@@ -169,7 +148,7 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     public async Task Job20_EmailAndInboxChannelsDeliverAndReturnReceipts()
     {
         using var smtp = new SmtpSink();
-        var (projectId, _, _) = await TriggerTests.Pipeline(client);
+        var (projectId, _, _, _) = await Pipeline(client, ("mock", "{}"));
         var email = await Channel(projectId, "Email",
             new { host = "127.0.0.1", port = smtp.Port, security = "none", from = "deploy@example.test", to = new[] { "ops@example.test", "dev@example.test" } }, null);
         var mail = await Test(email);
@@ -179,7 +158,7 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         Assert.Contains("Subject: [Deploy Center] Started", message);
         Assert.Contains("ops@example.test", message);
 
-        using var inbox = new TriggerTests.Stub("brinorex-inbox", "--client", "deploy-center:client-secret");
+        using var inbox = new Stub("brinorex-inbox", "--client", "deploy-center:client-secret");
         var config = new { baseUrl = $"http://127.0.0.1:{inbox.Port}", clientId = "deploy-center", recipients = new[] { "ops", "oncall" } };
         var channel = await Channel(projectId, "BrinoRexInbox", config, "client-secret");
         var sent = await Test(channel);
@@ -203,9 +182,9 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     [Fact]
     public async Task Rules_ChannelConfigValidation()
     {
-        var (projectId, _, _) = await TriggerTests.Pipeline(client);
+        var (projectId, _, _, _) = await Pipeline(client, ("mock", "{}"));
         async Task Refused(string kind, string? configJson, string? secret = null, string[]? events = null) =>
-            await Post("/api/manage/notification-channels", new { name = "bad", kind, configJson, secret, events, projectId }, HttpStatusCode.BadRequest);
+            await client.Post("/api/manage/notification-channels", new { name = "bad", kind, configJson, secret, events, projectId }, HttpStatusCode.BadRequest);
 
         await Refused("Webhook", "{");
         await Refused("Webhook", """{"url":"ftp://example.test/x"}""");
@@ -217,23 +196,23 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         await Refused("BrinoRexInbox", """{"baseUrl":"http://127.0.0.1:1","recipients":["r"]}""", "s");
         await Refused("Sms", "{}");
         await Refused("Webhook", """{"url":"http://127.0.0.1:1/"}""", events: ["Exploded"]);
-        await Post("/api/manage/notification-channels", new { name = "bad", kind = "Webhook", configJson = "{}", projectId = Guid.NewGuid() }, HttpStatusCode.BadRequest);
+        await client.Post("/api/manage/notification-channels", new { name = "bad", kind = "Webhook", configJson = "{}", projectId = Guid.NewGuid() }, HttpStatusCode.BadRequest);
 
         var ok = await Channel(projectId, "Webhook", new { url = "http://127.0.0.1:1/" }, null);
         Assert.Equal(["Failed"], ok["events"]!.AsArray().Select(e => (string)e!).ToArray());
-        await Post("/api/manage/notification-channels", new { name = (string)ok["name"]!, kind = "Webhook", configJson = "{}", projectId }, HttpStatusCode.BadRequest);
+        await client.Post("/api/manage/notification-channels", new { name = (string)ok["name"]!, kind = "Webhook", configJson = "{}", projectId }, HttpStatusCode.BadRequest);
     }
 
     [Fact]
     public async Task Rules_DeliveryErrorsAreRecordedAsFailedReceipts()
     {
         using var target = new Listener { Status = 500 };
-        var (projectId, _, _) = await TriggerTests.Pipeline(client);
+        var (projectId, _, _, _) = await Pipeline(client, ("mock", "{}"));
         var channel = await Channel(projectId, "Webhook", new { url = target.Url("/hook") }, null);
         var result = await Test(channel);
         Assert.False((bool)result["success"]!);
         Assert.Single(target.Received);
-        var stored = (await Send(HttpMethod.Get, $"/api/manage/notification-channels/{channel["id"]}"))["lastDelivery"]!;
+        var stored = (await client.Get($"/api/manage/notification-channels/{channel["id"]}"))["lastDelivery"]!;
         Assert.False((bool)stored["success"]!);
         Assert.False(string.IsNullOrEmpty((string?)stored["error"]));
         Assert.DoesNotContain(target.Url("/hook"), stored.ToJsonString());
@@ -246,14 +225,14 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     public async Task Job21_MonitorRecordsProbesAndNotifiesOnChange()
     {
         using var service = new Listener();
-        var (projectId, _, pipelineId) = await TriggerTests.Pipeline(client);
+        var (projectId, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         await Channel(projectId, "Webhook", new { url = service.Url("/notify") }, null, "Down", "Recovered");
         var probes = $$"""{"intervalSeconds":1,"probes":[{"name":"health","url":"{{service.Url("/health")}}","expectedStatus":200,"timeoutSeconds":2,"pipelineId":"{{pipelineId}}"}]}""";
-        var monitor = await Post("/api/manage/monitors", new { name = "web " + Guid.NewGuid().ToString("N")[..6], probesJson = probes });
+        var monitor = await client.Post("/api/manage/monitors", new { name = "web " + Guid.NewGuid().ToString("N")[..6], probesJson = probes });
         var url = $"/api/manage/monitors/{monitor["id"]}";
         Assert.NotEqual(default, DateTimeOffset.Parse((string)monitor["createdAt"]!));
 
-        async Task<bool> Status(string status) => (string?)(await Send(HttpMethod.Get, url))["lastStatus"] == status;
+        async Task<bool> Status(string status) => (string?)(await client.Get(url))["lastStatus"] == status;
         await Until(() => Status("Up"), "Up");
         service.Status = 503;
         await Until(() => Status("Down"), "Down");
@@ -262,22 +241,22 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         await Until(() => Status("Up"), "Up again");
         await Until(() => Task.FromResult(service.Bodies("/notify").Count() == 2), "the Recovered notification");
         Assert.Equal(["Down", "Recovered"], service.Bodies("/notify").Select(b => (string)b["event"]!).ToArray());
-        var result = JsonNode.Parse((string)(await Send(HttpMethod.Get, url))["lastResultJson"]!)!.AsArray().Single()!;
+        var result = JsonNode.Parse((string)(await client.Get(url))["lastResultJson"]!)!.AsArray().Single()!;
         Assert.Equal(200, (int)result["statusCode"]!);
 
-        Assert.Contains((await Send(HttpMethod.Get, "/api/manage/monitors")).AsArray(), m => (string)m!["id"]! == (string)monitor["id"]!);
-        var updated = await Send(HttpMethod.Put, url, new { name = "renamed", isEnabled = true, probesJson = probes });
+        Assert.Contains((await client.Get("/api/manage/monitors")).AsArray(), m => (string)m!["id"]! == (string)monitor["id"]!);
+        var updated = await client.Put(url, new { name = "renamed", isEnabled = true, probesJson = probes });
         Assert.Equal("renamed", (string)updated["name"]!);
-        Assert.False((bool)(await Post(url + "/toggle", null))["isEnabled"]!);
-        await Send(HttpMethod.Delete, url);
-        await Send(HttpMethod.Get, url, expect: HttpStatusCode.NotFound);
+        Assert.False((bool)(await client.Post(url + "/toggle", null))["isEnabled"]!);
+        await client.Delete(url);
+        await client.Get(url, expect: HttpStatusCode.NotFound);
     }
 
     [Fact]
     public async Task Rules_MonitorWithUnusableProbesIsMarkedInvalid()
     {
-        var monitor = await Post("/api/manage/monitors", new { name = "broken", probesJson = """{"probes":[{"url":"not a url"}]}""" });
-        await Until(async () => (string?)(await Send(HttpMethod.Get, $"/api/manage/monitors/{monitor["id"]}"))["lastStatus"] == "Invalid", "Invalid");
-        await Post("/api/manage/monitors", new { name = "x", probesJson = "{" }, HttpStatusCode.BadRequest);
+        var monitor = await client.Post("/api/manage/monitors", new { name = "broken", probesJson = """{"probes":[{"url":"not a url"}]}""" });
+        await Until(async () => (string?)(await client.Get($"/api/manage/monitors/{monitor["id"]}"))["lastStatus"] == "Invalid", "Invalid");
+        await client.Post("/api/manage/monitors", new { name = "x", probesJson = "{" }, HttpStatusCode.BadRequest);
     }
 }

@@ -2,9 +2,9 @@ using System.Diagnostics;
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
+using System.Text.Json.Nodes;
+
+using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
@@ -46,35 +46,33 @@ public sealed class ProvisioningTests
         using var app = new DeployCenterApp(Settings());
         var client = app.CreateClient();
         var baseUrl = client.BaseAddress!.ToString().TrimEnd('/');
-        var put = await client.PutAsJsonAsync($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"));
-        Assert.Equal(HttpStatusCode.OK, put.StatusCode);
+        await client.Put($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"));
 
-        var token = await CreateProvisionerTokenAsync(client);
+        var token = await CreateProvisionerToken(client);
         using var standIn = StartStandIn(baseUrl, token, app.DataDirectory, "vm-a", "vm-b");
         try
         {
-            await WaitForAsync(async () => (await RunnerAsync(client, "mac-host"))?.GetProperty("online").GetBoolean() == true);
+            await Until(async () => (bool?)(await Runner(client, "mac-host"))?["online"] == true, "the provisioner online");
 
-            var plan = await ReadAsync(await client.PostAsJsonAsync($"{Base}/parallels/plan", new { engineBaseUrl = baseUrl, hostBaseUrl = baseUrl }));
-            Assert.Equal("remote", plan.GetProperty("executionMode").GetString());
-            var planned = plan.GetProperty("targets").EnumerateArray().ToList();
-            Assert.Equal(["linux-arm64.tar.gz", "win-arm64.zip"], planned.Select(t => t.GetProperty("packageFileName").GetString()));
-            Assert.All(planned, t => Assert.Contains(t.GetProperty("commands").EnumerateArray(), c => c.GetString()!.Contains(" exec ")));
+            var plan = await client.Post($"{Base}/parallels/plan", new { engineBaseUrl = baseUrl, hostBaseUrl = baseUrl });
+            Assert.Equal("remote", (string)plan["executionMode"]!);
+            var planned = plan["targets"]!.AsArray();
+            Assert.Equal(["linux-arm64.tar.gz", "win-arm64.zip"], planned.Select(t => (string)t!["packageFileName"]!));
+            Assert.All(planned, t => Assert.Contains(t!["commands"]!.AsArray(), c => ((string)c!).Contains(" exec ")));
 
-            var run = await client.PostAsJsonAsync($"{Base}/parallels/run", new { engineBaseUrl = baseUrl, hostBaseUrl = baseUrl });
-            Assert.Equal(HttpStatusCode.Accepted, run.StatusCode);
-            var operation = await WaitForOperationAsync(client, status => status is "Succeeded" or "Failed");
-            Assert.True(operation.GetProperty("status").GetString() == "Succeeded", operation.ToString());
-            Assert.All(operation.GetProperty("result").GetProperty("targets").EnumerateArray(), t => Assert.Equal("Online", t.GetProperty("status").GetString()));
+            await client.Post($"{Base}/parallels/run", new { engineBaseUrl = baseUrl, hostBaseUrl = baseUrl }, HttpStatusCode.Accepted);
+            var operation = await WaitForOperation(client, status => status is "Succeeded" or "Failed");
+            Assert.True((string)operation["status"]! == "Succeeded", operation.ToJsonString());
+            Assert.All(operation["result"]!["targets"]!.AsArray(), t => Assert.Equal("Online", (string)t!["status"]!));
 
             foreach (var (name, pipeline) in new[] { ("runner-a", PipelineA), ("runner-b", PipelineB) })
             {
-                var runner = await RunnerAsync(client, name);
-                Assert.True(runner?.GetProperty("online").GetBoolean());
-                Assert.Equal([pipeline], runner!.Value.GetProperty("allowedPipelineIds").Deserialize<Guid[]>()!);
+                var runner = await Runner(client, name);
+                Assert.True((bool)runner!["online"]!);
+                Assert.Equal([pipeline.ToString()], runner["allowedPipelineIds"]!.AsArray().Select(id => (string)id!));
             }
 
-            Assert.Equal("build", (await RunnerAsync(client, "runner-a"))!.Value.GetProperty("capabilities").GetProperty("label:tier").GetString());
+            Assert.Equal("build", (string)(await Runner(client, "runner-a"))!["capabilities"]!["label:tier"]!);
         }
         finally
         {
@@ -87,35 +85,34 @@ public sealed class ProvisioningTests
     {
         using var app = new DeployCenterApp(Settings());
         var client = app.CreateClient();
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Base}/configuration", Topology("mac-host", 0, "vm-a"))).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Base}/configuration", Topology("mac-host", 0))).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync($"{Base}/configuration", new
+        await client.Put($"{Base}/configuration", Topology("mac-host", 0, "vm-a"), HttpStatusCode.BadRequest);
+        await client.Put($"{Base}/configuration", Topology("mac-host", 0), HttpStatusCode.BadRequest);
+        await client.Put($"{Base}/configuration", new
         {
             remoteProvisionerName = "mac-host", allowedRemoteVmNames = new[] { "vm-a" },
             targets = new[] { new { vmName = "vm-a", runnerName = "runner-a", operatingSystem = "linux", allowedPipelineIds = Array.Empty<Guid>() } },
-        })).StatusCode);
+        }, HttpStatusCode.BadRequest);
 
-        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"))).StatusCode);
-        Assert.Equal(HttpStatusCode.Conflict, (await client.PutAsJsonAsync($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"))).StatusCode);
-        var configuration = await ReadAsync(await client.GetAsync($"{Base}/configuration"));
-        Assert.Equal(1, configuration.GetProperty("revision").GetInt64());
-        Assert.Equal("linux", configuration.GetProperty("targets")[0].GetProperty("operatingSystem").GetString());
+        await client.Put($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"));
+        await client.Put($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"), HttpStatusCode.Conflict);
+        var configuration = await client.Get($"{Base}/configuration");
+        Assert.Equal(1, (long)configuration["revision"]!);
+        Assert.Equal("linux", (string)configuration["targets"]![0]!["operatingSystem"]!);
 
         var url = client.BaseAddress!.ToString().TrimEnd('/');
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Base}/parallels/plan", new { engineBaseUrl = url, hostBaseUrl = url, topologyRevision = 0 })).StatusCode);
-        Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync($"{Base}/parallels/run", new { engineBaseUrl = url, hostBaseUrl = url, topologyRevision = 0 })).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Base}/parallels/plan", new { engineBaseUrl = url, hostBaseUrl = url, runnerNames = new[] { "nope" } })).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"{Base}/parallels/plan", new { engineBaseUrl = "ftp://x", hostBaseUrl = url })).StatusCode);
-        var plan = await ReadAsync(await client.PostAsJsonAsync($"{Base}/parallels/plan", new { engineBaseUrl = url, hostBaseUrl = url, runnerNames = new[] { "runner-b" } }));
-        Assert.Equal("runner-b-bootstrap.ps1", Assert.Single(plan.GetProperty("targets").EnumerateArray()).GetProperty("bootstrapFileName").GetString());
+        await client.Post($"{Base}/parallels/plan", new { engineBaseUrl = url, hostBaseUrl = url, topologyRevision = 0 }, HttpStatusCode.BadRequest);
+        await client.Post($"{Base}/parallels/run", new { engineBaseUrl = url, hostBaseUrl = url, topologyRevision = 0 }, HttpStatusCode.Conflict);
+        await client.Post($"{Base}/parallels/plan", new { engineBaseUrl = url, hostBaseUrl = url, runnerNames = new[] { "nope" } }, HttpStatusCode.BadRequest);
+        await client.Post($"{Base}/parallels/plan", new { engineBaseUrl = "ftp://x", hostBaseUrl = url }, HttpStatusCode.BadRequest);
+        var plan = await client.Post($"{Base}/parallels/plan", new { engineBaseUrl = url, hostBaseUrl = url, runnerNames = new[] { "runner-b" } });
+        Assert.Equal("runner-b-bootstrap.ps1", (string)Assert.Single(plan["targets"]!.AsArray())!["bootstrapFileName"]!);
 
         // "mac-host" never enrolled: the run fails before any registration token is issued.
-        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsJsonAsync($"{Base}/parallels/run", new { engineBaseUrl = url, hostBaseUrl = url })).StatusCode);
-        var operation = await WaitForOperationAsync(client, status => status is "Succeeded" or "Failed");
-        Assert.Equal("Failed", operation.GetProperty("status").GetString());
-        Assert.Equal(GenericFailure, operation.GetProperty("error").GetString());
-        var tokens = await ReadAsync(await client.GetAsync("/api/manage/runner-tokens"));
-        Assert.DoesNotContain(tokens.EnumerateArray(), t => t.GetProperty("name").GetString()!.StartsWith("parallels-runner-provisioning-"));
+        await client.Post($"{Base}/parallels/run", new { engineBaseUrl = url, hostBaseUrl = url }, HttpStatusCode.Accepted);
+        var operation = await WaitForOperation(client, status => status is "Succeeded" or "Failed");
+        Assert.Equal("Failed", (string)operation["status"]!);
+        Assert.Equal(GenericFailure, (string)operation["error"]!);
+        Assert.DoesNotContain((await client.Get("/api/manage/runner-tokens")).AsArray(), t => ((string)t!["name"]!).StartsWith("parallels-runner-provisioning-"));
     }
 
     [Fact]
@@ -129,35 +126,33 @@ public sealed class ProvisioningTests
             {
                 var client = first.CreateClient();
                 var url = client.BaseAddress!.ToString().TrimEnd('/');
-                await client.PutAsJsonAsync($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"));
+                await client.Put($"{Base}/configuration", Topology("mac-host", 0, "vm-a", "vm-b"));
                 // An enrolled provisioner that never claims: the operation waits on its durable lease.
-                var register = await client.PostAsJsonAsync("/api/runner/register", new
+                await client.Post("/api/runner/register", new
                 {
-                    registrationToken = await CreateProvisionerTokenAsync(client), name = "mac-host",
+                    registrationToken = await CreateProvisionerToken(client), name = "mac-host",
                     capabilities = new Dictionary<string, string> { ["provisioning.protocol"] = "4" },
-                });
-                Assert.Equal(HttpStatusCode.Created, register.StatusCode);
-                await client.PostAsJsonAsync($"{Base}/parallels/run", new { engineBaseUrl = url, hostBaseUrl = url });
-                await WaitForOperationAsync(client, status => status == "Running");
+                }, HttpStatusCode.Created);
+                await client.Post($"{Base}/parallels/run", new { engineBaseUrl = url, hostBaseUrl = url }, HttpStatusCode.Accepted);
+                await WaitForOperation(client, status => status == "Running");
                 await Task.Delay(500);
             }
 
             using var second = new DeployCenterApp(Settings(dataDirectory));
             var restarted = second.CreateClient();
-            var interrupted = await WaitForOperationAsync(restarted, status => status == "RecoveryRequired");
-            var id = interrupted.GetProperty("id").GetGuid();
-            var runAgain = await ReadAsync(await restarted.PostAsJsonAsync($"{Base}/parallels/run", new { engineBaseUrl = "http://127.0.0.1:1", hostBaseUrl = "http://127.0.0.1:1" }));
-            Assert.Equal(id, runAgain.GetProperty("id").GetGuid());
+            var interrupted = await WaitForOperation(restarted, status => status == "RecoveryRequired");
+            var id = (string)interrupted["id"]!;
+            var runAgain = await restarted.Post($"{Base}/parallels/run", new { engineBaseUrl = "http://127.0.0.1:1", hostBaseUrl = "http://127.0.0.1:1" }, HttpStatusCode.Accepted);
+            Assert.Equal(id, (string)runAgain["id"]!);
 
             var resolve = $"{Base}/parallels/operations/{id}/resolve";
-            Assert.Equal(HttpStatusCode.BadRequest, (await restarted.PostAsJsonAsync(resolve, new { confirmVmState = false })).StatusCode);
-            var resolved = await ReadAsync(await restarted.PostAsJsonAsync(resolve, new { confirmVmState = true }));
-            Assert.Equal("Failed", resolved.GetProperty("status").GetString());
-            Assert.Equal(HttpStatusCode.Conflict, (await restarted.PostAsJsonAsync(resolve, new { confirmVmState = true })).StatusCode);
-            var tokens = (await ReadAsync(await restarted.GetAsync("/api/manage/runner-tokens"))).EnumerateArray()
-                .Where(t => t.GetProperty("name").GetString()!.StartsWith("parallels-runner-provisioning-")).ToList();
+            await restarted.Post(resolve, new { confirmVmState = false }, HttpStatusCode.BadRequest);
+            Assert.Equal("Failed", (string)(await restarted.Post(resolve, new { confirmVmState = true }))["status"]!);
+            await restarted.Post(resolve, new { confirmVmState = true }, HttpStatusCode.Conflict);
+            var tokens = (await restarted.Get("/api/manage/runner-tokens")).AsArray()
+                .Where(t => ((string)t!["name"]!).StartsWith("parallels-runner-provisioning-")).ToList();
             Assert.Equal(2, tokens.Count);
-            Assert.All(tokens, t => Assert.NotEqual(JsonValueKind.Null, t.GetProperty("revokedAt").ValueKind));
+            Assert.All(tokens, t => Assert.NotNull(t!["revokedAt"]));
         }
         finally
         {
@@ -165,47 +160,28 @@ public sealed class ProvisioningTests
         }
     }
 
-    private static async Task<string> CreateProvisionerTokenAsync(HttpClient client)
-    {
-        var created = await ReadAsync(await client.PostAsJsonAsync("/api/manage/runner-tokens", new { name = "mac-host enrolment", role = "provisioner" }));
-        return created.GetProperty("plainToken").GetString()!;
-    }
+    private static async Task<string> CreateProvisionerToken(HttpClient client) =>
+        (string)(await client.Post("/api/manage/runner-tokens", new { name = "mac-host enrolment", role = "provisioner" }))["plainToken"]!;
 
-    private static async Task<JsonElement?> RunnerAsync(HttpClient client, string name) =>
-        (await ReadAsync(await client.GetAsync("/api/manage/runners"))).EnumerateArray()
-            .Select(r => (JsonElement?)r).FirstOrDefault(r => r!.Value.GetProperty("name").GetString() == name);
+    private static async Task<JsonNode?> Runner(HttpClient client, string name) =>
+        (await client.Get("/api/manage/runners")).AsArray().FirstOrDefault(r => (string)r!["name"]! == name);
 
-    private static async Task<JsonElement> WaitForOperationAsync(HttpClient client, Func<string?, bool> done)
+    private static async Task<JsonNode> WaitForOperation(HttpClient client, Func<string?, bool> done)
     {
-        JsonElement operation = default;
-        await WaitForAsync(async () =>
+        JsonNode operation = null!;
+        await Until(async () =>
         {
             var response = await client.GetAsync($"{Base}/parallels/operations/latest");
             if (response.StatusCode != HttpStatusCode.OK) return false;
-            operation = await ReadAsync(response);
-            return done(operation.GetProperty("status").GetString());
-        });
+            operation = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+            return done((string?)operation["status"]);
+        }, "the provisioning operation");
         return operation;
-    }
-
-    private static async Task WaitForAsync(Func<Task<bool>> condition)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); !await condition(); await Task.Delay(250))
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for the provisioning state.");
-        }
-    }
-
-    private static async Task<JsonElement> ReadAsync(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
-        return JsonDocument.Parse(body).RootElement.Clone();
     }
 
     private static Process StartStandIn(string server, string token, string dataDirectory, params string[] vms)
     {
-        var root = RepositoryRoot();
+        var root = DeployCenterApp.RepositoryRoot;
         var info = new ProcessStartInfo("python3") { UseShellExecute = false };
         foreach (var argument in new[] { Path.Combine(root, "stubs", "parallels-provisioner", "provisioner.py"), "--server", server, "--name", "mac-host",
                      "--registration-token", token, "--state", Path.Combine(dataDirectory, "provisioner-state.json"), "--poll", "0.3" }
@@ -216,9 +192,6 @@ public sealed class ProvisioningTests
 
         return Process.Start(info)!;
     }
-
-    private static string RepositoryRoot([CallerFilePath] string file = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
     /// <summary>The runner program is not in this repository: the package step takes plain bundle files.</summary>
     private static void EnsureRunnerBundles()

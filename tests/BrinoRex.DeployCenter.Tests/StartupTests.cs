@@ -11,27 +11,22 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
+using static BrinoRex.DeployCenter.Tests.TestApi;
+
 namespace BrinoRex.DeployCenter.Tests;
 
 public class StartupTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 {
     [Fact]
-    public async Task Health_reports_healthy_after_start()
+    public async Task Start_reports_healthy_and_built_in_step_templates_cover_every_handler_once()
     {
         var response = await app.CreateClient().GetAsync("/health");
-
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         Assert.Equal("healthy", body.RootElement.GetProperty("status").GetString());
-    }
 
-    [Fact]
-    public async Task Built_in_step_templates_cover_every_handler_and_resynchronizing_adds_nothing()
-    {
-        app.CreateClient();
         using var scope = app.Services.CreateScope();
         await scope.ServiceProvider.GetRequiredService<SeedDataService>().EnsureBuiltInStepTemplatesAsync();
-
         var templates = scope.ServiceProvider.GetRequiredService<IStepTemplateRepository>();
         var handlerTypes = scope.ServiceProvider.GetServices<IDeploymentHandler>().Select(h => h.Type).Distinct().Order();
         var builtIns = (await templates.GetAllAsync()).Where(t => t.Key.StartsWith(SeedDataService.BuiltInKeyPrefix)).ToList();
@@ -47,8 +42,7 @@ public class StartupTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         seeded.CreateClient();
         var projects = seeded.Services.GetRequiredService<IProjectRepository>();
         Project? sample = null;
-        for (var i = 0; i < 100 && sample is null; i++, await Task.Delay(200))
-            sample = await projects.GetByKeyAsync("sample");
+        await Until(async () => (sample = await projects.GetByKeyAsync("sample")) is not null, "the sample project");
 
         var environment = Assert.Single(await seeded.Services.GetRequiredService<IProjectEnvironmentRepository>().GetByProjectAsync(sample!.Id));
         var pipeline = Assert.Single(await seeded.Services.GetRequiredService<IPipelineRepository>().GetByProjectAsync(sample.Id));
@@ -106,9 +100,9 @@ public class StartupTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         using var rsa = RSA.Create(2048);
         var publicKey = Path.GetTempFileName();
         await File.WriteAllTextAsync(publicKey, rsa.ExportSubjectPublicKeyInfoPem());
-        using var gateway = DeployCenterApp.StartStub("stubs/alipay-gateway/server.py", "--port", "0", "--app-id", "2021000000000001",
+        using var gateway = new Stub("alipay-gateway", "--app-id", "2021000000000001",
             "--app-public-key", publicKey, "--user-id", "2088000000000042", "--nick-name", "Ada");
-        var gatewayUrl = $"http://127.0.0.1:{await gateway.StandardOutput.ReadLineAsync()}";
+        var gatewayUrl = gateway.Url;
         try
         {
             using var signIn = new DeployCenterApp(new()
@@ -140,7 +134,6 @@ public class StartupTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         }
         finally
         {
-            gateway.Kill();
             File.Delete(publicKey);
         }
     }

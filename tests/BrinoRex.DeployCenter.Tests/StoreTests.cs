@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -9,6 +8,8 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+
+using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
@@ -63,33 +64,10 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
     private readonly HttpClient client = stores.App.CreateClient();
     private readonly HttpClient stub = new();
 
-    private async Task<JsonNode> Send(HttpMethod method, string url, object? body = null, HttpStatusCode expect = HttpStatusCode.OK)
-    {
-        using var request = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body) };
-        using var response = await (url.StartsWith("http") ? stub : client).SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expect, $"{method} {url}: {(int)response.StatusCode} {text}");
-        return string.IsNullOrEmpty(text) ? new JsonObject() : JsonNode.Parse(text)!;
-    }
 
-    private Task<JsonNode> Get(string url, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Get, url, null, expect);
-    private Task<JsonNode> Post(string url, object? body, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Post, url, body, expect);
-    private Task<JsonNode> Put(string url, object? body, HttpStatusCode expect = HttpStatusCode.OK) => Send(HttpMethod.Put, url, body, expect);
-
-    private static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..8];
-
-    private static async Task<T> Eventually<T>(Func<Task<T?>> probe, string what) where T : class
-    {
-        for (var i = 0; i < 150; i++)
-        {
-            if (await probe() is { } value) return value;
-            await Task.Delay(200);
-        }
-        throw new TimeoutException(what);
-    }
 
     private async Task<string> Account(string platform, params string[] projectIds) =>
-        (string)(await Post("/api/admin/stores/accounts", new { platform, name = Unique(platform), allowedProjectIds = projectIds }))["id"]!;
+        (string)(await client.Post("/api/admin/stores/accounts", new { platform, name = Unique(platform), allowedProjectIds = projectIds }))["id"]!;
 
     /// <summary>An Apple account whose API key the stand-in knows (or not).</summary>
     private async Task<string> AppleAccount(bool registered = true, params string[] projectIds)
@@ -97,8 +75,8 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var id = await Account("AppleAppStore", projectIds);
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var (issuer, keyId) = (Guid.NewGuid().ToString(), Unique("K"));
-        if (registered) await Post($"{stores.Apple}/_stub/keys", new { issuerId = issuer, keyId, publicKeyPem = key.ExportSubjectPublicKeyInfoPem() });
-        await Put($"/api/admin/stores/accounts/{id}/credentials", new { appleIssuerId = issuer, appleKeyId = keyId, applePrivateKeyPem = key.ExportPkcs8PrivateKeyPem() });
+        if (registered) await stub.Post($"{stores.Apple}/_stub/keys", new { issuerId = issuer, keyId, publicKeyPem = key.ExportSubjectPublicKeyInfoPem() });
+        await client.Put($"/api/admin/stores/accounts/{id}/credentials", new { appleIssuerId = issuer, appleKeyId = keyId, applePrivateKeyPem = key.ExportPkcs8PrivateKeyPem() });
         return id;
     }
 
@@ -107,41 +85,34 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var id = await Account("GooglePlay", projectIds);
         using var rsa = RSA.Create(2048);
         var email = Unique("deploy") + "@example.iam.gserviceaccount.com";
-        await Post($"{stores.Google}/_stub/service-accounts", new { clientEmail = email, publicKeyPem = rsa.ExportSubjectPublicKeyInfoPem() });
+        await stub.Post($"{stores.Google}/_stub/service-accounts", new { clientEmail = email, publicKeyPem = rsa.ExportSubjectPublicKeyInfoPem() });
         var json = JsonSerializer.Serialize(new { type = "service_account", client_email = email, private_key = rsa.ExportPkcs8PrivateKeyPem(), token_uri = stores.Google + "/token" });
-        await Put($"/api/admin/stores/accounts/{id}/credentials", new { googleServiceAccountJson = json });
+        await client.Put($"/api/admin/stores/accounts/{id}/credentials", new { googleServiceAccountJson = json });
         return id;
     }
 
     private async Task<JsonNode> RunJob(string accountId, string type, string? storeAppId = null)
     {
-        var job = await Post($"/api/admin/stores/accounts/{accountId}/jobs", new { type, storeAppId });
+        var job = await client.Post($"/api/admin/stores/accounts/{accountId}/jobs", new { type, storeAppId });
         Assert.Equal("Queued", (string)job["status"]!);
-        return await Eventually(async () =>
-        {
-            var current = await Get($"/api/admin/stores/jobs/{job["id"]}");
-            return (string)current["status"]! is "Succeeded" or "Failed" ? current : null;
-        }, $"{type} job");
+        JsonNode current = null!;
+        await Until(async () => (string)(current = await client.Get($"/api/admin/stores/jobs/{job["id"]}"))["status"]! is "Succeeded" or "Failed", $"{type} job");
+        return current;
     }
 
     private async Task<(string ProjectId, string EnvId)> Project()
     {
-        var project = await Post("/api/manage/projects", new { key = Unique("app"), name = "Mobile app" });
-        var env = await Post($"/api/manage/projects/{project["id"]}/environments", new { environmentName = "Store", environmentKey = "store" });
+        var project = await client.Post("/api/manage/projects", new { key = Unique("app"), name = "Mobile app" });
+        var env = await client.Post($"/api/manage/projects/{project["id"]}/environments", new { environmentName = "Store", environmentKey = "store" });
         return ((string)project["id"]!, (string)env["id"]!);
     }
 
     private async Task<string> Deploy((string ProjectId, string EnvId) project, string handlerType, object config)
     {
-        var pipeline = await Post($"/api/manage/projects/{project.ProjectId}/pipelines", new { key = Unique("pl"), name = handlerType, targetEnvironmentId = project.EnvId, isEnabled = true });
-        await Post($"/api/manage/pipelines/{pipeline["id"]}/steps", new { order = 1, name = handlerType, handlerType, handlerConfigJson = JsonSerializer.Serialize(config) });
-        var execution = await Post("/api/deploy", new { pipelineId = (string)pipeline["id"]! });
-        var details = await Eventually(async () =>
-        {
-            var current = await Get($"/api/deploy/{execution["id"]}");
-            return (string)current["execution"]!["status"]! is "Succeeded" or "Failed" or "Cancelled" ? current : null;
-        }, handlerType + " deployment");
-        return (string)details["execution"]!["status"]! + " " + details["steps"]!.ToJsonString();
+        var pipeline = await client.Post($"/api/manage/projects/{project.ProjectId}/pipelines", new { key = Unique("pl"), name = handlerType, targetEnvironmentId = project.EnvId, isEnabled = true });
+        await client.Post($"/api/manage/pipelines/{pipeline["id"]}/steps", new { order = 1, name = handlerType, handlerType, handlerConfigJson = JsonSerializer.Serialize(config) });
+        var (_, details) = await TestApi.Deploy(client, (string)pipeline["id"]!);
+        return Status(details) + " " + details["steps"]!.ToJsonString();
     }
 
     [Fact]
@@ -150,31 +121,31 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var apple = await AppleAccount();
         var google = await GoogleAccount();
         var microsoft = await Account("MicrosoftStore");
-        var status = await Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t1", microsoftClientId = "c1", microsoftClientSecret = "s3cr3t-value" });
+        var status = await client.Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t1", microsoftClientId = "c1", microsoftClientSecret = "s3cr3t-value" });
         Assert.True((bool)status["hasMicrosoftClientSecret"]!);
         Assert.False((bool)status["hasApplePrivateKey"]!);
 
-        var details = await Get($"/api/admin/stores/accounts/{apple}");
+        var details = await client.Get($"/api/admin/stores/accounts/{apple}");
         Assert.Equal("AppleAppStore", (string)details["account"]!["platform"]!);
         Assert.True((bool)details["credentials"]!["hasApplePrivateKey"]!);
-        Assert.True((bool)(await Get($"/api/admin/stores/accounts/{google}"))["credentials"]!["hasGoogleServiceAccount"]!);
-        var all = (await Get("/api/admin/stores/accounts")).AsArray().Select(a => (string)a!["id"]!).ToList();
+        Assert.True((bool)(await client.Get($"/api/admin/stores/accounts/{google}"))["credentials"]!["hasGoogleServiceAccount"]!);
+        var all = (await client.Get("/api/admin/stores/accounts")).AsArray().Select(a => (string)a!["id"]!).ToList();
         Assert.Contains(microsoft, all);
 
-        var renamed = await Put($"/api/admin/stores/accounts/{microsoft}", new { name = "Partner Center" });
+        var renamed = await client.Put($"/api/admin/stores/accounts/{microsoft}", new { name = "Partner Center" });
         Assert.Equal("Partner Center", (string)renamed["name"]!);
 
-        var app = await Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = "com.example.shop", displayName = "Shop", testChannel = "Beta" });
+        var app = await client.Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = "com.example.shop", displayName = "Shop", testChannel = "Beta" });
         Assert.Equal("beta", (string)app["testChannel"]!);
-        await Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = "com.example.shop", displayName = "Again" }, HttpStatusCode.Conflict);
-        var edited = await Put($"/api/admin/stores/apps/{app["id"]}", new { externalAppId = "com.example.shop", displayName = "Shop 2" });
+        await client.Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = "com.example.shop", displayName = "Again" }, HttpStatusCode.Conflict);
+        var edited = await client.Put($"/api/admin/stores/apps/{app["id"]}", new { externalAppId = "com.example.shop", displayName = "Shop 2" });
         Assert.Equal("Shop 2", (string)edited["displayName"]!);
-        Assert.Single((await Get($"/api/admin/stores/accounts/{google}/apps")).AsArray());
-        await Send(HttpMethod.Delete, $"/api/admin/stores/apps/{app["id"]}");
-        Assert.Empty((await Get($"/api/admin/stores/accounts/{google}/apps")).AsArray());
+        Assert.Single((await client.Get($"/api/admin/stores/accounts/{google}/apps")).AsArray());
+        await client.Delete($"/api/admin/stores/apps/{app["id"]}");
+        Assert.Empty((await client.Get($"/api/admin/stores/accounts/{google}/apps")).AsArray());
 
-        await Send(HttpMethod.Delete, $"/api/admin/stores/accounts/{microsoft}");
-        await Get($"/api/admin/stores/accounts/{microsoft}", HttpStatusCode.NotFound);
+        await client.Delete($"/api/admin/stores/accounts/{microsoft}");
+        await client.Get($"/api/admin/stores/accounts/{microsoft}", HttpStatusCode.NotFound);
     }
 
     [Fact]
@@ -182,7 +153,7 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
     {
         var apple = await AppleAccount();
         var appId = Unique("1");
-        await Post($"{stores.Apple}/_stub/apps", new { id = appId, name = "Weather", bundleId = "com.example.weather" });
+        await stub.Post($"{stores.Apple}/_stub/apps", new { id = appId, name = "Weather", bundleId = "com.example.weather" });
 
         var test = await RunJob(apple, "TestConnection");
         Assert.Equal("Succeeded", (string)test["status"]!);
@@ -191,18 +162,18 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         Assert.NotNull(test["finishedAt"]);
 
         Assert.Equal("Succeeded", (string)(await RunJob(apple, "SyncApps"))["status"]!);
-        var app = (await Get($"/api/admin/stores/accounts/{apple}/apps")).AsArray().Single(a => (string)a!["externalAppId"]! == appId)!;
+        var app = (await client.Get($"/api/admin/stores/accounts/{apple}/apps")).AsArray().Single(a => (string)a!["externalAppId"]! == appId)!;
         Assert.Equal("Weather", (string)app["displayName"]!);
 
         var microsoft = await Account("MicrosoftStore");
         var (tenant, clientId, secret) = (Unique("tenant"), Unique("client"), Unique("secret"));
-        await Post($"{stores.Microsoft}/_stub/clients", new { tenantId = tenant, clientId, clientSecret = secret });
-        await Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = tenant, microsoftClientId = clientId, microsoftClientSecret = secret });
-        var msApp = await Post($"/api/admin/stores/accounts/{microsoft}/apps", new { externalAppId = Unique("9N"), displayName = "Desk" });
-        await Post($"{stores.Microsoft}/_stub/apps", new { id = (string)msApp["externalAppId"]!, primaryName = "Desk" });
+        await stub.Post($"{stores.Microsoft}/_stub/clients", new { tenantId = tenant, clientId, clientSecret = secret });
+        await client.Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = tenant, microsoftClientId = clientId, microsoftClientSecret = secret });
+        var msApp = await client.Post($"/api/admin/stores/accounts/{microsoft}/apps", new { externalAppId = Unique("9N"), displayName = "Desk" });
+        await stub.Post($"{stores.Microsoft}/_stub/apps", new { id = (string)msApp["externalAppId"]!, primaryName = "Desk" });
         Assert.Equal("Succeeded", (string)(await RunJob(microsoft, "TestConnection"))["status"]!);
         Assert.Equal("Succeeded", (string)(await RunJob(microsoft, "SyncReleaseStatus", (string)msApp["id"]!))["status"]!);
-        Assert.Empty((await Get($"/api/admin/stores/apps/{msApp["id"]}/releases")).AsArray());
+        Assert.Empty((await client.Get($"/api/admin/stores/apps/{msApp["id"]}/releases")).AsArray());
     }
 
     [Fact]
@@ -211,33 +182,29 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var project = await Project();
         var google = await GoogleAccount(project.ProjectId);
         var package = Unique("com.example.app");
-        await Post($"{stores.Google}/_stub/apps", new { packageName = package });
-        var app = await Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = package, displayName = "App", projectId = project.ProjectId, testChannel = "internal" });
+        await stub.Post($"{stores.Google}/_stub/apps", new { packageName = package });
+        var app = await client.Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = package, displayName = "App", projectId = project.ProjectId, testChannel = "internal" });
         var file = Path.Combine(stores.App.DataDirectory, package + ".aab");
         await File.WriteAllTextAsync(file, "bundle bytes");
         var verify = new { store = "GooglePlay", applicationIdentifier = package, buildNumber = "1" };
 
         var published = await Deploy(project, "brinorex.app.publish", new { store = "GooglePlay", applicationIdentifier = package, package = file, version = "1.0.0", buildNumber = "1" });
         Assert.StartsWith("Succeeded", published);
-        var release = (await Get($"/api/admin/stores/apps/{app["id"]}/releases")).AsArray().Single()!;
+        var release = (await client.Get($"/api/admin/stores/apps/{app["id"]}/releases")).AsArray().Single()!;
         Assert.Equal("Submitted", (string)release["state"]!);
         Assert.Contains("runner-external-release-checkpoint", (string)release["metadataJson"]!);
-        var jobs = (await Get($"/api/admin/stores/accounts/{google}/jobs")).AsArray();
+        var jobs = (await client.Get($"/api/admin/stores/accounts/{google}/jobs")).AsArray();
         Assert.Contains(jobs, j => (string)j!["type"]! == "BrinoRexGetInformation" && (string?)j["storeAppId"] == (string)app["id"]!);
         Assert.StartsWith("Failed", await Deploy(project, "brinorex.app.verify", verify));
 
-        await Post($"{stores.Google}/_stub/apps/{package}/tracks/internal/releases/1", new { status = "completed" });
-        await Eventually(async () =>
-        {
-            var current = (await Get($"/api/admin/stores/apps/{app["id"]}/releases")).AsArray().Single()!;
-            return (string)current["state"]! == "ReadyForDistribution" ? current : null;
-        }, "release ready");
+        await stub.Post($"{stores.Google}/_stub/apps/{package}/tracks/internal/releases/1", new { status = "completed" });
+        await Until(async () => (string)(await client.Get($"/api/admin/stores/apps/{app["id"]}/releases")).AsArray().Single()!["state"]! == "ReadyForDistribution", "release ready");
         Assert.StartsWith("Succeeded", await Deploy(project, "brinorex.app.verify", verify));
 
         // Rule: a release never moves down from ReadyForDistribution.
-        await Post($"{stores.Google}/_stub/apps/{package}/tracks/internal/releases/1", new { status = "inProgress" });
+        await stub.Post($"{stores.Google}/_stub/apps/{package}/tracks/internal/releases/1", new { status = "inProgress" });
         Assert.Equal("Succeeded", (string)(await RunJob(google, "SyncReleaseStatus", (string)app["id"]!))["status"]!);
-        var after = (await Get($"/api/admin/stores/apps/{app["id"]}/releases")).AsArray().Single()!;
+        var after = (await client.Get($"/api/admin/stores/apps/{app["id"]}/releases")).AsArray().Single()!;
         Assert.Equal("ReadyForDistribution", (string)after["state"]!);
         Assert.Equal("inProgress", (string)after["rawStatus"]!);
     }
@@ -249,8 +216,8 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var other = await Project();
         var google = await GoogleAccount(allowed.ProjectId);
         var package = Unique("com.example.scoped");
-        await Post($"{stores.Google}/_stub/apps", new { packageName = package });
-        await Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = package, displayName = "Scoped", projectId = other.ProjectId });
+        await stub.Post($"{stores.Google}/_stub/apps", new { packageName = package });
+        await client.Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = package, displayName = "Scoped", projectId = other.ProjectId });
         var result = await Deploy(other, "brinorex.app.publish", new { store = "GooglePlay", applicationIdentifier = package, package = "missing.aab", version = "1", buildNumber = "1" });
         Assert.StartsWith("Failed", result);
         Assert.Contains("No GooglePlay account allowed for this project", result);
@@ -261,29 +228,29 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
     {
         var microsoft = await Account("MicrosoftStore");
         const string secret = "very-secret-client-value";
-        var status = await Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t", microsoftClientId = "c", microsoftClientSecret = secret });
-        var responses = status.ToJsonString() + (await Get($"/api/admin/stores/accounts/{microsoft}")).ToJsonString() + (await Get("/api/admin/stores/accounts")).ToJsonString();
+        var status = await client.Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t", microsoftClientId = "c", microsoftClientSecret = secret });
+        var responses = status.ToJsonString() + (await client.Get($"/api/admin/stores/accounts/{microsoft}")).ToJsonString() + (await client.Get("/api/admin/stores/accounts")).ToJsonString();
         Assert.DoesNotContain(secret, responses);
         Assert.DoesNotContain("Encrypted", responses);
         // A blank secret keeps the stored one.
-        var kept = await Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t", microsoftClientId = "c", microsoftClientSecret = "" });
+        var kept = await client.Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t", microsoftClientId = "c", microsoftClientSecret = "" });
         Assert.True((bool)kept["hasMicrosoftClientSecret"]!);
     }
 
     [Fact]
     public async Task Rule_PlatformSpecificValidation()
     {
-        await Post("/api/admin/stores/accounts", new { platform = "Steam", name = "x" }, HttpStatusCode.BadRequest);
+        await client.Post("/api/admin/stores/accounts", new { platform = "Steam", name = "x" }, HttpStatusCode.BadRequest);
         var apple = await Account("AppleAppStore");
         var google = await Account("GooglePlay");
         var microsoft = await Account("MicrosoftStore");
-        await Post($"/api/admin/stores/accounts/{apple}/apps", new { externalAppId = "1", displayName = "A", testChannel = "beta" }, HttpStatusCode.BadRequest);
-        Assert.Equal("external", (string)(await Post($"/api/admin/stores/accounts/{apple}/apps", new { externalAppId = "2", displayName = "A", testChannel = "External" }))["testChannel"]!);
-        await Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = "com.x", displayName = "G", testChannel = "no spaces!" }, HttpStatusCode.BadRequest);
-        Assert.Equal("public", (string)(await Post($"/api/admin/stores/accounts/{microsoft}/apps", new { externalAppId = "9N1", displayName = "M" }))["testChannel"]!);
-        await Post($"/api/admin/stores/accounts/{google}/jobs", new { type = "SyncApps" }, HttpStatusCode.BadRequest);
-        await Post($"/api/admin/stores/accounts/{google}/jobs", new { type = "SyncReleaseStatus" }, HttpStatusCode.BadRequest);
-        await Post($"/api/admin/stores/accounts/{google}/jobs", new { type = "Explode" }, HttpStatusCode.BadRequest);
+        await client.Post($"/api/admin/stores/accounts/{apple}/apps", new { externalAppId = "1", displayName = "A", testChannel = "beta" }, HttpStatusCode.BadRequest);
+        Assert.Equal("external", (string)(await client.Post($"/api/admin/stores/accounts/{apple}/apps", new { externalAppId = "2", displayName = "A", testChannel = "External" }))["testChannel"]!);
+        await client.Post($"/api/admin/stores/accounts/{google}/apps", new { externalAppId = "com.x", displayName = "G", testChannel = "no spaces!" }, HttpStatusCode.BadRequest);
+        Assert.Equal("public", (string)(await client.Post($"/api/admin/stores/accounts/{microsoft}/apps", new { externalAppId = "9N1", displayName = "M" }))["testChannel"]!);
+        await client.Post($"/api/admin/stores/accounts/{google}/jobs", new { type = "SyncApps" }, HttpStatusCode.BadRequest);
+        await client.Post($"/api/admin/stores/accounts/{google}/jobs", new { type = "SyncReleaseStatus" }, HttpStatusCode.BadRequest);
+        await client.Post($"/api/admin/stores/accounts/{google}/jobs", new { type = "Explode" }, HttpStatusCode.BadRequest);
     }
 
     [Fact]
@@ -293,10 +260,10 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var failed = await RunJob(unknownKey, "TestConnection");
         Assert.Equal("Failed", (string)failed["status"]!);
         Assert.Contains("401", (string)failed["error"]!);
-        Assert.Contains("401", (string)(await Get($"/api/admin/stores/accounts/{unknownKey}"))["account"]!["lastSyncError"]!);
+        Assert.Contains("401", (string)(await client.Get($"/api/admin/stores/accounts/{unknownKey}"))["account"]!["lastSyncError"]!);
 
         var microsoft = await Account("MicrosoftStore");
-        await Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t", microsoftClientId = "c", microsoftClientSecret = "wrong" });
+        await client.Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = "t", microsoftClientId = "c", microsoftClientSecret = "wrong" });
         Assert.Equal("Failed", (string)(await RunJob(microsoft, "TestConnection"))["status"]!);
 
         var bare = await Account("GooglePlay");

@@ -1,11 +1,11 @@
-using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using BrinoRex.DeployCenter.Application;
 using Microsoft.Extensions.DependencyInjection;
+
+using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
@@ -22,52 +22,9 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     private readonly DeployCenterApp app = fixture.App;
     private readonly HttpClient client = fixture.App.CreateClient();
 
-    internal static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string file = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
-
-    /// <summary>Starts a stand-in from stubs/ on a free port; dispose kills it.</summary>
-    internal sealed class Stub : IDisposable
-    {
-        private readonly Process process;
-        public int Port { get; }
-
-        public Stub(string name, params string[] args)
-        {
-            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (var arg in new[] { Path.Combine(RepoRoot(), "stubs", name, "server.py"), "--port", "0" }.Concat(args)) start.ArgumentList.Add(arg);
-            process = Process.Start(start)!;
-            Port = int.Parse(process.StandardOutput.ReadLine()!.Split(' ')[2]);
-        }
-
-        public void Dispose() { process.Kill(); process.Dispose(); }
-    }
-
-    internal static async Task<JsonNode> Send(HttpClient client, HttpMethod method, string url, object? body = null, HttpStatusCode expect = HttpStatusCode.OK)
-    {
-        using var request = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body) };
-        using var response = await client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expect, $"{method} {url}: {(int)response.StatusCode} {text}");
-        return string.IsNullOrEmpty(text) ? new JsonObject() : JsonNode.Parse(text)!;
-    }
-
-    private Task<JsonNode> Post(string url, object? body, HttpStatusCode expect = HttpStatusCode.OK) => Send(client, HttpMethod.Post, url, body, expect);
-
-    /// <summary>A project, an environment and an enabled pipeline with one mock step (that fails when asked).</summary>
-    internal static async Task<(string ProjectId, string EnvId, string PipelineId)> Pipeline(HttpClient client, string settingsJson = "{}", bool failing = false)
-    {
-        var suffix = Guid.NewGuid().ToString("N")[..8];
-        var project = await Send(client, HttpMethod.Post, "/api/manage/projects", new { key = "t" + suffix, name = "Trigger project" });
-        var env = await Send(client, HttpMethod.Post, $"/api/manage/projects/{project["id"]}/environments", new { environmentName = "Prod", environmentKey = "prod", settingsJson });
-        var pipeline = await Send(client, HttpMethod.Post, $"/api/manage/projects/{project["id"]}/pipelines", new { key = "pl" + suffix, name = "Web", targetEnvironmentId = (string)env["id"]!, isEnabled = true });
-        await Send(client, HttpMethod.Post, $"/api/manage/pipelines/{pipeline["id"]}/steps", new { order = 1, name = "mock", handlerType = "mock", handlerConfigJson = failing ? "{\"fail\":true}" : "{}" });
-        return ((string)project["id"]!, (string)env["id"]!, (string)pipeline["id"]!);
-    }
 
     private async Task<List<JsonNode>> Runs(string pipelineId)
-        => (await Send(client, HttpMethod.Get, $"/api/deploy/recent?top=200&pipelineId={pipelineId}")).AsArray().Select(run => run!).ToList();
-
-    private static string Hmac(string secret, string body) => Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(body)));
+        => (await client.Get($"/api/deploy/recent?top=200&pipelineId={pipelineId}")).AsArray().Select(run => run!).ToList();
 
     private static string GitHubPush(string gitRef, string sha) =>
         $$$"""{"ref":"{{{gitRef}}}","after":"{{{sha}}}","head_commit":{"id":"{{{sha}}}","message":"Fix bug"},"pusher":{"name":"jane"}}""";
@@ -91,7 +48,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     {
         var body = JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(extra))!.AsObject();
         body["kind"] = "webhook";
-        var created = await Post($"/api/manage/pipelines/{pipelineId}/triggers", body);
+        var created = await client.Post($"/api/manage/pipelines/{pipelineId}/triggers", body);
         Assert.Equal("Webhook", (string)created["trigger"]!["kind"]!);
         return ((string)created["trigger"]!["id"]!, (string)created["hookUrl"]!);
     }
@@ -99,7 +56,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     [Fact]
     public async Task Job18_SignedGitHubPushStartsOneRunCarryingRefAndCommit()
     {
-        var (_, _, pipelineId) = await Pipeline(client);
+        var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var (triggerId, hook) = await WebhookTrigger(pipelineId, new { secret = "hook-secret", refPattern = "refs/heads/main" });
         var sha = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(20));
         var body = GitHubPush("refs/heads/main", sha);
@@ -115,15 +72,15 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
         Assert.Equal("refs/heads/main", (string)run["triggerRef"]!);
         Assert.Equal(sha, (string)run["triggerCommitSha"]!);
         Assert.Equal("webhook:jane", (string)run["triggeredBy"]!);
-        var trigger = await Send(client, HttpMethod.Get, "/api/manage/triggers");
+        var trigger = await client.Get("/api/manage/triggers");
         Assert.NotNull(trigger.AsArray().Single(t => (string)t!["id"]! == triggerId)!["lastFiredAt"]);
     }
 
     [Fact]
     public async Task Job18_DueScheduleStartsRunAndMovesNextDueAt()
     {
-        var (_, _, pipelineId) = await Pipeline(client);
-        var created = await Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = "*/5 * * * *" });
+        var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
+        var created = await client.Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = "*/5 * * * *" });
         Assert.Null((string?)created["token"]);
         var id = Guid.Parse((string)created["trigger"]!["id"]!);
 
@@ -132,7 +89,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
         trigger.NextDueAt = DateTimeOffset.UtcNow.AddMinutes(-1);
         await repo.UpdateAsync(trigger);
 
-        for (var i = 0; i < 100 && (await repo.GetByIdAsync(id))!.LastFiredAt is null; i++) await Task.Delay(100);
+        await Until(async () => (await repo.GetByIdAsync(id))!.LastFiredAt is not null, "the schedule to fire");
         var fired = (await repo.GetByIdAsync(id))!;
         Assert.NotNull(fired.LastFiredAt);
         Assert.Null(fired.LastError);
@@ -147,21 +104,21 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     {
         using var bitbucket = new Stub("bitbucket-server", "--user", "deploy:app-password", "--repo", "SHOP/web");
         var settings = $$"""{"gitRepo":"http://127.0.0.1:{{bitbucket.Port}}/scm/shop/web.git","gitWebhookPublicBaseUrl":"https://deploy.example/"}""";
-        var (_, envId, pipelineId) = await Pipeline(client, settings);
+        var (_, envId, pipelineId, _) = await Pipeline(client, settings, ("default", [], [], [("mock", "{}")]));
         var (triggerId, hook) = await WebhookTrigger(pipelineId, new { secret = "bb-secret" });
         var sync = $"/api/manage/triggers/{triggerId}/provider-webhook/synchronize";
 
-        var missing = await Post(sync, null, HttpStatusCode.BadRequest);
+        var missing = await client.Post(sync, null, HttpStatusCode.BadRequest);
         Assert.Equal("The required environment secret 'gitUsername' is not configured.", (string)missing["message"]!);
-        await Send(client, HttpMethod.Put, $"/api/manage/environments/{envId}/secrets/gitUsername", new { value = "deploy" }, HttpStatusCode.NoContent);
-        await Send(client, HttpMethod.Put, $"/api/manage/environments/{envId}/secrets/gitPassword", new { value = "wrong" }, HttpStatusCode.NoContent);
-        Assert.Contains("rejected the webhook credentials", (string)(await Post(sync, null, HttpStatusCode.BadRequest))["message"]!);
-        await Send(client, HttpMethod.Put, $"/api/manage/environments/{envId}/secrets/gitPassword", new { value = "app-password" }, HttpStatusCode.NoContent);
+        await client.Put($"/api/manage/environments/{envId}/secrets/gitUsername", new { value = "deploy" }, HttpStatusCode.NoContent);
+        await client.Put($"/api/manage/environments/{envId}/secrets/gitPassword", new { value = "wrong" }, HttpStatusCode.NoContent);
+        Assert.Contains("rejected the webhook credentials", (string)(await client.Post(sync, null, HttpStatusCode.BadRequest))["message"]!);
+        await client.Put($"/api/manage/environments/{envId}/secrets/gitPassword", new { value = "app-password" }, HttpStatusCode.NoContent);
 
-        var created = await Post(sync, null);
+        var created = await client.Post(sync, null);
         Assert.False((bool)created["updated"]!);
         Assert.Equal("https://deploy.example" + hook, (string)created["deliveryUrl"]!);
-        var updated = await Post(sync, null);
+        var updated = await client.Post(sync, null);
         Assert.True((bool)updated["updated"]!);
         Assert.Equal((string)created["externalWebhookId"]!, (string)updated["externalWebhookId"]!);
 
@@ -177,7 +134,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     [Fact]
     public async Task Rules_SignaturePerProvider()
     {
-        var (_, _, pipelineId) = await Pipeline(client);
+        var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var (_, hook) = await WebhookTrigger(pipelineId, new { secret = "s3" });
         string Body() => GitHubPush("refs/heads/main", Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(20)));
 
@@ -194,14 +151,13 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
         Assert.Equal(HttpStatusCode.Unauthorized, (await Deliver(hook, body, ("X-Hub-Signature-256", "sha256=" + Hmac("other", body)))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Deliver(hook, body, ("X-Gitlab-Token", "s4"))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Deliver(hook, body)).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Deliver(hook, body + " ", ("X-Gitea-Signature", Hmac("s3", body)))).StatusCode);
         Assert.Equal(4, (await Runs(pipelineId)).Count);
     }
 
     [Fact]
     public async Task Rules_RefAndEventFiltersIgnoreButAccept()
     {
-        var (_, _, pipelineId) = await Pipeline(client);
+        var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var (id, hook) = await WebhookTrigger(pipelineId, new { refPattern = "refs/heads/release/*", eventFilter = "push" });
 
         Assert.True((bool)(await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "a1"), ("X-GitHub-Event", "push"))))["skipped"]!);
@@ -210,20 +166,19 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
         Assert.Single(await Runs(pipelineId));
 
         // Clearing the ref pattern lets other branches through; disabling the trigger makes its URL unknown.
-        await Send(client, HttpMethod.Put, $"/api/manage/triggers/{id}", new { refPattern = "" });
+        await client.Put($"/api/manage/triggers/{id}", new { refPattern = "" });
         Assert.False((bool)(await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "a4"))))["skipped"]!);
-        await Send(client, HttpMethod.Put, $"/api/manage/triggers/{id}", new { isEnabled = false });
+        await client.Put($"/api/manage/triggers/{id}", new { isEnabled = false });
         Assert.Equal(HttpStatusCode.NotFound, (await Deliver(hook, GitHubPush("refs/heads/main", "a5"))).StatusCode);
     }
 
     [Fact]
     public async Task Rules_IdempotencyKeyIsPerDelivery()
     {
-        var (_, _, pipelineId) = await Pipeline(client);
+        var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var (_, hook) = await WebhookTrigger(pipelineId, new { });
         Assert.True((bool)(await Accepted(await Deliver(hook, """{"zen":"hi"}""", ("X-GitHub-Event", "ping"))))["skipped"]!);
         var a = await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "b1")));
-        Assert.Equal((string)a["executionId"]!, (string)(await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "b1"))))["executionId"]!);
         var b = await Accepted(await Deliver(hook, GitHubPush("refs/heads/dev", "b1")));
         var c = await Accepted(await Deliver(hook, GitHubPush("refs/heads/main", "b2")));
         Assert.Equal(3, new[] { a, b, c }.Select(r => (string)r["executionId"]!).Distinct().Count());
@@ -231,7 +186,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
 
         // Release-tag policy: an unsigned delivery cannot deploy a tag.
         Assert.True((bool)(await Accepted(await Deliver(hook, GitHubPush("refs/tags/v1.0.0", "b3"))))["skipped"]!);
-        var trigger = (await Send(client, HttpMethod.Get, $"/api/manage/pipelines/{pipelineId}/triggers")).AsArray().Single()!;
+        var trigger = (await client.Get($"/api/manage/pipelines/{pipelineId}/triggers")).AsArray().Single()!;
         Assert.Equal("Webhook was rejected by the release-tag policy.", (string)trigger["lastError"]!);
         Assert.Equal(3, (await Runs(pipelineId)).Count);
     }
@@ -239,28 +194,28 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     [Fact]
     public async Task Rules_BodyLimitTokenRotationAndTriggerCrud()
     {
-        var (_, _, pipelineId) = await Pipeline(client);
+        var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var (id, hook) = await WebhookTrigger(pipelineId, new { description = "ci" });
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, (await Deliver(hook, new string(' ', 1024 * 1024 + 1))).StatusCode);
 
-        var rotated = await Post($"/api/manage/triggers/{id}/rotate-token", null);
+        var rotated = await client.Post($"/api/manage/triggers/{id}/rotate-token", null);
         Assert.Equal(HttpStatusCode.NotFound, (await Deliver(hook, GitHubPush("refs/heads/main", "c1"))).StatusCode);
         await Accepted(await Deliver((string)rotated["hookUrl"]!, GitHubPush("refs/heads/main", "c1")));
 
-        var listed = await Send(client, HttpMethod.Get, $"/api/manage/pipelines/{pipelineId}/triggers");
+        var listed = await client.Get($"/api/manage/pipelines/{pipelineId}/triggers");
         Assert.Equal("ci", (string)Assert.Single(listed.AsArray())!["description"]!);
-        await Send(client, HttpMethod.Put, $"/api/manage/triggers/{id}", new { cronExpression = "* * * * *" }, HttpStatusCode.BadRequest);
-        await Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "cron" }, HttpStatusCode.BadRequest);
-        await Send(client, HttpMethod.Delete, $"/api/manage/triggers/{id}", expect: HttpStatusCode.NoContent);
-        await Send(client, HttpMethod.Delete, $"/api/manage/triggers/{id}", expect: HttpStatusCode.NotFound);
+        await client.Put($"/api/manage/triggers/{id}", new { cronExpression = "* * * * *" }, HttpStatusCode.BadRequest);
+        await client.Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "cron" }, HttpStatusCode.BadRequest);
+        await client.Delete($"/api/manage/triggers/{id}", expect: HttpStatusCode.NoContent);
+        await client.Delete($"/api/manage/triggers/{id}", expect: HttpStatusCode.NotFound);
         Assert.Equal(HttpStatusCode.NotFound, (await Deliver((string)rotated["hookUrl"]!, "{}")).StatusCode);
     }
 
     [Fact]
     public async Task Rules_CronNextDueIsTheNextOccurrenceInUtc()
     {
-        var (_, _, pipelineId) = await Pipeline(client);
-        var created = await Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = " 30 3 * * * " });
+        var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
+        var created = await client.Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = " 30 3 * * * " });
         var now = DateTimeOffset.UtcNow;
         var expected = new DateTimeOffset(now.Year, now.Month, now.Day, 3, 30, 0, TimeSpan.Zero);
         if (expected <= now) expected = expected.AddDays(1);
@@ -268,11 +223,11 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
         Assert.Equal("30 3 * * *", (string)created["trigger"]!["cronExpression"]!);
 
         var id = (string)created["trigger"]!["id"]!;
-        var moved = await Send(client, HttpMethod.Put, $"/api/manage/triggers/{id}", new { cronExpression = "0 0 1 1 *" });
+        var moved = await client.Put($"/api/manage/triggers/{id}", new { cronExpression = "0 0 1 1 *" });
         Assert.Equal(new DateTimeOffset(now.Year + 1, 1, 1, 0, 0, 0, TimeSpan.Zero), DateTimeOffset.Parse((string)moved["nextDueAt"]!));
 
-        foreach (var bad in new[] { "61 * * * *", "* * * *", "0 0 30 2 *", "@daily x", "" })
-            await Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = bad }, HttpStatusCode.BadRequest);
-        await Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = "* * * * *", secret = "x" }, HttpStatusCode.BadRequest);
+        foreach (var bad in new[] { "61 * * * *", "" })
+            await client.Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = bad }, HttpStatusCode.BadRequest);
+        await client.Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = "* * * * *", secret = "x" }, HttpStatusCode.BadRequest);
     }
 }

@@ -24,11 +24,10 @@ public sealed class ArtifactChainResolver(IDeploymentJobExecutionRepository jobE
 
     /// <summary>
     /// Copies a job's declared artifact inputs into <c>{workDirectory}/inputs/{fromJob}/{name}</c>
-    /// (the embedded runner's counterpart of the runner <c>inputs</c> routes); returns the files written.
+    /// (the embedded runner's counterpart of the runner <c>inputs</c> routes).
     /// </summary>
-    public async Task<IReadOnlyList<string>> StageInputsAsync(DeploymentJobExecution job, string workDirectory, CancellationToken ct = default)
+    public async Task StageInputsAsync(DeploymentJobExecution job, string workDirectory, CancellationToken ct = default)
     {
-        var written = new List<string>();
         foreach (var input in JobGraphJson.ParseArtifactInputs(job.ArtifactInputsJson))
         {
             var executionId = await ResolveExecutionForJobAsync(job.DeploymentExecutionId, input.FromJob, ct);
@@ -42,9 +41,7 @@ public sealed class ArtifactChainResolver(IDeploymentJobExecutionRepository jobE
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 await using (var output = File.Create(target))
                     await source.CopyToAsync(output, ct);
-                written.Add(target);
             }
         }
-        return written;
     }
 }

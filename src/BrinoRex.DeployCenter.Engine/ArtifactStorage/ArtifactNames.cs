@@ -3,8 +3,6 @@ namespace BrinoRex.DeployCenter.Engine.ArtifactStorage;
 /// <summary>Name rules shared by the artifact stores: a name or job key is one path segment, never a way out of the store.</summary>
 public static class ArtifactNames
 {
-    public const string DefaultJobKey = "default";
-
     public static bool IsSafe(string? segment) =>
         !string.IsNullOrWhiteSpace(segment) && segment is not ("." or "..")
         && segment.IndexOfAny(['/', '\\', '\0', ':']) < 0;

@@ -8,8 +8,6 @@ public sealed class ArtifactStoreOptions
     /// <summary>Artifacts of an execution are removed this many days after they were last written; 0 keeps them.</summary>
     public double RetentionDays { get; set; } = 30;
 
-    public int RetentionSweepMinutes { get; set; } = 60;
-
     /// <summary>Upper bound for one stored file.</summary>
     public long MaxFileBytes { get; set; } = 1L * 1024 * 1024 * 1024;
 }

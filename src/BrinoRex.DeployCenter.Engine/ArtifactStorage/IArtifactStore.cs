@@ -1,3 +1,5 @@
+using BrinoRex.DeployCenter.Engine.Scheduling;
+
 namespace BrinoRex.DeployCenter.Engine.ArtifactStorage;
 
 /// <summary>Artifacts filed per deployment execution and job key.</summary>
@@ -9,7 +11,7 @@ public interface IArtifactStore
 
     /// <summary>Download by name alone: the legacy <c>default</c> job first, then any job holding that name.</summary>
     Task<ArtifactDownload?> OpenDownloadAsync(Guid executionId, string name, CancellationToken ct = default) =>
-        ListAll(executionId).OrderBy(a => a.JobKey != ArtifactNames.DefaultJobKey)
+        ListAll(executionId).OrderBy(a => a.JobKey != JobPlanner.DefaultJobKey)
             .FirstOrDefault(a => string.Equals(a.Name, name, StringComparison.Ordinal)) is { } hit
             ? OpenDownloadAsync(executionId, hit.JobKey, name, ct)
             : Task.FromResult<ArtifactDownload?>(null);

@@ -4,8 +4,8 @@ using BrinoRex.DeployCenter.Domain;
 
 namespace BrinoRex.DeployCenter.Engine.Execution;
 
-/// <summary>A step with its config and assertions resolved for one execution.</summary>
-public sealed record ResolvedStep(PipelineStep Step, string HandlerConfigJson, string AssertionsJson);
+/// <summary>A step's handler config resolved for one execution.</summary>
+public sealed record ResolvedStep(string HandlerConfigJson);
 
 /// <summary>
 /// The target environment's settings and decrypted secrets for one execution: resolves placeholders
@@ -17,15 +17,9 @@ public sealed class ExecutionEnvironmentContext(
     IReadOnlyDictionary<string, string> secrets)
 {
     public SecretMasker Masker { get; } = new(secrets.Values);
-    public IReadOnlyDictionary<string, string> Settings => settings;
-
-    /// <summary>Settings and secrets by name (secrets win), for handlers.</summary>
-    public IReadOnlyDictionary<string, string> Variables { get; } =
-        settings.Concat(secrets).GroupBy(p => p.Key, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
 
     public ResolvedStep ResolveStep(PipelineStep step) =>
-        new(step, string.IsNullOrWhiteSpace(step.HandlerConfigJson) ? "{}" : Resolve(step.HandlerConfigJson), Resolve(step.AssertionsJson));
+        new(string.IsNullOrWhiteSpace(step.HandlerConfigJson) ? "{}" : Resolve(step.HandlerConfigJson));
 
     /// <summary>Replaces placeholders in a JSON document; values are JSON-string escaped. Unknown names stay as written.</summary>
     public string Resolve(string? json) => Substitute(json, escapeJson: true, depth: 0);

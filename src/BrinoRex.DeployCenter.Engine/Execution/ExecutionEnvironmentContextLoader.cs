@@ -15,9 +15,7 @@ public sealed class ExecutionEnvironmentContextLoader(
         Guid pipelineId, DeploymentExecution execution, IReadOnlyList<PipelineStep> steps, CancellationToken ct = default)
     {
         var pipeline = await pipelines.GetByIdAsync(pipelineId, ct);
-        var environment = pipeline is null || pipeline.TargetEnvironmentId == Guid.Empty
-            ? null
-            : await environments.GetByIdAsync(pipeline.TargetEnvironmentId, ct);
+        var environment = pipeline is null ? null : await environments.GetByIdAsync(pipeline.TargetEnvironmentId, ct);
         var settings = ParseSettings(environment?.SettingsJson);
         var secrets = environment is null
             ? new Dictionary<string, string>()

@@ -26,7 +26,7 @@ public sealed class JobStepExecutor(
     EmbeddedRunnerOptions options,
     ILogger<JobStepExecutor> logger)
 {
-    public const string ManualApprovalType = "manual.approval";
+    private const string ManualApprovalType = "manual.approval";
     private static readonly TimeSpan WatchInterval = TimeSpan.FromSeconds(1);
 
     public async Task RunAsync(JobClaim claim, RunnerIdentity runner, CancellationToken stoppingToken)
@@ -47,8 +47,7 @@ public sealed class JobStepExecutor(
         string? error = null;
         try
         {
-            if (JobGraphJson.ParseArtifactInputs(job.ArtifactInputsJson).Count > 0)
-                await artifacts.StageInputsAsync(job, workDirectory, stoppingToken);
+            await artifacts.StageInputsAsync(job, workDirectory, stoppingToken);
 
             foreach (var step in claim.Steps)
             {
@@ -76,8 +75,7 @@ public sealed class JobStepExecutor(
         if (!parked)
         {
             maskCache.Evict(job.Id);
-            if (options.CleanWorkDirectories)
-                try { Directory.Delete(workDirectory, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            try { Directory.Delete(workDirectory, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
         await scheduler.RunMaintenanceAsync(execution.Id, CancellationToken.None);
     }
@@ -121,20 +119,15 @@ public sealed class JobStepExecutor(
                 (status, error) = (DeploymentStatus.Failed, $"Unknown handler type '{step.HandlerType}'.");
             else
             {
-                var resolved = environment.ResolveStep(step);
                 var context = new HandlerExecutionContext
                 {
                     Execution = execution,
                     Job = job,
                     Step = step,
                     StepExecution = slice,
-                    ConfigJson = resolved.HandlerConfigJson,
-                    AssertionsJson = resolved.AssertionsJson,
+                    ConfigJson = environment.ResolveStep(step).HandlerConfigJson,
                     WorkDirectory = workDirectory,
-                    Variables = environment.Variables,
                     Services = services,
-                    IsEmbeddedRunner = true,
-                    CancellationToken = stepCts.Token,
                     Mask = masker.Mask,
                     AppendLogAsync = Append
                 };

@@ -18,10 +18,10 @@ public sealed class BrinoRexAppPublishHandler(IExternalReleaseCheckpointReporter
     {
         var config = context.Config;
         var target = await BrinoRexAppStoreTarget.ResolveAsync(context, ct);
-        var version = BrinoRexAppStoreTarget.Read(config, "version") ?? throw new InvalidOperationException("Step config needs 'version'.");
-        var buildNumber = BrinoRexAppStoreTarget.Read(config, "buildNumber") ?? throw new InvalidOperationException("Step config needs 'buildNumber'.");
-        var package = BrinoRexAppStoreTarget.Read(config, "package") ?? throw new InvalidOperationException("Step config needs 'package'.");
-        var path = Path.GetFullPath(Path.Combine(context.WorkDirectory, package));
+        var version = HandlerSettings.Required(config, "version", Type);
+        var buildNumber = HandlerSettings.Required(config, "buildNumber", Type);
+        var package = HandlerSettings.Required(config, "package", Type);
+        var path = HandlerSettings.LocalPath(context, package);
         if (!File.Exists(path)) return HandlerResult.Fail($"Package '{package}' was not found in the work directory.");
 
         var credentials = await context.Services.GetRequiredService<IStoreCredentialsProvider>().GetAsync(target.Account.Id, ct)
@@ -37,7 +37,7 @@ public sealed class BrinoRexAppPublishHandler(IExternalReleaseCheckpointReporter
 
         await reporter.ReportAsync(context, new ExternalReleaseCheckpoint(
             target.Provider,
-            BrinoRexAppStoreTarget.Read(config, "platform") ?? target.Account.Platform switch
+            target.Account.Platform switch
             {
                 StorePlatform.AppleAppStore => "ios",
                 StorePlatform.GooglePlay => "android",

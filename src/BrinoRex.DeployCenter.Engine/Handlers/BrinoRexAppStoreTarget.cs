@@ -1,4 +1,3 @@
-using System.Text.Json;
 using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,15 +11,11 @@ namespace BrinoRex.DeployCenter.Engine.Handlers;
 /// </summary>
 internal sealed record BrinoRexAppStoreTarget(StoreAccount Account, StoreApp App, string Provider)
 {
-    public static string? Read(JsonElement config, string name) =>
-        config.ValueKind == JsonValueKind.Object && config.TryGetProperty(name, out var value) && value.ValueKind != JsonValueKind.Null
-            ? value.ToString() : null;
-
     public static async Task<BrinoRexAppStoreTarget> ResolveAsync(HandlerExecutionContext context, CancellationToken ct)
     {
         var config = context.Config;
-        var provider = Read(config, "store") ?? throw new InvalidOperationException("Step config needs 'store' (AppleAppStore, GooglePlay or MicrosoftStore).");
-        var identifier = Read(config, "applicationIdentifier") ?? throw new InvalidOperationException("Step config needs 'applicationIdentifier'.");
+        var provider = HandlerSettings.Required(config, "store", context.Step.HandlerType);
+        var identifier = HandlerSettings.Required(config, "applicationIdentifier", context.Step.HandlerType);
         var platform = provider.Trim().ToLowerInvariant() switch
         {
             "apple" or "appleappstore" => StorePlatform.AppleAppStore,

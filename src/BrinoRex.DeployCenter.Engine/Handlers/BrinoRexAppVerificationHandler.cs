@@ -16,11 +16,11 @@ public sealed class BrinoRexAppVerificationHandler : IDeploymentHandler
     {
         var config = context.Config;
         var target = await BrinoRexAppStoreTarget.ResolveAsync(context, ct);
-        var expectedText = BrinoRexAppStoreTarget.Read(config, "expectedState") ?? nameof(StoreReleaseState.ReadyForDistribution);
+        var expectedText = HandlerSettings.Text(config, "expectedState") ?? nameof(StoreReleaseState.ReadyForDistribution);
         if (!Enum.TryParse<StoreReleaseState>(expectedText, true, out var expected))
             throw new InvalidOperationException($"Unknown expectedState '{expectedText}'.");
-        var buildNumber = BrinoRexAppStoreTarget.Read(config, "buildNumber");
-        var version = BrinoRexAppStoreTarget.Read(config, "version");
+        var buildNumber = HandlerSettings.Text(config, "buildNumber");
+        var version = HandlerSettings.Text(config, "version");
         var releases = await context.Services.GetRequiredService<IStoreReleaseRepository>().GetByStoreAppAsync(target.App.Id, ct);
         var release = releases.FirstOrDefault(r =>
             (buildNumber is null || r.BuildNumber == buildNumber) && (version is null || r.Version == version));

@@ -5,8 +5,8 @@ using BrinoRex.DeployCenter.Domain;
 namespace BrinoRex.DeployCenter.Engine.Handlers;
 
 /// <summary>
-/// Base of the release strategies. They keep the pipeline's <see cref="DeploymentReleaseState"/> and so run only on the
-/// embedded runner. Whatever they deploy to, probe or switch is an HTTP endpoint from the step config; URLs may hold
+/// Base of the release strategies. They keep the pipeline's <see cref="DeploymentReleaseState"/>, so the scheduler gives
+/// them only to the embedded runner. Whatever they deploy to, probe or switch is an HTTP endpoint from the step config; URLs may hold
 /// <c>{slot}</c>, <c>{percent}</c> and <c>{executionId}</c>. Slots are config <c>slots</c> (default blue, green).
 /// Probes are retried <c>checkRetries</c> times (3), <c>checkIntervalSeconds</c> (2) apart.
 /// </summary>
@@ -25,8 +25,6 @@ public abstract class DeploymentStrategyHandlerBase(IDeploymentReleaseStateRepos
 
     public async Task<HandlerResult> ExecuteAsync(HandlerExecutionContext context, CancellationToken ct = default)
     {
-        if (!context.IsEmbeddedRunner)
-            return HandlerResult.Fail($"{Type} runs only on the embedded runner.");
         var state = await releaseStates.GetByPipelineAsync(context.Execution.PipelineId, ct);
         await context.LogAsync(state is null
             ? "No release yet."

@@ -6,8 +6,7 @@ namespace BrinoRex.DeployCenter.Engine.Handlers;
 
 /// <summary>
 /// <c>ftp.upload</c>: uploads a file or folder of the work directory (<c>source</c>) into <c>remoteDirectory</c> on an
-/// FTP server. Config: <c>host</c>, <c>port</c> (21), <c>username</c>, <c>password</c>, <c>remoteDirectory</c> ("/"),
-/// <c>createRemoteDirectory</c> (false: a missing directory fails the step), <c>ftps</c> (explicit TLS, false).
+/// FTP server. Config: <c>host</c>, <c>port</c> (21), <c>username</c>, <c>password</c>, <c>remoteDirectory</c> ("/", must exist).
 /// </summary>
 public sealed class FtpUploadHandler : IDeploymentHandler
 {
@@ -25,19 +24,12 @@ public sealed class FtpUploadHandler : IDeploymentHandler
 
         await using var client = new AsyncFtpClient(host, HandlerSettings.Text(config, "username") ?? "anonymous",
             HandlerSettings.Text(config, "password") ?? "", port);
-        if (HandlerSettings.Bool(config, "ftps", false))
-            client.Config.EncryptionMode = FtpEncryptionMode.Explicit;
         try
         {
             await client.Connect(ct);
             await context.LogAsync($"Connected to ftp://{host}:{port} as {client.Credentials.UserName}.", ct);
             if (!await client.DirectoryExists(remoteDirectory, ct))
-            {
-                if (!HandlerSettings.Bool(config, "createRemoteDirectory", false))
-                    return HandlerResult.Fail($"ftp.upload: remote directory '{remoteDirectory}' does not exist on {host}.");
-                await client.CreateDirectory(remoteDirectory, true, ct);
-                await context.LogAsync($"Created {remoteDirectory}.", ct);
-            }
+                return HandlerResult.Fail($"ftp.upload: remote directory '{remoteDirectory}' does not exist on {host}.");
             if (File.Exists(source))
             {
                 var remotePath = remoteDirectory.TrimEnd('/') + "/" + Path.GetFileName(source);

@@ -6,7 +6,7 @@ namespace BrinoRex.DeployCenter.Engine.Handlers;
 /// <c>git.checkout</c>: clones <c>repository</c> into <c>target</c> (work directory relative, default "source") at
 /// <c>branch</c> (a branch or tag; default: the execution's trigger ref, else the remote's default) and, when given,
 /// <c>commit</c> (default: the trigger's commit). <c>depth</c> makes a shallow clone; <c>username</c>/<c>password</c> are
-/// used for http(s) remotes. Uses the installed <c>git</c> (config <c>gitPath</c> to override).
+/// used for http(s) remotes. Uses the installed <c>git</c>.
 /// </summary>
 public sealed class GitCheckoutHandler : IDeploymentHandler
 {
@@ -15,11 +15,11 @@ public sealed class GitCheckoutHandler : IDeploymentHandler
     public async Task<HandlerResult> ExecuteAsync(HandlerExecutionContext context, CancellationToken ct = default)
     {
         var config = context.Config;
-        var repository = HandlerSettings.Text(config, "repository") ?? HandlerSettings.Required(config, "url", Type);
-        var branch = HandlerSettings.Text(config, "branch") ?? HandlerSettings.Text(config, "ref") ?? ShortRef(context.Execution.TriggerRef);
+        var repository = HandlerSettings.Required(config, "repository", Type);
+        var branch = HandlerSettings.Text(config, "branch") ?? ShortRef(context.Execution.TriggerRef);
         var commit = HandlerSettings.Text(config, "commit") ?? context.Execution.TriggerCommitSha;
         var target = HandlerSettings.LocalPath(context, HandlerSettings.Text(config, "target") ?? "source");
-        var git = HandlerSettings.Text(config, "gitPath") ?? "git";
+        const string git = "git";
         if (HandlerSettings.Text(config, "username") is { } user && Uri.TryCreate(repository, UriKind.Absolute, out var uri)
             && uri.Scheme is "http" or "https")
         {

@@ -5,9 +5,6 @@ namespace BrinoRex.DeployCenter.Engine.Handlers;
 /// <summary>Finds the step handler for a handler type.</summary>
 public interface IDeploymentHandlerRegistry
 {
-    /// <summary>Every registered handler type (without the built-in <c>manual.approval</c> gate).</summary>
-    IReadOnlyCollection<string> HandlerTypes { get; }
-
     /// <summary>The handler of <paramref name="handlerType"/>, created in <paramref name="services"/> (the step's scope); null when unknown.</summary>
     IDeploymentHandler? Resolve(IServiceProvider services, string handlerType);
 }

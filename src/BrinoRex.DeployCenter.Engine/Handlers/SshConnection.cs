@@ -9,7 +9,7 @@ namespace BrinoRex.DeployCenter.Engine.Handlers;
 
 /// <summary>
 /// SSH target of <c>ssh.exec</c> and <c>ssh.scp</c>: config <c>host</c>, <c>port</c> (22), <c>username</c> and either
-/// <c>password</c> or <c>privateKey</c> (PEM/OpenSSH text, e.g. a secret reference) with optional <c>passphrase</c>.
+/// <c>password</c> or <c>privateKey</c> (PEM/OpenSSH text, e.g. a secret reference).
 /// </summary>
 public static class SshConnection
 {
@@ -20,15 +20,12 @@ public static class SshConnection
         var methods = new List<AuthenticationMethod>();
         if (HandlerSettings.Text(config, "privateKey") is { } key)
             methods.Add(new PrivateKeyAuthenticationMethod(user,
-                new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(key.Replace("\\n", "\n"))), HandlerSettings.Text(config, "passphrase"))));
+                new PrivateKeyFile(new MemoryStream(Encoding.UTF8.GetBytes(key.Replace("\\n", "\n"))))));
         if (HandlerSettings.Text(config, "password") is { } password)
             methods.Add(new PasswordAuthenticationMethod(user, password));
         if (methods.Count == 0)
             throw new InvalidOperationException($"{handlerType}: config 'password' or 'privateKey' is required.");
-        return new ConnectionInfo(host, HandlerSettings.Int(config, "port", 22), user, [.. methods])
-        {
-            Timeout = TimeSpan.FromSeconds(HandlerSettings.Int(config, "connectTimeoutSeconds", 30)),
-        };
+        return new ConnectionInfo(host, HandlerSettings.Int(config, "port", 22), user, [.. methods]);
     }
 
     /// <summary>Connects, turning a refused login or connection into a clear error.</summary>

@@ -5,7 +5,7 @@ using ConnectionInfo = Renci.SshNet.ConnectionInfo;
 namespace BrinoRex.DeployCenter.Engine.Handlers;
 
 /// <summary>
-/// <c>ssh.exec</c>: runs <c>command</c> (or each of <c>commands</c>) on a host over SSH (target: <see cref="SshConnection"/>);
+/// <c>ssh.exec</c>: runs <c>command</c> (one or a list) on a host over SSH (target: <see cref="SshConnection"/>);
 /// output goes to the step log, a non-zero exit status fails the step.
 /// </summary>
 public sealed class SshExecHandler : IDeploymentHandler
@@ -15,7 +15,7 @@ public sealed class SshExecHandler : IDeploymentHandler
     public async Task<HandlerResult> ExecuteAsync(HandlerExecutionContext context, CancellationToken ct = default)
     {
         var config = context.Config;
-        var commands = HandlerSettings.List(config, "commands").Concat(HandlerSettings.List(config, "command")).ToList();
+        var commands = HandlerSettings.List(config, "command");
         if (commands.Count == 0)
             return HandlerResult.Fail("ssh.exec: config 'command' is required.");
         var info = SshConnection.Create(config, Type);

@@ -5,7 +5,7 @@ namespace BrinoRex.DeployCenter.Engine.Handlers;
 /// <summary>
 /// <c>svn.checkout</c>: checks out <c>url</c> at <c>revision</c> (default HEAD) into <c>target</c> (work directory
 /// relative, default "source"), or updates it when it is already a working copy. <c>username</c>/<c>password</c> are
-/// passed to svn without caching. Uses the installed <c>svn</c> (config <c>svnPath</c> to override).
+/// passed to svn without caching. Uses the installed <c>svn</c>.
 /// </summary>
 public sealed class SvnCheckoutHandler : IDeploymentHandler
 {
@@ -23,7 +23,7 @@ public sealed class SvnCheckoutHandler : IDeploymentHandler
 
         var update = Directory.Exists(Path.Combine(target, ".svn"));
         List<string> arguments = update ? ["update", .. common, target] : ["checkout", .. common, url, target];
-        var code = await HandlerSettings.RunProcessAsync(context, HandlerSettings.Text(config, "svnPath") ?? "svn", arguments, context.WorkDirectory, ct);
+        var code = await HandlerSettings.RunProcessAsync(context, "svn", arguments, context.WorkDirectory, ct);
         return code == 0
             ? HandlerResult.Ok()
             : HandlerResult.Fail($"svn.checkout: {(update ? "update" : "checkout")} of {url} at revision {revision} failed (svn exit code {code}); see the log.");

@@ -10,6 +10,5 @@ public enum DeploymentEventKind
     WaitingApproval,
     Down,
     Recovered,
-    StateRegressed,
     Timeout
 }

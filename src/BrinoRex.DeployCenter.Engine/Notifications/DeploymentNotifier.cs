@@ -21,7 +21,7 @@ public sealed class DeploymentNotifier(
     {
         try
         {
-            var pipeline = evt.PipelineId == Guid.Empty ? null : await pipelines.GetByIdAsync(evt.PipelineId, ct);
+            var pipeline = await pipelines.GetByIdAsync(evt.PipelineId, ct);
             if (pipeline is null) return;
             var eventName = evt.Kind.ToString();
             foreach (var channel in await channels.GetEnabledByProjectAsync(pipeline.ProjectId, ct))

@@ -37,7 +37,6 @@ public sealed class JobScheduler(
     /// <summary>Leases up to min(freeSlots, slots - active) ready jobs the runner may run.</summary>
     public async Task<IReadOnlyList<JobClaim>> ClaimWithinCapacityAsync(RunnerIdentity runner, int freeSlots, int slots, CancellationToken ct = default)
     {
-        if (!runner.IsEnabled) return [];
         // A job parked at an approval gate keeps its runner but holds no slot.
         var active = (await jobExecutions.GetActiveByRunnerAsync(runner.Id, ct)).Count(j => j.Status != JobExecutionStatus.WaitingApproval);
         var capacity = Math.Min(freeSlots, slots - active);

@@ -10,7 +10,6 @@ public sealed class EnvironmentSecretResolver(
     public async Task<IReadOnlyDictionary<string, string>> ResolveAsync(Guid environmentId, CancellationToken ct = default)
     {
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (environmentId == Guid.Empty) return values;
         foreach (var secret in await secrets.GetByEnvironmentAsync(environmentId, ct))
         {
             try { values[secret.Name] = cipher.Unprotect(secret.CipherText); }

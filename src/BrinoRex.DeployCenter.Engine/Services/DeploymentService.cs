@@ -84,8 +84,6 @@ public sealed class DeploymentService(
     public async Task<DeploymentExecution> RetryFromStepAsync(Guid executionId, int order, string triggeredBy, string? note = null, CancellationToken cancellationToken = default)
     {
         var source = await RequireFinishedAsync(executionId, cancellationToken);
-        if ((await pipelineJobs.GetByPipelineAsync(source.PipelineId, cancellationToken)).Count > 0)
-            throw new InvalidOperationException("Retry-from-step is only available for pipelines without a job graph.");
         if (!(await pipelineSteps.GetOrderedByPipelineAsync(source.PipelineId, cancellationToken)).Any(s => s.Order == order))
             throw new InvalidOperationException($"The pipeline has no step with order {order}.");
         var retry = NewRetry(source, triggeredBy, note ?? $"Retry of {source.Id} from step {order}.");

@@ -38,7 +38,7 @@ public sealed class GooglePlayConnector(IHttpClientFactory httpClientFactory, IC
         var (_, token) = await TokenAsync(credentials, ct);
         var client = CreateClient(httpClientFactory);
         var editId = await OpenEditAsync(client, token, app, ct);
-        var track = await SendAsync(client, HttpMethod.Get, Api($"{App(app)}/edits/{editId}/tracks/{Channel(app)}"), token, null, "Google Play track read", ct);
+        var track = await SendAsync(client, HttpMethod.Get, Api($"{App(app)}/edits/{editId}/tracks/{app.TestChannel}"), token, null, "Google Play track read", ct);
         await SendAsync(client, HttpMethod.Delete, Api($"{App(app)}/edits/{editId}"), token, null, "Google Play edit delete", ct);
         return (track?["releases"]?.AsArray() ?? []).SelectMany(release => ToReleases(release!)).ToList();
     }
@@ -53,13 +53,11 @@ public sealed class GooglePlayConnector(IHttpClientFactory httpClientFactory, IC
         var bundle = await SendAsync(client, HttpMethod.Post, Api($"upload/{App(app)}/edits/{editId}/bundles?uploadType=media"), token, file, "Google Play bundle upload", ct);
         var versionCode = bundle?["versionCode"]?.ToString() ?? throw new StoreConnectorException("Google Play returned no versionCode.");
         var release = new { name = version, versionCodes = new[] { versionCode }, status = "inProgress" };
-        await SendAsync(client, HttpMethod.Put, Api($"{App(app)}/edits/{editId}/tracks/{Channel(app)}"), token,
-            Json(new { track = Channel(app), releases = new[] { release } }), "Google Play track update", ct);
+        await SendAsync(client, HttpMethod.Put, Api($"{App(app)}/edits/{editId}/tracks/{app.TestChannel}"), token,
+            Json(new { track = app.TestChannel, releases = new[] { release } }), "Google Play track update", ct);
         await SendAsync(client, HttpMethod.Post, Api($"{App(app)}/edits/{editId}:commit"), token, null, "Google Play edit commit", ct);
         return ToReleases(JsonSerializer.SerializeToNode(release)!).Single();
     }
-
-    private static string Channel(StoreApp app) => StoreTestChannelPolicy.NormalizeOrThrow(StorePlatform.GooglePlay, app.TestChannel);
 
     private async Task<string> OpenEditAsync(HttpClient client, string token, StoreApp app, CancellationToken ct)
     {

@@ -18,13 +18,14 @@ public sealed class EmbeddedRunnerWorker(
     IServiceScopeFactory scopes,
     IRunnerRepository runners,
     JobScheduler scheduler,
-    EmbeddedRunnerOptions options,
     ILogger<EmbeddedRunnerWorker> logger) : BackgroundService
 {
-    public const string RunnerName = "embedded";
+    private const string RunnerName = "embedded";
+    private const int Slots = 4;
+    private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
     private readonly ConcurrentDictionary<Guid, Task> _running = new();
 
-    public static IReadOnlyDictionary<string, string> Capabilities { get; } = new Dictionary<string, string>
+    private static IReadOnlyDictionary<string, string> Capabilities { get; } = new Dictionary<string, string>
     {
         ["label:embedded"] = "true",
         [RunnerTransportSecurity.CapabilityKey] = "https",
@@ -34,15 +35,7 @@ public sealed class EmbeddedRunnerWorker(
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var runnerId = await EnsureRunnerAsync(stoppingToken);
-        var interval = TimeSpan.FromMilliseconds(Math.Max(50, options.PollIntervalMilliseconds));
-        while (!stoppingToken.IsCancellationRequested)
-        {
-            try { await PollOnceAsync(runnerId, stoppingToken); }
-            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
-            catch (Exception ex) { logger.LogError(ex, "Embedded runner poll failed."); }
-            try { await Task.Delay(interval, stoppingToken); }
-            catch (OperationCanceledException) { break; }
-        }
+        await PollingLoop.RunAsync(ct => PollOnceAsync(runnerId, ct), PollInterval, logger, "Embedded runner poll failed.", stoppingToken);
         await Task.WhenAll(_running.Values);
     }
 
@@ -61,7 +54,7 @@ public sealed class EmbeddedRunnerWorker(
                 Role = RunnerRole.Execution,
                 TokenHash = "embedded:" + Guid.NewGuid().ToString("N"),
                 CapabilitiesJson = capabilities,
-                Slots = Math.Max(1, options.Slots),
+                Slots = Slots,
                 RegisteredAt = now,
                 LastSeenAt = now
             };
@@ -70,7 +63,7 @@ public sealed class EmbeddedRunnerWorker(
         else
         {
             runner.CapabilitiesJson = capabilities;
-            runner.Slots = Math.Max(1, options.Slots);
+            runner.Slots = Slots;
             runner.LastSeenAt = now;
             await runners.UpdateAsync(runner, ct);
         }

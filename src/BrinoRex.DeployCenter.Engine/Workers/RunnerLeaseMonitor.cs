@@ -20,18 +20,8 @@ public sealed class RunnerLeaseMonitor(
 {
     private static readonly TimeSpan SweepInterval = TimeSpan.FromSeconds(5);
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        while (!stoppingToken.IsCancellationRequested)
-        {
-            try { await SweepAsync(stoppingToken); }
-            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
-            catch (Exception ex) { logger.LogError(ex, "Runner lease sweep failed."); }
-
-            try { await Task.Delay(SweepInterval, stoppingToken); }
-            catch (OperationCanceledException) { break; }
-        }
-    }
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) =>
+        PollingLoop.RunAsync(SweepAsync, SweepInterval, logger, "Runner lease sweep failed.", stoppingToken);
 
     internal async Task SweepAsync(CancellationToken ct)
     {

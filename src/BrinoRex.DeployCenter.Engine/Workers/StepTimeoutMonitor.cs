@@ -21,17 +21,8 @@ public sealed class StepTimeoutMonitor(
 {
     private static readonly TimeSpan SweepInterval = TimeSpan.FromSeconds(5);
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        while (!stoppingToken.IsCancellationRequested)
-        {
-            try { await SweepAsync(DateTimeOffset.UtcNow, stoppingToken); }
-            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
-            catch (Exception ex) { logger.LogError(ex, "Step timeout sweep failed."); }
-            try { await Task.Delay(SweepInterval, stoppingToken); }
-            catch (OperationCanceledException) { break; }
-        }
-    }
+    protected override Task ExecuteAsync(CancellationToken stoppingToken) =>
+        PollingLoop.RunAsync(ct => SweepAsync(DateTimeOffset.UtcNow, ct), SweepInterval, logger, "Step timeout sweep failed.", stoppingToken);
 
     /// <summary>Closes every running slice overdue at <paramref name="now"/>; returns how many.</summary>
     public async Task<int> SweepAsync(DateTimeOffset now, CancellationToken ct = default)

@@ -12,15 +12,10 @@ public sealed partial class RunnerProvisioningAssetStore(RunnerProvisioningOptio
 {
     private const string ExpiryMarker = ".expires";
 
-    private string Root => Path.Combine(
-        string.IsNullOrWhiteSpace(options.DataDirectory)
-            ? Path.Combine(Path.GetTempPath(), "deploycenter-provisioning")
-            : options.DataDirectory,
-        "assets");
+    private string Root => Path.Combine(options.DataDirectory, "assets");
 
     public RunnerProvisioningAssetLease Reserve(DateTimeOffset expiresAt)
     {
-        PruneExpired();
         var token = RunnerTokens.Generate();
         var directory = Directory.CreateDirectory(Path.Combine(Root, token));
         File.WriteAllText(
@@ -31,14 +26,7 @@ public sealed partial class RunnerProvisioningAssetStore(RunnerProvisioningOptio
 
     public void Add(string token, string fileName, Stream content)
     {
-        var directory = ActiveDirectory(token)
-            ?? throw new InvalidOperationException("The provisioning asset reservation is missing or expired.");
-        if (!SafeName().IsMatch(fileName) || fileName.Contains("..", StringComparison.Ordinal))
-        {
-            throw new InvalidOperationException($"'{fileName}' is not a valid provisioning asset name.");
-        }
-
-        using var file = File.Create(Path.Combine(directory, fileName));
+        using var file = File.Create(Path.Combine(Root, token, fileName));
         content.CopyTo(file);
     }
 
@@ -98,17 +86,6 @@ public sealed partial class RunnerProvisioningAssetStore(RunnerProvisioningOptio
 
         Revoke(token!);
         return null;
-    }
-
-    private void PruneExpired()
-    {
-        if (Directory.Exists(Root))
-        {
-            foreach (var directory in Directory.GetDirectories(Root))
-            {
-                ActiveDirectory(Path.GetFileName(directory));
-            }
-        }
     }
 
     [GeneratedRegex("^[A-Za-z0-9_-]{16,}$")]
