@@ -24,6 +24,7 @@ class State:
 
 class Handler(BaseHTTPRequestHandler):
     state: State = None
+    protocol_version = "HTTP/1.1"  # keep-alive, as the real server: a client never reuses a connection this side closed
 
     def log_message(self, *args):
         pass
@@ -49,13 +50,13 @@ class Handler(BaseHTTPRequestHandler):
     def handle_any(self, method):
         url = urlparse(self.path)
         match = HOOKS.match(url.path)
+        length = int(self.headers.get("Content-Length") or 0)
+        body = json.loads(self.rfile.read(length) or b"null") if length else None
         if not self.authorized():
             return self.reply(401, {"errors": [{"message": "Authentication failed."}]})
         if not match:
             return self.reply(404, {"errors": [{"message": "Not found."}]})
         key, slug, hook_id = match.group(1).upper(), match.group(2), match.group(3)
-        length = int(self.headers.get("Content-Length") or 0)
-        body = json.loads(self.rfile.read(length) or b"null") if length else None
         with self.state.lock:
             hooks = self.state.repos.get(f"{key}/{slug}")
             if hooks is None:
