@@ -39,6 +39,14 @@ public sealed class DeploymentJobExecutionRepository(IDbContextFactory<DeployCen
             .ToListAsync(ct);
     }
 
+    public async Task<IReadOnlyList<DeploymentJobExecution>> GetRunningAsync(CancellationToken ct = default)
+    {
+        await using var db = await factory.CreateDbContextAsync(ct);
+        return await db.DeploymentJobExecutions.AsNoTracking()
+            .Where(j => (j.Status == JobExecutionStatus.Assigned || j.Status == JobExecutionStatus.Running) && j.TimeoutMinutes != null)
+            .ToListAsync(ct);
+    }
+
     public async Task<IReadOnlyList<DeploymentJobExecution>> GetLeaseExpiredAsync(DateTimeOffset now, CancellationToken ct = default)
     {
         await using var db = await factory.CreateDbContextAsync(ct);

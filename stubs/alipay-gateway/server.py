@@ -65,6 +65,8 @@ def gateway(form):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive: a pooled client never reuses a connection this side closed
+
     def do_GET(self):
         url = urlsplit(self.path)
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
@@ -82,9 +84,9 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
 
     def do_POST(self):
+        body = self.rfile.read(int(self.headers.get("Content-Length", "0"))).decode()  # read before any reply
         if urlsplit(self.path).path != "/gateway.do":
             return self.reply(404, {"error": "not found"})
-        body = self.rfile.read(int(self.headers.get("Content-Length", "0"))).decode()
         self.reply(200, gateway({k: v[0] for k, v in parse_qs(body, keep_blank_values=True).items()}))
 
     def reply(self, status, payload):

@@ -25,6 +25,7 @@ class State:
 
 class Handler(BaseHTTPRequestHandler):
     state: State = None
+    protocol_version = "HTTP/1.1"  # keep-alive: a pooled client never reuses a connection this side closed
 
     def log_message(self, *args):
         pass
@@ -46,8 +47,9 @@ class Handler(BaseHTTPRequestHandler):
         return token[0] if token and token[1] > time.time() else None
 
     def do_POST(self):
+        raw = self.body()  # read before any reply
         if self.path == "/oauth/token":
-            form = {k: v[0] for k, v in parse_qs(self.body().decode()).items()}
+            form = {k: v[0] for k, v in parse_qs(raw.decode()).items()}
             client_id = form.get("client_id")
             if form.get("grant_type") != "client_credentials":
                 return self.reply(400, {"error": "unsupported_grant_type"})
@@ -62,7 +64,7 @@ class Handler(BaseHTTPRequestHandler):
             if client_id is None:
                 return self.reply(401, {"error": "invalid_token"})
             try:
-                message = json.loads(self.body())
+                message = json.loads(raw)
             except ValueError:
                 return self.reply(400, {"error": "invalid_json"})
             recipients = message.get("recipients") if isinstance(message, dict) else None

@@ -165,19 +165,46 @@ public class DeploymentTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
         await client.Post($"/api/deploy/{retry}/retry-failed-jobs", null, HttpStatusCode.BadRequest);
     }
 
+    /// <summary>Starts a run and sweeps the timeout monitor as if two minutes had passed; returns the finished run.</summary>
+    private async Task<JsonNode> RunPastTimeout(string pipelineId)
+    {
+        var id = await StartDeploy(client, pipelineId);
+        await WaitFor(client, id, "Running");
+        var monitor = app.Services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<StepTimeoutMonitor>().Single();
+        await Until(async () => await monitor.SweepAsync(DateTimeOffset.UtcNow.AddMinutes(2)) > 0, "the timeout sweep");
+        return await WaitFor(client, id);
+    }
+
     [Fact]
     public async Task StepTimeout_ClosesRunningStep_AndFailsTheRun()
     {
         var (_, _, pipelineId, stepIds) = await Pipeline(client, ("delay", "{\"seconds\":60}"));
         await client.Put($"/api/manage/pipelines/{pipelineId}/steps/{stepIds[0]}",
             new { order = 1, name = "slow", handlerType = "delay", handlerConfigJson = "{\"seconds\":60}", timeoutMinutes = 1 });
-        var id = await StartDeploy(client, pipelineId);
-        await WaitFor(client, id, "Running");
-        var monitor = app.Services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<StepTimeoutMonitor>().Single();
-        await Until(async () => await monitor.SweepAsync(DateTimeOffset.UtcNow.AddMinutes(2)) > 0, "the timeout sweep");
-        var details = await WaitFor(client, id);
+        var details = await RunPastTimeout(pipelineId);
         Assert.Equal("Failed", Status(details));
         Assert.Contains("timed out after 1 minute", (string)details["steps"]![0]!["log"]!);
+    }
+
+    [Fact]
+    public async Task JobTimeout_FailsTheJob_SkipsDependents()
+    {
+        var (_, _, pipelineId, stepIds) = await Pipeline(client, "{}",
+            ("slow", [], [], [("delay", "{\"seconds\":60}")]), ("after", ["slow"], [], [("mock", "{}")]));
+        await client.Put($"/api/manage/pipelines/{pipelineId}/graph", new
+        {
+            jobs = new object[]
+            {
+                new { key = "slow", name = "slow", order = 1, dependsOn = Array.Empty<string>(), timeoutMinutes = 1 },
+                new { key = "after", name = "after", order = 2, dependsOn = new[] { "slow" } },
+            },
+            stepAssignments = new Dictionary<string, string> { [stepIds[0]] = "slow", [stepIds[1]] = "after" },
+        });
+        var details = await RunPastTimeout(pipelineId);
+        Assert.Equal("Failed", Status(details));
+        var jobs = details["jobs"]!.AsArray().ToDictionary(j => (string)j!["jobKey"]!);
+        Assert.Equal(("Failed", "Skipped"), ((string)jobs["slow"]!["status"]!, (string)jobs["after"]!["status"]!));
+        Assert.Equal("Job 'slow' timed out after 1 minute(s).", (string)jobs["slow"]!["error"]!);
     }
 
     [Fact]

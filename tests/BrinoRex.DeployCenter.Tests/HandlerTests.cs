@@ -158,8 +158,9 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         Assert.Contains("hi from container", log);
         Assert.Contains("alpine:3", File.ReadAllText(Path.Combine(temp, "docker-state", "runs")));
 
-        (status, _, var error) = await Run(("docker.run", new { dockerPath = docker, image = "alpine:3", command = new[] { "sh", "-c", "exit 4" } }));
-        Assert.Equal(("Failed", "docker.run: container alpine:3 exited with code 4."), (status, error));
+        // A string command is split into its words (ls exits 2; the unsplit line would be exit 127).
+        (status, _, var error) = await Run(("docker.run", new { dockerPath = docker, image = "alpine:3", command = "ls /no-such-dir" }));
+        Assert.Equal(("Failed", "docker.run: container alpine:3 exited with code 2."), (status, error));
     }
 
     // ---- release strategies ----

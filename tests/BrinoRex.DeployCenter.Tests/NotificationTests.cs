@@ -145,6 +145,25 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     }
 
     [Fact]
+    public async Task Job20_RejectedAndCancelledRunsNotifyTheirEnding()
+    {
+        using var target = new Listener();
+        var (projectId, _, pipelineId, _) = await Pipeline(client, ("manual.approval", "{}"), ("mock", "{}"));
+        await Channel(projectId, "Webhook", new { url = target.Url("/end") }, null, "WaitingApproval", "Failed", "Cancelled", "Succeeded");
+        var rejected = await StartDeploy(client, pipelineId);
+        await WaitFor(client, rejected, "WaitingForApproval");
+        await client.Post($"/api/deploy/{rejected}/reject", new { comment = "no" });
+        var cancelled = await StartDeploy(client, pipelineId);
+        await WaitFor(client, cancelled, "WaitingForApproval");
+        await client.Post($"/api/deploy/{cancelled}/cancel");
+
+        string[] Events(string id) => target.Bodies("/end").Where(b => (string)b["sourceId"]! == id).Select(b => (string)b["event"]!).ToArray();
+        await Until(() => Task.FromResult(Events(rejected).Length == 2 && Events(cancelled).Length == 2), "the ending notifications");
+        Assert.Equal(["WaitingApproval", "Failed"], Events(rejected));
+        Assert.Equal(["WaitingApproval", "Cancelled"], Events(cancelled));
+    }
+
+    [Fact]
     public async Task Job20_EmailAndInboxChannelsDeliverAndReturnReceipts()
     {
         using var smtp = new SmtpSink();

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Formats.Tar;
-using System.IO.Compression;
 using System.Net;
 using System.Text.Json.Nodes;
 
@@ -193,34 +191,13 @@ public sealed class ProvisioningTests
         return Process.Start(info)!;
     }
 
-    /// <summary>The runner program is not in this repository: the package step takes plain bundle files.</summary>
+    /// <summary>The runner program is not in this repository: its packages come from the stand-in, as for a user (src/runner-bundles).</summary>
     private static void EnsureRunnerBundles()
     {
-        var directory = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "runner-bundles")).FullName;
-        var tarPath = Path.Combine(directory, "linux-arm64.tar.gz");
-        if (!File.Exists(tarPath))
-        {
-            var temporary = tarPath + Guid.NewGuid().ToString("N");
-            using (var gzip = new GZipStream(File.Create(temporary), CompressionLevel.Fastest))
-            using (var tar = new TarWriter(gzip))
-            {
-                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "README") { DataStream = new MemoryStream("runner bundle"u8.ToArray()) });
-            }
-
-            File.Move(temporary, tarPath, overwrite: true);
-        }
-
-        var zipPath = Path.Combine(directory, "win-arm64.zip");
-        if (!File.Exists(zipPath))
-        {
-            var temporary = zipPath + Guid.NewGuid().ToString("N");
-            using (var zip = ZipFile.Open(temporary, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(zip.CreateEntry("README").Open()))
-            {
-                writer.Write("runner bundle");
-            }
-
-            File.Move(temporary, zipPath, overwrite: true);
-        }
+        var info = new ProcessStartInfo("python3") { UseShellExecute = false };
+        info.ArgumentList.Add(Path.Combine(DeployCenterApp.RepositoryRoot, "stubs", "runner-bundles", "make-bundles.py"));
+        using var process = Process.Start(info)!;
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
     }
 }

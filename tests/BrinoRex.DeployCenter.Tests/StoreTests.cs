@@ -91,6 +91,18 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         return id;
     }
 
+    /// <summary>A Microsoft account whose client the stand-in knows, and an app on both sides.</summary>
+    private async Task<(string Account, JsonNode App)> MicrosoftApp(params string[] projectIds)
+    {
+        var microsoft = await Account("MicrosoftStore", projectIds);
+        var (tenant, clientId, secret) = (Unique("tenant"), Unique("client"), Unique("secret"));
+        await stub.Post($"{stores.Microsoft}/_stub/clients", new { tenantId = tenant, clientId, clientSecret = secret });
+        await client.Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = tenant, microsoftClientId = clientId, microsoftClientSecret = secret });
+        var msApp = await client.Post($"/api/admin/stores/accounts/{microsoft}/apps", new { externalAppId = Unique("9N"), displayName = "Desk", projectId = projectIds.FirstOrDefault() });
+        await stub.Post($"{stores.Microsoft}/_stub/apps", new { id = (string)msApp["externalAppId"]!, primaryName = "Desk" });
+        return (microsoft, msApp);
+    }
+
     private async Task<JsonNode> RunJob(string accountId, string type, string? storeAppId = null)
     {
         var job = await client.Post($"/api/admin/stores/accounts/{accountId}/jobs", new { type, storeAppId });
@@ -165,12 +177,7 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var app = (await client.Get($"/api/admin/stores/accounts/{apple}/apps")).AsArray().Single(a => (string)a!["externalAppId"]! == appId)!;
         Assert.Equal("Weather", (string)app["displayName"]!);
 
-        var microsoft = await Account("MicrosoftStore");
-        var (tenant, clientId, secret) = (Unique("tenant"), Unique("client"), Unique("secret"));
-        await stub.Post($"{stores.Microsoft}/_stub/clients", new { tenantId = tenant, clientId, clientSecret = secret });
-        await client.Put($"/api/admin/stores/accounts/{microsoft}/credentials", new { microsoftTenantId = tenant, microsoftClientId = clientId, microsoftClientSecret = secret });
-        var msApp = await client.Post($"/api/admin/stores/accounts/{microsoft}/apps", new { externalAppId = Unique("9N"), displayName = "Desk" });
-        await stub.Post($"{stores.Microsoft}/_stub/apps", new { id = (string)msApp["externalAppId"]!, primaryName = "Desk" });
+        var (microsoft, msApp) = await MicrosoftApp();
         Assert.Equal("Succeeded", (string)(await RunJob(microsoft, "TestConnection"))["status"]!);
         Assert.Equal("Succeeded", (string)(await RunJob(microsoft, "SyncReleaseStatus", (string)msApp["id"]!))["status"]!);
         Assert.Empty((await client.Get($"/api/admin/stores/apps/{msApp["id"]}/releases")).AsArray());
@@ -207,6 +214,26 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         var after = (await client.Get($"/api/admin/stores/apps/{app["id"]}/releases")).AsArray().Single()!;
         Assert.Equal("ReadyForDistribution", (string)after["state"]!);
         Assert.Equal("inProgress", (string)after["rawStatus"]!);
+
+        // Rule: without version or build, verify checks the release created last, though a store re-read lists it first.
+        var (microsoft, msApp) = await MicrosoftApp(project.ProjectId);
+        var latest = new { store = "MicrosoftStore", applicationIdentifier = (string)msApp["externalAppId"]! };
+        async Task<string> Publish(string version, string buildNumber)
+        {
+            Assert.StartsWith("Succeeded", await Deploy(project, "brinorex.app.publish", new { latest.store, latest.applicationIdentifier, package = file, version, buildNumber }));
+            return (string)(await client.Get($"/api/admin/stores/apps/{msApp["id"]}/releases")).AsArray().Single(r => (string?)r!["buildNumber"] == buildNumber)!["externalReleaseId"]!;
+        }
+        async Task<string> Settle(string submission)
+        {
+            await stub.Post($"{stores.Microsoft}/_stub/submissions/{submission}", new { status = "Published" });
+            Assert.Equal("Succeeded", (string)(await RunJob(microsoft, "SyncReleaseStatus", (string)msApp["id"]!))["status"]!);
+            return await Deploy(project, "brinorex.app.verify", latest);
+        }
+        Assert.StartsWith("Succeeded", await Settle(await Publish("6.0.0", "60")));
+        var newer = await Publish("6.1.0", "61");
+        Assert.Equal("Succeeded", (string)(await RunJob(microsoft, "SyncReleaseStatus", (string)msApp["id"]!))["status"]!);
+        Assert.StartsWith("Failed", await Deploy(project, "brinorex.app.verify", latest));
+        Assert.StartsWith("Succeeded", await Settle(newer));
     }
 
     [Fact]

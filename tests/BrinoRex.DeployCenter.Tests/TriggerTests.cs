@@ -77,6 +77,30 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     }
 
     [Fact]
+    public async Task Rule_DisabledPipelineStartsNoRun_ManualOrWebhook()
+    {
+        var (_, envId, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
+        var (_, hook) = await WebhookTrigger(pipelineId, new { secret = "hook-secret" });
+        async Task<JsonNode> Push(string sha)
+        {
+            var body = GitHubPush("refs/heads/main", sha);
+            return await Accepted(await Deliver(hook, body, ("X-GitHub-Event", "push"), ("X-Hub-Signature-256", "sha256=" + Hmac("hook-secret", body))));
+        }
+        Task<JsonNode> SetEnabled(bool isEnabled) =>
+            client.Put($"/api/manage/pipelines/{pipelineId}", new { name = "Web", key = Unique("pl"), targetEnvironmentId = envId, isEnabled });
+
+        await SetEnabled(false);
+        Assert.Contains("disabled", (string)(await client.Post("/api/deploy", new { pipelineId }, HttpStatusCode.BadRequest))["message"]!);
+        Assert.True((bool)(await Push("aaa1"))["skipped"]!);
+        Assert.Empty(await Runs(pipelineId));
+
+        await SetEnabled(true);
+        Assert.False((bool)(await Push("aaa2"))["skipped"]!);
+        await StartDeploy(client, pipelineId);
+        Assert.Equal(2, (await Runs(pipelineId)).Count);
+    }
+
+    [Fact]
     public async Task Job18_DueScheduleStartsRunAndMovesNextDueAt()
     {
         var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));

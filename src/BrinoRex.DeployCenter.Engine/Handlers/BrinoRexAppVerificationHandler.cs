@@ -22,7 +22,8 @@ public sealed class BrinoRexAppVerificationHandler : IDeploymentHandler
         var buildNumber = HandlerSettings.Text(config, "buildNumber");
         var version = HandlerSettings.Text(config, "version");
         var releases = await context.Services.GetRequiredService<IStoreReleaseRepository>().GetByStoreAppAsync(target.App.Id, ct);
-        var release = releases.FirstOrDefault(r =>
+        // "Latest" is the release created last for the app (store re-reads restamp UpdatedAt on all of them).
+        var release = releases.OrderByDescending(r => r.CreatedAt).FirstOrDefault(r =>
             (buildNumber is null || r.BuildNumber == buildNumber) && (version is null || r.Version == version));
         if (release is null)
             return HandlerResult.Fail($"No release of {target.App.ExternalAppId} matches (version {version ?? "any"}, build {buildNumber ?? "any"}).");

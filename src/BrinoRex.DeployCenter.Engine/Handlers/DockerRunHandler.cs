@@ -26,7 +26,9 @@ public sealed class DockerRunHandler(IConfiguration configuration) : IDeployment
         if (HandlerSettings.Text(config, "name") is { } name) arguments.AddRange(["--name", name]);
         foreach (var (key, value) in HandlerSettings.Map(config, "env")) arguments.AddRange(["-e", $"{key}={value}"]);
         arguments.Add(image);
-        arguments.AddRange(HandlerSettings.List(config, "command"));
+        // A string command is split into its words; an array is passed as it is.
+        arguments.AddRange(HandlerSettings.Text(config, "command") is { } line
+            ? line.Split(' ', StringSplitOptions.RemoveEmptyEntries) : HandlerSettings.List(config, "command"));
         var code = await HandlerSettings.RunProcessAsync(context, docker, arguments, context.WorkDirectory, ct);
         if (code != 0)
             return HandlerResult.Fail($"docker.run: container {image} exited with code {code}.");

@@ -144,6 +144,8 @@ public sealed class DeploymentService(
 
     private async Task<DeploymentExecution> StartAsync(DeploymentExecution execution, IReadOnlyList<DeploymentJobExecution> jobs, CancellationToken ct)
     {
+        if (await pipelines.GetByIdAsync(execution.PipelineId, ct) is { IsEnabled: false } disabled)
+            throw new InvalidOperationException($"Pipeline '{disabled.Name}' is disabled.");
         await executions.AddAsync(execution, ct);
         await jobExecutions.AddRangeAsync(jobs, ct);
         await scheduler.RunMaintenanceAsync(execution.Id, ct);

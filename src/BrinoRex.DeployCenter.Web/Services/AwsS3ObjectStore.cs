@@ -76,8 +76,8 @@ public sealed class AwsS3ObjectStore : IObjectStore, IDisposable
             response = await _client.ListObjectsV2Async(request, ct);
             foreach (var obj in response.S3Objects ?? new List<S3Object>())
             {
-                // The timestamp is treated as UTC.
-                var lastModified = new DateTimeOffset(DateTime.SpecifyKind(obj.LastModified, DateTimeKind.Utc));
+                // The SDK gives the timestamp in local time; it is converted to UTC.
+                var lastModified = new DateTimeOffset(obj.LastModified.ToUniversalTime());
                 results.Add(new ObjectEntry(obj.Key, obj.Size, lastModified));
             }
             request.ContinuationToken = response.NextContinuationToken;

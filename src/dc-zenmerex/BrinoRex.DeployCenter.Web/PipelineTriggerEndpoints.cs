@@ -401,10 +401,10 @@ public static class PipelineTriggerEndpoints
                     IdempotencyKey: idempotencyKey,
                     SignatureVerified: signatureVerified), ct);
         }
-        catch (ReleaseTagTriggerPolicyException)
+        catch (Exception ex) when (ex is ReleaseTagTriggerPolicyException or InvalidOperationException)
         {
             trigger.LastFiredAt = now;
-            trigger.LastError = "Webhook was rejected by the release-tag policy.";
+            trigger.LastError = ex is ReleaseTagTriggerPolicyException ? "Webhook was rejected by the release-tag policy." : ex.Message;
             trigger.UpdatedAt = now;
             await triggers.UpdateAsync(trigger, ct);
             return TypedResults.Accepted<WebhookAcceptedDto>((string?)null, new WebhookAcceptedDto(null, Skipped: true));

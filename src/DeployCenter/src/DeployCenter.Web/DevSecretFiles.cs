@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace BrinoRex.DeployCenter.Web;
 
-/// <summary>Central dev secret file under <c>DeployCenter/.dev/auth-secrets.json</c> (outside tool-generated <c>src/DeployCenter.Web/.dev/</c>).</summary>
+/// <summary>Central dev secret file under the repository's <c>.dev/auth-secrets.json</c> (outside tool-generated <c>src/.dev/</c>).</summary>
 public static class DevSecretFiles
 {
     public const string RelativePath = ".dev/auth-secrets.json";
@@ -12,7 +12,7 @@ public static class DevSecretFiles
 
     public static string GetAbsolutePath(IWebHostEnvironment env)
     {
-        var deployCenterDirectory = Path.GetFullPath(Path.Combine(env.ContentRootPath, "..", ".."));
+        var deployCenterDirectory = Path.GetFullPath(Path.Combine(env.ContentRootPath, ".."));
         return Path.Combine(deployCenterDirectory, RelativePath.Replace('/', Path.DirectorySeparatorChar));
     }
 

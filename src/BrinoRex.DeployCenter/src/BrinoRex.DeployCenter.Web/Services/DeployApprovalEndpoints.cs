@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http.HttpResults;
 using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
+using BrinoRex.DeployCenter.Engine.Notifications;
 using BrinoRex.DeployCenter.Engine.Scheduling;
 
 namespace BrinoRex.DeployCenter.Web;
@@ -16,8 +17,8 @@ public static class DeployApprovalEndpoints
             await ResolveApprovalAsync(executionId, approve: true, request, ActorOf(context), executions, stepExecutions, jobExecutions, ct))
             .RequireAuthorization("DeveloperOrAdmin");
 
-        app.MapPost("/api/deploy/{executionId:guid}/reject", async (Guid executionId, ApprovalRequest request, HttpContext context, IDeploymentExecutionRepository executions, IDeploymentStepExecutionRepository stepExecutions, IDeploymentJobExecutionRepository jobExecutions, CancellationToken ct) =>
-            await ResolveApprovalAsync(executionId, approve: false, request, ActorOf(context), executions, stepExecutions, jobExecutions, ct))
+        app.MapPost("/api/deploy/{executionId:guid}/reject", async (Guid executionId, ApprovalRequest request, HttpContext context, IDeploymentExecutionRepository executions, IDeploymentStepExecutionRepository stepExecutions, IDeploymentJobExecutionRepository jobExecutions, JobScheduler scheduler, CancellationToken ct) =>
+            await ResolveApprovalAsync(executionId, approve: false, request, ActorOf(context), executions, stepExecutions, jobExecutions, ct, scheduler))
             .RequireAuthorization("DeveloperOrAdmin");
         return app;
     }
@@ -28,7 +29,7 @@ public static class DeployApprovalEndpoints
     internal static async Task<Results<Ok<ApprovalResultDto>, NotFound, BadRequest<ApiMessage>>> ResolveApprovalAsync(
         Guid executionId, bool approve, ApprovalRequest request, string actor,
         IDeploymentExecutionRepository executions, IDeploymentStepExecutionRepository stepExecutions,
-        IDeploymentJobExecutionRepository? jobExecutions = null, CancellationToken ct = default)
+        IDeploymentJobExecutionRepository? jobExecutions = null, CancellationToken ct = default, JobScheduler? scheduler = null)
     {
         var execution = await executions.GetByIdAsync(executionId, ct);
         if (execution is null) return TypedResults.NotFound();
@@ -124,6 +125,11 @@ public static class DeployApprovalEndpoints
                 execution.FinishedAt = now;
                 await executions.UpdateAsync(execution, ct);
             }
+            // A run ended by the rejection sends its event here; maintenance leaves finished runs alone.
+            if (JobScheduler.IsTerminal(execution.Status))
+                scheduler?.Notify(new DeploymentEvent(execution.Id, execution.PipelineId,
+                    execution.Status == DeploymentStatus.Cancelled ? DeploymentEventKind.Cancelled : DeploymentEventKind.Failed,
+                    execution.TriggeredBy, $"Rejected by {actor}.", now));
         }
 
         return TypedResults.Ok(new ApprovalResultDto(execution.Id, execution.Status.ToString(), actor, now));
