@@ -11,7 +11,7 @@ public interface IDeploymentJobExecutionRepository
     /// <summary>Jobs that may be claimed: Pending or Queued, of executions not cancelled.</summary>
     Task<IReadOnlyList<DeploymentJobExecution>> GetClaimCandidatesAsync(CancellationToken ct = default);
     /// <summary>Assigned/Running jobs that have a TimeoutMinutes.</summary>
-    Task<IReadOnlyList<DeploymentJobExecution>> GetRunningAsync(CancellationToken ct = default);
+    Task<IReadOnlyList<DeploymentJobExecution>> GetRunningWithTimeoutAsync(CancellationToken ct = default);
     /// <summary>Assigned/Running jobs whose lease ended before <paramref name="now"/>.</summary>
     Task<IReadOnlyList<DeploymentJobExecution>> GetLeaseExpiredAsync(DateTimeOffset now, CancellationToken ct = default);
     /// <summary>Atomically releases a still-expired lease held by the runner: re-queue (Pending, no runner) or fail.</summary>

@@ -39,7 +39,7 @@ public sealed class DeploymentJobExecutionRepository(IDbContextFactory<DeployCen
             .ToListAsync(ct);
     }
 
-    public async Task<IReadOnlyList<DeploymentJobExecution>> GetRunningAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<DeploymentJobExecution>> GetRunningWithTimeoutAsync(CancellationToken ct = default)
     {
         await using var db = await factory.CreateDbContextAsync(ct);
         return await db.DeploymentJobExecutions.AsNoTracking()

@@ -41,13 +41,18 @@ public class StartupTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         using var seeded = new DeployCenterApp(new() { ["DeployCenter:SeedData"] = "true" });
         seeded.CreateClient();
         var projects = seeded.Services.GetRequiredService<IProjectRepository>();
+        var pipelines = seeded.Services.GetRequiredService<IPipelineRepository>();
+        var steps = seeded.Services.GetRequiredService<IPipelineStepRepository>();
         Project? sample = null;
-        await Until(async () => (sample = await projects.GetByKeyAsync("sample")) is not null, "the sample project");
+        Pipeline? pipeline = null;
+        // The seed writes project, environment, pipeline, then its step: wait for the last write.
+        await Until(async () => (sample = await projects.GetByKeyAsync("sample")) is not null
+            && (pipeline = (await pipelines.GetByProjectAsync(sample.Id)).SingleOrDefault()) is not null
+            && (await steps.GetByPipelineAsync(pipeline.Id)).Count > 0, "the sample project");
 
         var environment = Assert.Single(await seeded.Services.GetRequiredService<IProjectEnvironmentRepository>().GetByProjectAsync(sample!.Id));
-        var pipeline = Assert.Single(await seeded.Services.GetRequiredService<IPipelineRepository>().GetByProjectAsync(sample.Id));
-        Assert.Equal(environment.Id, pipeline.TargetEnvironmentId);
-        Assert.Equal("mock", Assert.Single(await seeded.Services.GetRequiredService<IPipelineStepRepository>().GetByPipelineAsync(pipeline.Id)).HandlerType);
+        Assert.Equal(environment.Id, pipeline!.TargetEnvironmentId);
+        Assert.Equal("mock", Assert.Single(await steps.GetByPipelineAsync(pipeline.Id)).HandlerType);
     }
 
     [Fact]

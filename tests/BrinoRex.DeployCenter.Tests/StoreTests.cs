@@ -215,7 +215,7 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
         Assert.Equal("ReadyForDistribution", (string)after["state"]!);
         Assert.Equal("inProgress", (string)after["rawStatus"]!);
 
-        // Rule: without version or build, verify checks the release created last, though a store re-read lists it first.
+        // Rule: without version or build, verify checks the release created last, though a store re-read stamps the older one last.
         var (microsoft, msApp) = await MicrosoftApp(project.ProjectId);
         var latest = new { store = "MicrosoftStore", applicationIdentifier = (string)msApp["externalAppId"]! };
         async Task<string> Publish(string version, string buildNumber)

@@ -43,7 +43,7 @@ public sealed class StepTimeoutMonitor(
             await NotifyTimeoutAsync(slice.DeploymentExecutionId, $"Step '{step.Name}' timed out after {step.TimeoutMinutes} minute(s).", now, ct);
         }
 
-        foreach (var job in await jobExecutions.GetRunningAsync(ct))
+        foreach (var job in await jobExecutions.GetRunningWithTimeoutAsync(ct))
         {
             if (job.StartedAt is not { } startedAt || job.TimeoutMinutes is not > 0
                 || now - startedAt < TimeSpan.FromMinutes(job.TimeoutMinutes.Value)) continue;
