@@ -158,7 +158,7 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         await client.Post($"/api/deploy/{cancelled}/cancel");
 
         string[] Events(string id) => target.Bodies("/end").Where(b => (string)b["sourceId"]! == id).Select(b => (string)b["event"]!).ToArray();
-        await Until(() => Task.FromResult(Events(rejected).Length == 2 && Events(cancelled).Length == 2), "the ending notifications");
+        await Until(() => Task.FromResult(Events(rejected).Length >= 2 && Events(cancelled).Length >= 2), "the ending notifications");
         Assert.Equal(["WaitingApproval", "Failed"], Events(rejected));
         Assert.Equal(["WaitingApproval", "Cancelled"], Events(cancelled));
     }
