@@ -51,17 +51,28 @@ public sealed class StepTemplateRepository(IDbContextFactory<DeployCenterDbConte
         return await db.StepTemplateVersions.AsNoTracking().Where(v => v.TemplateId == templateId).OrderByDescending(v => v.Version).FirstOrDefaultAsync(ct);
     }
 
-    /// <summary>Saves the draft as version latest + 1 (Id and CreatedAt filled in when missing) and returns it.</summary>
+    /// <summary>Saves the draft as version latest + 1 (Id and CreatedAt filled in when missing) and returns it.
+    /// One add at a time, so two concurrent adds never read the same latest version.</summary>
     public async Task<StepTemplateVersion> AddVersionAsync(Guid templateId, StepTemplateVersion versionDraft, CancellationToken ct = default)
     {
-        await using var db = await factory.CreateDbContextAsync(ct);
-        var latest = await db.StepTemplateVersions.Where(v => v.TemplateId == templateId).MaxAsync(v => (int?)v.Version, ct);
-        versionDraft.TemplateId = templateId;
-        versionDraft.Version = (latest ?? 0) + 1;
-        if (versionDraft.Id == Guid.Empty) versionDraft.Id = Guid.NewGuid();
-        if (versionDraft.CreatedAt == default) versionDraft.CreatedAt = DateTimeOffset.UtcNow;
-        db.StepTemplateVersions.Add(versionDraft);
-        await db.SaveChangesAsync(ct);
-        return versionDraft;
+        await addVersionGate.WaitAsync(ct);
+        try
+        {
+            await using var db = await factory.CreateDbContextAsync(ct);
+            var latest = await db.StepTemplateVersions.Where(v => v.TemplateId == templateId).MaxAsync(v => (int?)v.Version, ct);
+            versionDraft.TemplateId = templateId;
+            versionDraft.Version = (latest ?? 0) + 1;
+            if (versionDraft.Id == Guid.Empty) versionDraft.Id = Guid.NewGuid();
+            if (versionDraft.CreatedAt == default) versionDraft.CreatedAt = DateTimeOffset.UtcNow;
+            db.StepTemplateVersions.Add(versionDraft);
+            await db.SaveChangesAsync(ct);
+            return versionDraft;
+        }
+        finally
+        {
+            addVersionGate.Release();
+        }
     }
+
+    private readonly SemaphoreSlim addVersionGate = new(1, 1);
 }

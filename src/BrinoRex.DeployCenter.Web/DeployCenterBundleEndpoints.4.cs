@@ -19,7 +19,7 @@ public static partial class DeployCenterBundleEndpoints
 {
     private const string BundleSchema = "brinorex.deploycenter/bundle/v1";
 
-    /// <summary>Export beside the other project routes; import takes the project from the bundle and asks for Admin itself when it carries stores, runners or provisioning.</summary>
+    /// <summary>Export beside the other project routes; import takes the project from the bundle and asks for Admin itself when it carries stores, runners or provisioning, or overwrites another project's monitor.</summary>
     public static IEndpointRouteBuilder MapDeployCenterBundleEndpoints(this IEndpointRouteBuilder app)
     {
         var group = app.MapGroup("/api/manage").RequireAuthorization("DeveloperOrAdmin");

@@ -258,6 +258,11 @@ public static partial class DeployCenterBundleEndpoints
         foreach (var source in request.Bundle.Monitors)
         {
             var monitor = await db.ServiceMonitors.FirstOrDefaultAsync(item => item.Name == source.Name, ct);
+            // Overwriting a monitor that belongs to another project asks for Admin, like the other global objects.
+            if (monitor is not null && httpContext is not null
+                && !ReferencesProjectMonitor(ParseObject(monitor.ProbesJson), pipelineByKey.Values.Select(pipeline => pipeline.Id).ToHashSet(), new HashSet<string>())
+                && !await IsAdministratorAsync(httpContext).ConfigureAwait(false))
+                return TypedResults.Forbid();
             if (monitor is null)
             {
                 monitor = new ServiceMonitor { Id = Guid.NewGuid(), Name = source.Name, CreatedAt = DateTimeOffset.UtcNow };

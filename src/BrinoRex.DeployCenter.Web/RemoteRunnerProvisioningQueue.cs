@@ -110,10 +110,17 @@ public sealed class RemoteRunnerProvisioningQueue : IRemoteRunnerProvisioningQue
                 return null;
             }
 
-            if (pending.Claimed || pending.Completing)
+            lock (pending)
             {
-                throw new InvalidOperationException(
-                    "The remote provisioner has already claimed the interrupted operation. Wait for it to complete or expire before retrying.");
+                if (pending.Claimed || pending.Completing)
+                {
+                    throw new InvalidOperationException(
+                        "The remote provisioner has already claimed the interrupted operation. Wait for it to complete or expire before retrying.");
+                }
+
+                // Ends the waiting execute call; a later claim sees the completed lease and skips it.
+                pending.Completion.TrySetException(new OperationCanceledException(
+                    "The remote provisioning lease was abandoned after recovery confirmation."));
             }
 
             if (memoryLeases.TryRemove(operationId, out var removed))
@@ -326,7 +333,7 @@ public sealed class RemoteRunnerProvisioningQueue : IRemoteRunnerProvisioningQue
             {
                 return await pending.Completion.Task.WaitAsync(timeoutCts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested && !ct.IsCancellationRequested)
             {
                 throw new TimeoutException(
                     "The remote provisioner did not complete the VM setup before its lease expired. The generated registration tokens were revoked.");

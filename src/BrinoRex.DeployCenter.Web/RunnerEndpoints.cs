@@ -632,7 +632,8 @@ public static class RunnerEndpoints
 
         // Authorization: only declared inputs are handed out, nothing else's files.
         var declared = JobGraphJson.ParseArtifactInputs(job.ArtifactInputsJson);
-        if (!declared.Any(i => string.Equals(i.FromJob, fromJobKey, StringComparison.Ordinal)))
+        if (!declared.Any(i => string.Equals(i.FromJob, fromJobKey, StringComparison.Ordinal)
+                && (string.IsNullOrWhiteSpace(i.Name) || i.Name == "*" || string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase))))
             return TypedResults.NotFound();
 
         var executionId = await resolver.ResolveExecutionForJobAsync(

@@ -71,6 +71,8 @@ internal static class YamlJsonBridge
             return new YamlScalarNode(l.ToString(CultureInfo.InvariantCulture)) { Style = ScalarStyle.Plain };
         if (val.TryGetValue<double>(out var d))
             return new YamlScalarNode(d.ToString("R", CultureInfo.InvariantCulture)) { Style = ScalarStyle.Plain };
+        if (val.GetValueKind() == JsonValueKind.Number)
+            return Plain(val.ToJsonString());
         return StringScalar(val.ToString());
     }
 

@@ -116,6 +116,15 @@ public class DeploymentTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
         Assert.Equal("Failed", Status(details));
         Assert.Equal(2, details["steps"]!.AsArray().Count);
         Assert.StartsWith("Rejected by", (string)details["jobs"]![0]!["error"]!);
+
+        // Gates in two parallel jobs: approving one leaves the run waiting for the other, which can still be approved.
+        var (_, _, parallelId, _) = await Pipeline(client, "{}",
+            ("a", [], [], [("manual.approval", "{}"), ("delay", "{\"milliseconds\":2000}")]), ("b", [], [], [("manual.approval", "{}")]));
+        var both = await StartDeploy(client, parallelId);
+        await Until(async () => (await client.Get($"/api/deploy/{both}"))["jobs"]!.AsArray().All(j => (string)j!["status"]! == "WaitingApproval"), "both gates");
+        foreach (var job in (await client.Get($"/api/deploy/{both}"))["jobs"]!.AsArray())
+            await client.Post($"/api/deploy/{both}/approve", new { jobExecutionId = (string)job!["id"]! });
+        Assert.Equal("Succeeded", Status(await WaitFor(client, both)));
     }
 
     [Fact]

@@ -113,13 +113,23 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     [Fact]
     public async Task SvnCheckout_ChecksOutLocalRepository_FailsOnUnknownUrl()
     {
-        Sh("svnadmin create repo && mkdir -p imp && echo from-svn > imp/readme.txt && svn import -q -m init imp file://$PWD/repo/trunk", temp);
+        Sh("""
+           svnadmin create repo && mkdir -p imp && echo from-svn > imp/readme.txt && svn import -q -m init imp file://$PWD/repo/trunk
+           svn copy -q -m branch file://$PWD/repo/trunk file://$PWD/repo/b && svn co -q file://$PWD/repo/b bco
+           echo from-branch > bco/readme.txt && svn ci -q -m b bco
+           """, temp);
+        var co = Path.Combine(temp, "co");
         var (status, log, _) = await Run(
-            ("svn.checkout", new { url = $"file://{temp}/repo/trunk", target = "co" }),
-            ("local.shell", new { script = "cat co/readme.txt" }));
+            ("svn.checkout", new { url = $"file://{temp}/repo/trunk", target = co, username = "deploy", password = "svn-pw-7731" }),
+            ("local.shell", new { script = $"cat {co}/readme.txt" }));
         Assert.Equal("Succeeded", status);
-        Assert.Contains("Checked out revision 1.", log);
+        Assert.Contains("Checked out revision 3.", log);
         Assert.Contains("from-svn", log);
+        Assert.DoesNotContain("svn-pw-7731", log);
+
+        // A working copy already in the target is switched to the configured url.
+        (status, _, _) = await Run(("svn.checkout", new { url = $"file://{temp}/repo/b", target = co }));
+        Assert.Equal(("Succeeded", "from-branch\n"), (status, File.ReadAllText(Path.Combine(co, "readme.txt"))));
 
         (status, _, var error) = await Run(("svn.checkout", new { url = $"file://{temp}/missing-repo" }));
         Assert.Equal("Failed", status);
@@ -134,6 +144,7 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
            git -c user.name=t -c user.email=t@t commit -q --allow-empty -m init
            git checkout -q -b release && echo on-release > app.txt && git add app.txt
            git -c user.name=t -c user.email=t@t commit -q -m release && git push -q ../origin.git release
+           git -C ../origin.git update-server-info
            """, temp);
         var (status, log, _) = await Run(
             ("git.checkout", new { repository = $"{temp}/origin.git", branch = "release", target = "src" }),
@@ -146,6 +157,29 @@ public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         Assert.Equal("Failed", status);
         Assert.Contains("at 'nope' failed", error);
         Assert.Contains("nope not found", log);
+
+        // Over http the credentials reach git by its credential helper: neither its arguments nor the clone's config hold them.
+        using var http = new HttpListener();
+        var url = $"http://127.0.0.1:{FreePort()}/";
+        http.Prefixes.Add(url);
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var context = await http.GetContextAsync();
+                var file = Path.Combine(temp, context.Request.Url!.AbsolutePath.TrimStart('/'));
+                if (context.Request.Headers["Authorization"] != "Basic " + Convert.ToBase64String("git:git-pw-5521"u8.ToArray()))
+                    (context.Response.StatusCode, context.Response.Headers["WWW-Authenticate"]) = (401, "Basic realm=\"git\"");
+                else if (File.Exists(file)) await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file));
+                else context.Response.StatusCode = 404;
+                context.Response.Close();
+            }
+        });
+        var clone = Path.Combine(temp, "over-http");
+        (status, log, _) = await Run(("git.checkout", new { repository = url + "origin.git", branch = "release", target = clone, username = "git", password = "git-pw-5521" }));
+        Assert.Equal(("Succeeded", "on-release\n"), (status, File.ReadAllText(Path.Combine(clone, "app.txt"))));
+        Assert.DoesNotContain("git-pw-5521", log + File.ReadAllText(Path.Combine(clone, ".git", "config")));
     }
 
     [Fact]

@@ -185,17 +185,22 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         Assert.False(string.IsNullOrEmpty((string?)sent["receipt"]!["receiptId"]));
         Assert.Equal("2 recipient(s)", (string)sent["receipt"]!["audience"]!);
 
-        using var stub = new HttpClient();
-        var token = JsonNode.Parse(await (await stub.PostAsync($"http://127.0.0.1:{inbox.Port}/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
-            { ["grant_type"] = "client_credentials", ["client_id"] = "deploy-center", ["client_secret"] = "client-secret" }))).Content.ReadAsStringAsync())!["access_token"]!;
-        stub.DefaultRequestHeaders.Authorization = new("Bearer", (string)token!);
-        var received = JsonNode.Parse(await stub.GetStringAsync($"http://127.0.0.1:{inbox.Port}/api/v1/messages"))!.AsArray();
-        Assert.Equal("Started", (string)Assert.Single(received)!["event"]!);
+        Assert.Equal("Started", (string)Assert.Single(await InboxMessages(inbox))!["event"]!);
 
         var wrongSecret = await Channel(projectId, "BrinoRexInbox", config, "not-the-secret");
         var refused = await Test(wrongSecret);
         Assert.False((bool)refused["success"]!);
         Assert.False((bool)refused["receipt"]!["success"]!);
+    }
+
+    /// <summary>The messages the Inbox stand-in stored for the client deploy-center.</summary>
+    private static async Task<JsonArray> InboxMessages(Stub inbox)
+    {
+        using var stub = new HttpClient();
+        var token = JsonNode.Parse(await (await stub.PostAsync($"http://127.0.0.1:{inbox.Port}/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["grant_type"] = "client_credentials", ["client_id"] = "deploy-center", ["client_secret"] = "client-secret" }))).Content.ReadAsStringAsync())!["access_token"]!;
+        stub.DefaultRequestHeaders.Authorization = new("Bearer", (string)token!);
+        return JsonNode.Parse(await stub.GetStringAsync($"http://127.0.0.1:{inbox.Port}/api/v1/messages"))!.AsArray();
     }
 
     [Fact]
@@ -244,8 +249,10 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     public async Task Job21_MonitorRecordsProbesAndNotifiesOnChange()
     {
         using var service = new Listener();
+        using var inbox = new Stub("brinorex-inbox", "--client", "deploy-center:client-secret");
         var (projectId, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         await Channel(projectId, "Webhook", new { url = service.Url("/notify") }, null, "Down", "Recovered");
+        await Channel(projectId, "BrinoRexInbox", new { baseUrl = inbox.Url, clientId = "deploy-center", recipients = new[] { "ops" } }, "client-secret", "Down");
         var probes = $$"""{"intervalSeconds":1,"probes":[{"name":"health","url":"{{service.Url("/health")}}","expectedStatus":200,"timeoutSeconds":2,"pipelineId":"{{pipelineId}}"}]}""";
         var monitor = await client.Post("/api/manage/monitors", new { name = "web " + Guid.NewGuid().ToString("N")[..6], probesJson = probes });
         var url = $"/api/manage/monitors/{monitor["id"]}";
@@ -262,6 +269,10 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
         Assert.Equal(["Down", "Recovered"], service.Bodies("/notify").Select(b => (string)b["event"]!).ToArray());
         var result = JsonNode.Parse((string)(await client.Get(url))["lastResultJson"]!)!.AsArray().Single()!;
         Assert.Equal(200, (int)result["statusCode"]!);
+        // A later outage of the same monitor is a new Inbox message, not a replay of the first.
+        service.Status = 503;
+        await Until(() => Status("Down"), "Down again");
+        await Until(async () => (await InboxMessages(inbox)).Count == 2, "the second Down message in the Inbox");
 
         Assert.Contains((await client.Get("/api/manage/monitors")).AsArray(), m => (string)m!["id"]! == (string)monitor["id"]!);
         var updated = await client.Put(url, new { name = "renamed", isEnabled = true, probesJson = probes });

@@ -20,7 +20,7 @@ public class RunnerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     private readonly HttpClient admin = app.CreateClient();
 
 
-    /// <summary>A pipeline whose target environment holds a secret, with jobs "build" and "ship" (ship needs build's artifacts);
+    /// <summary>A pipeline whose target environment holds a secret, with jobs "build" and "ship" (ship needs build's out.txt);
     /// both require the capability <c>label:remote</c>, so the embedded runner leaves them to remote runners.</summary>
     private async Task<string> RemotePipeline(bool retryOnRunnerLoss = false)
     {
@@ -43,7 +43,7 @@ public class RunnerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         };
         await admin.Put($"/api/manage/pipelines/{pipelineId}/graph", new
         {
-            jobs = new[] { Job("build", 1, [], []), Job("ship", 2, ["build"], [new { fromJob = "build", name = "*" }]) },
+            jobs = new[] { Job("build", 1, [], []), Job("ship", 2, ["build"], [new { fromJob = "build", name = "out.txt" }]) },
             stepAssignments = assignments
         });
         return pipelineId;
@@ -117,6 +117,7 @@ public class RunnerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         await RunStep(runner, build, $"token is {Secret}\n");
         Assert.Equal("out.txt", (string)(await runner.Post($"/api/runner/jobs/{buildId}/artifacts?name=out.txt",
             Encoding.UTF8.GetBytes("built bits"), HttpStatusCode.OK))["name"]!);
+        await runner.Post($"/api/runner/jobs/{buildId}/artifacts?name=notes.txt", Encoding.UTF8.GetBytes("not declared"), HttpStatusCode.OK);
         await Complete(runner, buildId);
 
         var ship = Assert.Single(await Claim(runner))!;
@@ -125,6 +126,7 @@ public class RunnerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         var input = Assert.Single((await runner.Get($"/api/runner/jobs/{shipId}/inputs", HttpStatusCode.OK)).AsArray())!;
         Assert.Equal("build", (string)input["fromJob"]!);
         Assert.Equal("built bits", (string?)(await runner.Get($"/api/runner/jobs/{shipId}/inputs/build/out.txt", HttpStatusCode.OK)));
+        await runner.Get($"/api/runner/jobs/{shipId}/inputs/build/notes.txt", HttpStatusCode.NotFound);
         await RunStep(runner, ship, "shipped\n");
         await Complete(runner, shipId);
 

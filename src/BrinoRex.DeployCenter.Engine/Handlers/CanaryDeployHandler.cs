@@ -33,8 +33,10 @@ public sealed class CanaryDeployHandler(IDeploymentReleaseStateRepository releas
             if (error is null && delay > TimeSpan.Zero) await Task.Delay(delay, ct);
             error ??= await ProbeAsync(context, "checkUrl", canary, percent, ct);
             if (error is null) continue;
-            await CallAsync(context, "trafficUrl", HttpMethod.Post, canary, 0, ct);
-            return HandlerResult.Fail($"{Type}: stage {percent}% on '{canary}' failed ({error}); traffic returned to '{state?.ActiveSlot ?? "the active slot"}'.");
+            var rollbackError = await CallAsync(context, "trafficUrl", HttpMethod.Post, canary, 0, ct);
+            return HandlerResult.Fail($"{Type}: stage {percent}% on '{canary}' failed ({error}); " + (rollbackError is null
+                ? $"traffic returned to '{state?.ActiveSlot ?? "the active slot"}'."
+                : $"returning traffic to '{state?.ActiveSlot ?? "the active slot"}' failed ({rollbackError})."));
         }
         await context.LogAsync($"Promoting '{canary}'.", ct);
         await SaveAsync(context, canary, state?.ActiveSlot ?? "", context.Execution.Id, ct);

@@ -56,7 +56,7 @@ public abstract class DeploymentStrategyHandlerBase(IDeploymentReleaseStateRepos
             await context.LogAsync($"{key}: {method} {url} -> {(int)response.StatusCode}", ct);
             return response.IsSuccessStatusCode ? null : $"{url} answered {(int)response.StatusCode} {response.ReasonPhrase}";
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested))
         {
             await context.LogAsync($"{key}: {method} {url} failed: {ex.Message}", ct);
             return $"{url} failed: {ex.Message}";

@@ -20,14 +20,20 @@ public sealed class GitCheckoutHandler : IDeploymentHandler
         var commit = HandlerSettings.Text(config, "commit") ?? context.Execution.TriggerCommitSha;
         var target = HandlerSettings.LocalPath(context, HandlerSettings.Text(config, "target") ?? "source");
         const string git = "git";
+        var environment = new Dictionary<string, string> { ["GIT_TERMINAL_PROMPT"] = "0" };
         if (HandlerSettings.Text(config, "username") is { } user && Uri.TryCreate(repository, UriKind.Absolute, out var uri)
             && uri.Scheme is "http" or "https")
         {
-            repository = new UriBuilder(uri) { UserName = Uri.EscapeDataString(user), Password = Uri.EscapeDataString(HandlerSettings.Text(config, "password") ?? "") }.Uri.ToString();
+            // A credential helper hands them over from the environment: neither git's arguments nor the clone's config hold them.
+            environment["DEPLOYCENTER_GIT_USERNAME"] = user;
+            environment["DEPLOYCENTER_GIT_PASSWORD"] = HandlerSettings.Text(config, "password") ?? "";
+            environment["GIT_CONFIG_COUNT"] = "2";
+            (environment["GIT_CONFIG_KEY_0"], environment["GIT_CONFIG_VALUE_0"]) = ("credential.helper", "");
+            (environment["GIT_CONFIG_KEY_1"], environment["GIT_CONFIG_VALUE_1"]) = ("credential.helper",
+                "!f() { test \"$1\" = get && echo \"username=$DEPLOYCENTER_GIT_USERNAME\" && echo \"password=$DEPLOYCENTER_GIT_PASSWORD\"; }; f");
         }
         if (Directory.Exists(target) && Directory.EnumerateFileSystemEntries(target).Any())
             return HandlerResult.Fail($"git.checkout: target '{target}' exists and is not empty.");
-        var environment = new Dictionary<string, string> { ["GIT_TERMINAL_PROMPT"] = "0" };
 
         List<string> clone = ["clone", "--no-progress"];
         if (branch is not null) clone.AddRange(["--branch", branch]);

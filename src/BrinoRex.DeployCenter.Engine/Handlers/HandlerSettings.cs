@@ -43,16 +43,18 @@ public static class HandlerSettings
     public static string LocalPath(HandlerExecutionContext context, string path) =>
         Path.GetFullPath(Path.Combine(context.WorkDirectory, path));
 
-    /// <summary>Runs a program, writing each output line to the step log; cancellation kills it. Returns the exit code.</summary>
+    /// <summary>Runs a program, writing each output line to the step log; cancellation kills it. Returns the exit code.
+    /// <paramref name="input"/>, when given, is written to its standard input.</summary>
     public static async Task<int> RunProcessAsync(
         HandlerExecutionContext context, string fileName, IEnumerable<string> arguments, string workingDirectory,
-        CancellationToken ct, IReadOnlyDictionary<string, string>? environment = null)
+        CancellationToken ct, IReadOnlyDictionary<string, string>? environment = null, string? input = null)
     {
         var start = new ProcessStartInfo(fileName)
         {
             WorkingDirectory = workingDirectory,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+            RedirectStandardInput = input is not null,
             UseShellExecute = false,
         };
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
@@ -70,6 +72,11 @@ public static class HandlerSettings
         }
         using (process)
         {
+            if (input is not null)
+            {
+                await process.StandardInput.WriteAsync(input);
+                process.StandardInput.Close();
+            }
             var gate = new SemaphoreSlim(1, 1);
             async Task PumpAsync(StreamReader reader)
             {

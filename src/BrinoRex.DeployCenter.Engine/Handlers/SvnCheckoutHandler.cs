@@ -4,8 +4,8 @@ namespace BrinoRex.DeployCenter.Engine.Handlers;
 
 /// <summary>
 /// <c>svn.checkout</c>: checks out <c>url</c> at <c>revision</c> (default HEAD) into <c>target</c> (work directory
-/// relative, default "source"), or updates it when it is already a working copy. <c>username</c>/<c>password</c> are
-/// passed to svn without caching. Uses the installed <c>svn</c>.
+/// relative, default "source"), or switches it to <c>url</c> when it is already a working copy. <c>username</c>/<c>password</c> are
+/// passed to svn without caching (the password on its standard input). Uses the installed <c>svn</c>.
 /// </summary>
 public sealed class SvnCheckoutHandler : IDeploymentHandler
 {
@@ -19,11 +19,12 @@ public sealed class SvnCheckoutHandler : IDeploymentHandler
         var target = HandlerSettings.LocalPath(context, HandlerSettings.Text(config, "target") ?? "source");
         List<string> common = ["--non-interactive", "--no-auth-cache", "--revision", revision];
         if (HandlerSettings.Text(config, "username") is { } user) common.AddRange(["--username", user]);
-        if (HandlerSettings.Text(config, "password") is { } password) common.AddRange(["--password", password]);
+        var password = HandlerSettings.Text(config, "password");
+        if (password is not null) common.Add("--password-from-stdin");
 
         var update = Directory.Exists(Path.Combine(target, ".svn"));
-        List<string> arguments = update ? ["update", .. common, target] : ["checkout", .. common, url, target];
-        var code = await HandlerSettings.RunProcessAsync(context, "svn", arguments, context.WorkDirectory, ct);
+        List<string> arguments = update ? ["switch", .. common, url, target] : ["checkout", .. common, url, target];
+        var code = await HandlerSettings.RunProcessAsync(context, "svn", arguments, context.WorkDirectory, ct, input: password);
         return code == 0
             ? HandlerResult.Ok()
             : HandlerResult.Fail($"svn.checkout: {(update ? "update" : "checkout")} of {url} at revision {revision} failed (svn exit code {code}); see the log.");

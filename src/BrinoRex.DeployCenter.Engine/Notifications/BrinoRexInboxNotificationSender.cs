@@ -67,7 +67,7 @@ public sealed class BrinoRexInboxNotificationSender(IHttpClientFactory httpClien
             }), Encoding.UTF8, "application/json")
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        request.Headers.Add("Idempotency-Key", $"{channel.Id:N}:{evt.SourceId:N}:{evt.Kind}");
+        request.Headers.Add("Idempotency-Key", $"{channel.Id:N}:{evt.SourceId:N}:{evt.Kind}:{evt.OccurredAt.ToUnixTimeMilliseconds()}");
         using var response = await client.SendAsync(request, ct);
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException($"The BrinoRex Inbox API answered HTTP {(int)response.StatusCode}.");

@@ -165,10 +165,9 @@ public sealed class RunnerProvisioningOperationStore : IRunnerProvisioningOperat
 
     private async Task RunAsync(Guid id, RunnerProvisioningRequest request)
     {
-        UpdateOperation(id, current => current with { Status = "Running", StartedAt = DateTimeOffset.UtcNow }, "Provisioning operation disappeared before it started.");
-
         try
         {
+            UpdateOperation(id, current => current with { Status = "Running", StartedAt = DateTimeOffset.UtcNow }, "Provisioning operation disappeared before it started.");
             await using var scope = scopeFactory.CreateAsyncScope();
             var service = scope.ServiceProvider.GetRequiredService<IRunnerProvisioningService>();
             RunnerProvisioningRunResultDto result;

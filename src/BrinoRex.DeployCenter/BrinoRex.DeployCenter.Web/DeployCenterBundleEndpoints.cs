@@ -111,8 +111,9 @@ public static partial class DeployCenterBundleEndpoints
             => await db.StepTemplateVersions.Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).ToListAsync(ct);
 
         async Task<StepTemplateVersion?> IStepTemplateRepository.GetLatestVersionAsync(Guid templateId, CancellationToken ct)
-            => Current(db.StepTemplateVersions).Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).FirstOrDefault()
-                ?? await db.StepTemplateVersions.Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).FirstOrDefaultAsync(ct);
+            => new[] { Current(db.StepTemplateVersions).Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).FirstOrDefault(),
+                await db.StepTemplateVersions.Where(version => version.TemplateId == templateId).OrderByDescending(version => version.Version).FirstOrDefaultAsync(ct) }
+                .MaxBy(version => version?.Version ?? 0);
 
         async Task<StepTemplateVersion> IStepTemplateRepository.AddVersionAsync(Guid templateId, StepTemplateVersion versionDraft, CancellationToken ct)
         {

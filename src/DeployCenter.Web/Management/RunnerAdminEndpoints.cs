@@ -31,7 +31,7 @@ public static class RunnerAdminEndpoints
             await SetRunnerAclAsync(id, request, runners, ct));
 
         group.MapGet("/runner-tokens", (Delegate)ListTokensAsync);
-        group.MapPost("/runner-tokens", (Delegate)CreateTokenAsync).RequireAuthorization("DeveloperOrAdmin");
+        group.MapPost("/runner-tokens", (Delegate)CreateTokenAsync).RequireAuthorization("AdminOnly");
         group.MapDelete("/runner-tokens/{id:guid}", (Delegate)RevokeTokenAsync).RequireAuthorization("DeveloperOrAdmin");
 
         return app;

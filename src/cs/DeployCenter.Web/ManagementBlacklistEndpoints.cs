@@ -71,7 +71,7 @@ public static class ManagementBlacklistEndpoints
             PublisherId = publisherId,
             PathPattern = NormalizePathPattern(request.PathPattern),
             Description = request.Description?.Trim(),
-            IsActive = true,
+            IsActive = request.IsActive ?? true,
             CreatedAt = now,
             UpdatedAt = now
         };

@@ -66,6 +66,7 @@ public static class DeployApprovalEndpoints
             await stepExecutions.UpdateAsync(gate, ct);
 
             // Without a gate job the execution is requeued directly; otherwise only if the job update wins.
+            // While another gate still waits, the execution stays WaitingForApproval.
             var noMorePending = gateJob is null || jobExecutions is null;
             if (gateJob is not null && jobExecutions is not null && gateJob.Status == JobExecutionStatus.WaitingApproval)
             {
@@ -80,7 +81,7 @@ public static class DeployApprovalEndpoints
                 noMorePending = swapped;
             }
 
-            if (noMorePending)
+            if (noMorePending && pending.Count == 1)
             {
                 execution.Status = DeploymentStatus.Queued;
                 execution.FinishedAt = null;
