@@ -27,6 +27,6 @@ public sealed class SvnCheckoutHandler : IDeploymentHandler
         var code = await HandlerSettings.RunProcessAsync(context, "svn", arguments, context.WorkDirectory, ct, input: password);
         return code == 0
             ? HandlerResult.Ok()
-            : HandlerResult.Fail($"svn.checkout: {(update ? "update" : "checkout")} of {url} at revision {revision} failed (svn exit code {code}); see the log.");
+            : HandlerResult.Fail($"svn.checkout: {(update ? "switch" : "checkout")} of {url} at revision {revision} failed (svn exit code {code}); see the log.");
     }
 }
