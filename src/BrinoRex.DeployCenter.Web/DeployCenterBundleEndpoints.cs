@@ -1,459 +1,195 @@
+using System.ComponentModel.DataAnnotations;
+using System.IO.Compression;
+using System.Security.Claims;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.WebUtilities;
-using Microsoft.Extensions.Primitives;
-using Microsoft.EntityFrameworkCore;
 using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
-using BrinoRex.DeployCenter.Engine;
 using BrinoRex.DeployCenter.Storage;
+using YamlDotNet.Core;
+using YamlDotNet.RepresentationModel;
+using Placeholders = BrinoRex.DeployCenter.Engine.Execution.TemplatePlaceholders;
 
 namespace BrinoRex.DeployCenter.Web;
 
 public static partial class DeployCenterBundleEndpoints
 {
-    internal static async Task<IResult> ImportAsync(
-        DeployCenterBundleImportRequest request,
-        IProjectRepository projects,
-        IProjectEnvironmentRepository environments,
-        IEnvironmentSecretRepository environmentSecrets,
-        IPipelineRepository pipelines,
-        IPipelineJobRepository jobs,
-        IPipelineStepRepository steps,
-        IPipelineTriggerRepository triggers,
-        IStepTemplateRepository stepTemplates,
-        IEnumerable<IDeploymentHandler> handlers,
-        ISecretCipher cipher,
-        Services.StoreSecretsEncryption storeEncryption,
-        IDbContextFactory<DeployCenterDbContext> dbFactory,
-        RunnerProvisioningOptions provisioningOptions,
-        CancellationToken ct = default,
-        HttpContext? httpContext = null)
+    private const string BundleSchema = "brinorex.deploycenter/bundle/v1";
+
+    /// <summary>Export beside the other project routes; import takes the project from the bundle and asks for Admin itself when it carries stores, runners or provisioning, or overwrites another project's monitor.</summary>
+    public static IEndpointRouteBuilder MapDeployCenterBundleEndpoints(this IEndpointRouteBuilder app)
     {
-        if (!string.Equals(request.Bundle.Schema, BundleSchema, StringComparison.Ordinal))
-            return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["schema"] = ["Expected bundle schema 'brinorex.deploycenter/bundle/v1'."] });
-
-        if (httpContext is not null && (request.Bundle.Stores.Count > 0 || request.Bundle.RunnerProfiles.Count > 0 || request.Bundle.RunnerProvisioning is not null) && !await IsAdministratorAsync(httpContext).ConfigureAwait(false))
-            return TypedResults.Forbid();
-
-        // Validate distribution test channels up-front so one bad entry fails the
-        // whole import without leaving half-applied stores behind.
-        foreach (var account in request.Bundle.Stores)
-        {
-            if (!Enum.TryParse<StorePlatform>(account.Platform, true, out var platform)) continue;
-            foreach (var app in account.Apps)
-                try { _ = StoreTestChannelPolicy.NormalizeOrThrow(platform, app.TestChannel ?? StoreTestChannelPolicy.DefaultFor(platform)); }
-                catch (InvalidOperationException error)
-                {
-                    return TypedResults.ValidationProblem(new Dictionary<string, string[]> { [$"stores.{account.Name}.{app.ExternalAppId}.testChannel"] = [error.Message] });
-                }
-        }
-
-        // Constructed directly (rather than injected) because the target runner provisioning
-        // import must also persist an atomic recovery intent in this same transaction.
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
-        await using var transaction = await db.Database.BeginTransactionAsync(ct);
-        {
-            var scoped = new BundleImportRepositories(db);
-            projects = scoped;
-            environments = scoped;
-            environmentSecrets = scoped;
-            pipelines = scoped;
-            jobs = scoped;
-            steps = scoped;
-            triggers = scoped;
-            stepTemplates = scoped;
-        }
-
-        var project = await projects.GetByKeyAsync(request.Bundle.Project.Key, ct);
-        if (project is null)
-        {
-            project = new Project { Id = Guid.NewGuid(), Key = request.Bundle.Project.Key };
-            ApplyProject(project, request.Bundle.Project);
-            await projects.AddAsync(project, ct);
-        }
-        else
-        {
-            ApplyProject(project, request.Bundle.Project);
-            await projects.UpdateAsync(project, ct);
-        }
-
-        var environmentByKey = new Dictionary<string, ProjectEnvironment>(StringComparer.OrdinalIgnoreCase);
-        var environmentSecretNameReferences = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
-        foreach (var source in request.Bundle.Environments)
-        {
-            var environment = await environments.GetByProjectAndKeyAsync(project.Id, source.Key, ct) ?? new ProjectEnvironment { Id = Guid.NewGuid(), ProjectId = project.Id, EnvironmentKey = source.Key };
-            var isNew = environment.ProjectId == project.Id && await environments.GetByIdAsync(environment.Id, ct) is null;
-            environment.EnvironmentName = source.Name;
-            var settings = (JsonObject)source.Settings.DeepClone();
-            if (request.SettingsOverrides?.TryGetValue(source.Key, out var overrides) == true)
-                foreach (var (name, value) in overrides) settings[name] = value?.DeepClone();
-            var literalSettings = FindLiteralSecrets(settings, $"environment '{source.Key}' settings", true);
-            if (literalSettings.Count > 0) return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["secrets"] = literalSettings.ToArray() });
-            environment.SettingsJson = settings.ToJsonString();
-            if (isNew) await environments.AddAsync(environment, ct); else await environments.UpdateAsync(environment, ct);
-            environmentByKey[source.Key] = environment;
-            environmentSecretNameReferences[source.Key] = FindEnvironmentSecretNameReferences(settings);
-            if (request.EnvironmentSecrets?.TryGetValue(source.Key, out var suppliedSecrets) == true)
-                foreach (var (name, value) in suppliedSecrets)
-                    await environmentSecrets.UpsertAsync(new EnvironmentSecret { Id = Guid.NewGuid(), ProjectEnvironmentId = environment.Id, Name = name, CipherText = cipher.Protect(value), UpdatedAt = DateTimeOffset.UtcNow }, ct);
-        }
-
-        var knownHandlers = new HashSet<string>(handlers.Select(handler => handler.Type), StringComparer.OrdinalIgnoreCase) { "manual.approval" };
-        var importedTemplateCount = 0;
-
-        foreach (var source in request.Bundle.StepTemplates ?? [])
-        {
-            if (!knownHandlers.Contains(source.HandlerType))
-                return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["stepTemplate." + source.Key + ".handlerType"] = ["Unknown handler type '" + source.HandlerType + "'."] });
-            var template = await stepTemplates.GetByKeyAsync(source.Key, ct);
-            if (template is null)
-            {
-                template = new StepTemplate { Id = Guid.NewGuid(), Key = source.Key, Name = source.Name, HandlerType = source.HandlerType, Description = source.Description, CreatedAt = DateTimeOffset.UtcNow };
-                await stepTemplates.AddAsync(template, ct);
-            }
-            else if (!string.Equals(template.HandlerType, source.HandlerType, StringComparison.OrdinalIgnoreCase))
-                return TypedResults.Conflict(new ApiMessage($"Step template '{source.Key}' already uses handler '{template.HandlerType}'."));
-
-            var existingVersions = await stepTemplates.GetVersionsAsync(template.Id, ct);
-            foreach (var sourceVersion in source.Versions.OrderBy(item => item.Version))
-            {
-                var literalSecrets = FindLiteralSecrets(sourceVersion.HandlerConfigJson, $"step template '{source.Key}' version {sourceVersion.Version}")
-                    .Concat(FindLiteralSecrets(sourceVersion.AssertionsJson, $"step template '{source.Key}' version {sourceVersion.Version} assertions")).ToList();
-                if (literalSecrets.Count > 0) return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["secrets"] = literalSecrets.ToArray() });
-                var alreadyImported = existingVersions.Any(existing =>
-                    string.Equals(existing.DefaultStepName, sourceVersion.DefaultStepName, StringComparison.Ordinal)
-                    && string.Equals(existing.HandlerConfigJson, sourceVersion.HandlerConfigJson, StringComparison.Ordinal)
-                    && string.Equals(existing.AssertionsJson, sourceVersion.AssertionsJson, StringComparison.Ordinal)
-                    && existing.TimeoutMinutes == sourceVersion.TimeoutMinutes);
-                if (alreadyImported) continue;
-                await stepTemplates.AddVersionAsync(template.Id, new StepTemplateVersion
-                {
-                    Id = Guid.NewGuid(),
-                    TemplateId = template.Id,
-                    HandlerType = template.HandlerType,
-                    DefaultStepName = sourceVersion.DefaultStepName,
-                    HandlerConfigJson = sourceVersion.HandlerConfigJson,
-                    AssertionsJson = sourceVersion.AssertionsJson,
-                    TimeoutMinutes = sourceVersion.TimeoutMinutes,
-                    CreatedBy = "bundle-import",
-                    CreatedAt = DateTimeOffset.UtcNow
-                }, ct);
-            }
-            importedTemplateCount++;
-        }
-
-        var pipelineByKey = new Dictionary<string, Pipeline>(StringComparer.OrdinalIgnoreCase);
-        var importedTriggerCount = 0;
-        foreach (var source in request.Bundle.Pipelines)
-        {
-            if (!environmentByKey.TryGetValue(source.EnvironmentKey, out var environment))
-                return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["pipeline." + source.Key + ".environmentKey"] = ["Environment '" + source.EnvironmentKey + "' is not in the bundle."] });
-
-            var existingPipeline = await pipelines.GetByKeyAsync(source.Key, ct);
-            if (existingPipeline is not null && existingPipeline.ProjectId != project.Id) return TypedResults.Conflict(new ApiMessage($"Pipeline key '{source.Key}' belongs to another project."));
-            var pipeline = existingPipeline ?? new Pipeline { Id = Guid.NewGuid(), ProjectId = project.Id, Key = source.Key };
-            pipeline.Name = source.Name;
-            pipeline.TargetEnvironmentId = environment.Id;
-            pipeline.IsEnabled = source.IsEnabled;
-            if (existingPipeline is null) await pipelines.AddAsync(pipeline, ct); else await pipelines.UpdateAsync(pipeline, ct);
-            pipelineByKey[source.Key] = pipeline;
-
-            var import = await PipelineYamlEndpoints.ApplyYamlAsync(pipeline.Id, source.DefinitionYaml, pipelines, jobs, steps, knownHandlers, ct);
-            if (import is ValidationProblem validation) return validation;
-            var importedSteps = await steps.GetByPipelineAsync(pipeline.Id, ct);
-            var literalSecrets = FindLiteralSecrets(importedSteps);
-            if (literalSecrets.Count > 0) return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["secrets"] = literalSecrets.ToArray() });
-            var existingTriggers = (await triggers.GetByPipelineAsync(pipeline.Id, ct)).ToList();
-            for (var index = 0; index < source.Triggers.Count; index++)
-            {
-                var sourceTrigger = source.Triggers[index];
-                if (!Enum.TryParse<PipelineTriggerKind>(sourceTrigger.Kind, true, out var kind))
-                    return TypedResults.ValidationProblem(new Dictionary<string, string[]> { [$"pipeline.{source.Key}.triggers.{index}"] = ["Unknown trigger kind '" + sourceTrigger.Kind + "'."] });
-                var trigger = existingTriggers.FirstOrDefault(item => item.Kind == kind && string.Equals(item.Description, sourceTrigger.Description, StringComparison.OrdinalIgnoreCase)) ?? new PipelineTrigger { Id = Guid.NewGuid(), PipelineId = pipeline.Id, Kind = kind, Token = kind == PipelineTriggerKind.Webhook ? PipelineTriggerEndpoints.NewToken() : null, CreatedAt = DateTimeOffset.UtcNow };
-                var existing = existingTriggers.Any(item => item.Id == trigger.Id);
-                trigger.Description = sourceTrigger.Description; trigger.CronExpression = sourceTrigger.CronExpression; trigger.RefPattern = sourceTrigger.RefPattern; trigger.EventFilter = sourceTrigger.EventFilter; trigger.UpdatedAt = DateTimeOffset.UtcNow;
-                if (kind == PipelineTriggerKind.Schedule)
-                {
-                    // Validate the requested expression (not just any non-empty value) so an
-                    // imported schedule cannot land in the unacknowledged @0 sentinel.
-                    if (!CronSchedule.TryGetNextOccurrence(sourceTrigger.CronExpression, trigger.UpdatedAt, out var nextDue))
-                        return TypedResults.ValidationProblem(new Dictionary<string, string[]> { [$"pipeline.{source.Key}.triggers.{index}.cronExpression"] = ["A valid five-field cron expression (minute hour day month weekday) is required for schedule triggers."] });
-                    trigger.NextDueAt = nextDue;
-                    trigger.Token = null;
-                    trigger.SecretCipher = null;
-                }
-                else
-                {
-                    // Non-schedule triggers must not inherit a stale schedule sentinel.
-                    trigger.NextDueAt = null;
-                }
-                var key = $"trigger.{source.Key}.{index + 1}.hmac"; string? secret = null; request.IntegrationSecrets?.TryGetValue(key, out secret);
-                var hasSecret = !string.IsNullOrWhiteSpace(secret); if (hasSecret) trigger.SecretCipher = cipher.Protect(secret!);
-                trigger.IsEnabled = sourceTrigger.IsEnabled && (!sourceTrigger.RequiresSecret || hasSecret);
-                if (existing) await triggers.UpdateAsync(trigger, ct); else { await triggers.AddAsync(trigger, ct); existingTriggers.Add(trigger); }
-                importedTriggerCount++;
-            }
-        }
-
-        foreach (var source in request.Bundle.Stores)
-        {
-            if (!Enum.TryParse<StorePlatform>(source.Platform, true, out var platform)) continue;
-            var account = await db.StoreAccounts.FirstOrDefaultAsync(item => item.Name == source.Name && item.Platform == platform, ct);
-            if (account is null)
-            {
-                account = new StoreAccount { Id = Guid.NewGuid(), Name = source.Name, Platform = platform, CreatedAt = DateTimeOffset.UtcNow };
-                db.StoreAccounts.Add(account);
-            }
-            if (!account.AllowedProjectIds.Contains(project.Id)) account.AllowedProjectIds.Add(project.Id);
-            account.UpdatedAt = DateTimeOffset.UtcNow;
-
-            foreach (var sourceApp in source.Apps)
-            {
-                var app = await db.StoreApps.FirstOrDefaultAsync(item => item.StoreAccountId == account.Id && item.ExternalAppId == sourceApp.ExternalAppId, ct);
-                if (app is null)
-                {
-                    app = new StoreApp { Id = Guid.NewGuid(), StoreAccountId = account.Id, ExternalAppId = sourceApp.ExternalAppId, CreatedAt = DateTimeOffset.UtcNow };
-                    db.StoreApps.Add(app);
-                }
-                app.ProjectId = project.Id;
-                app.DisplayName = sourceApp.DisplayName;
-                app.TestChannel = StoreTestChannelPolicy.NormalizeOrThrow(platform, sourceApp.TestChannel ?? StoreTestChannelPolicy.DefaultFor(platform));
-                app.IsActive = sourceApp.IsActive;
-                app.UpdatedAt = DateTimeOffset.UtcNow;
-            }
-
-            var credentialKey = $"store.{Slug(source.Name)}.credentials";
-            if (request.IntegrationSecrets?.TryGetValue(credentialKey, out string? secret) == true)
-            {
-                var credentials = await db.StoreAccountCredentials.FirstOrDefaultAsync(item => item.StoreAccountId == account.Id, ct);
-                if (credentials is null)
-                {
-                    credentials = new StoreAccountCredentials { Id = Guid.NewGuid(), StoreAccountId = account.Id, CreatedAt = DateTimeOffset.UtcNow };
-                    db.StoreAccountCredentials.Add(credentials);
-                }
-                switch (platform)
-                {
-                    case StorePlatform.AppleAppStore:
-                        credentials.AppleIssuerId = source.AppleIssuerId;
-                        credentials.AppleKeyId = source.AppleKeyId;
-                        credentials.ApplePrivateKeyPemEncrypted = storeEncryption.Encrypt(secret!);
-                        break;
-                    case StorePlatform.GooglePlay:
-                        credentials.GoogleServiceAccountJsonEncrypted = storeEncryption.Encrypt(secret!);
-                        break;
-                    case StorePlatform.MicrosoftStore:
-                        credentials.MicrosoftTenantId = source.MicrosoftTenantId;
-                        credentials.MicrosoftClientId = source.MicrosoftClientId;
-                        credentials.MicrosoftClientSecretEncrypted = storeEncryption.Encrypt(secret!);
-                        break;
-                }
-                credentials.UpdatedAt = DateTimeOffset.UtcNow;
-            }
-        }
-
-        foreach (var source in request.Bundle.Monitors)
-        {
-            var monitor = await db.ServiceMonitors.FirstOrDefaultAsync(item => item.Name == source.Name, ct);
-            // Overwriting a monitor that belongs to another project asks for Admin, like the other global objects.
-            if (monitor is not null && httpContext is not null
-                && !ReferencesProjectMonitor(ParseObject(monitor.ProbesJson), pipelineByKey.Values.Select(pipeline => pipeline.Id).ToHashSet(), new HashSet<string>())
-                && !await IsAdministratorAsync(httpContext).ConfigureAwait(false))
-                return TypedResults.Forbid();
-            if (monitor is null)
-            {
-                monitor = new ServiceMonitor { Id = Guid.NewGuid(), Name = source.Name, CreatedAt = DateTimeOffset.UtcNow };
-                db.ServiceMonitors.Add(monitor);
-            }
-            monitor.IsEnabled = source.IsEnabled;
-            monitor.ProbesJson = ReplacePipelineKeysWithIds(source.Probes, pipelineByKey).ToJsonString();
-            monitor.UpdatedAt = DateTimeOffset.UtcNow;
-        }
-
-        foreach (var source in request.Bundle.NotificationChannels)
-        {
-            if (!Enum.TryParse<NotificationChannelKind>(source.Kind, true, out var kind)) continue;
-            var channel = await db.NotificationChannels.FirstOrDefaultAsync(item => item.Name == source.Name && item.ProjectId == project.Id, ct);
-            if (channel is null)
-            {
-                channel = new NotificationChannel { Id = Guid.NewGuid(), ProjectId = project.Id, Name = source.Name, CreatedAt = DateTimeOffset.UtcNow };
-                db.NotificationChannels.Add(channel);
-            }
-            channel.Kind = kind;
-            channel.ConfigJson = source.Config?.ToJsonString();
-            var literalChannelSecrets = source.Config is null ? [] : FindLiteralSecrets(source.Config, $"notification '{source.Name}' configuration", allowLegacyWebhookUrl: false);
-            if (literalChannelSecrets.Count > 0) return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["secrets"] = literalChannelSecrets.ToArray() });
-            channel.Events = source.Events;
-            channel.UpdatedAt = DateTimeOffset.UtcNow;
-            var secretKey = $"notification.{Slug(source.Name)}.secret";
-            string? notificationSecret = null;
-            request.IntegrationSecrets?.TryGetValue(secretKey, out notificationSecret);
-            var hasSecret = !string.IsNullOrWhiteSpace(notificationSecret);
-            if (hasSecret) channel.SecretCipher = cipher.Protect(notificationSecret!);
-            channel.IsEnabled = source.IsEnabled && (!source.RequiresSecret || hasSecret);
-        }
-
-        // Missing runners enter with a withheld one-time token; existing runners only
-        // update profile metadata and never have their token rotated by a bundle.
-        var appliedRunnerProfiles = 0;
-        var pendingRunnerProfiles = new List<string>();
-        foreach (var source in request.Bundle.RunnerProfiles)
-        {
-            // Establish and validate the role before mutating runner bookkeeping.
-            var role = RunnerRole.Normalize(source.Role);
-            if (!RunnerRole.IsKnown(role))
-                return TypedResults.ValidationProblem(new Dictionary<string, string[]> { ["runnerProfiles"] = [$"Runner profile '{source.Name}' has unsupported role '{source.Role}'."] });
-            var runner = await db.Runners.FirstOrDefaultAsync(item => item.Name.ToLower() == source.Name.ToLower(), ct);
-            if (runner is null)
-            {
-                runner = new Runner
-                {
-                    Id = Guid.NewGuid(),
-                    Name = source.Name,
-                    TokenHash = RunnerTokens.Hash(RunnerTokens.Generate()),
-                    CapabilitiesJson = Engine.Scheduling.JobGraphJson.SerializeCapabilities(source.Capabilities),
-                    IsEnabled = false,
-                    RegisteredAt = DateTimeOffset.UtcNow,
-                    LastSeenAt = DateTimeOffset.MinValue
-                };
-                db.Runners.Add(runner);
-                pendingRunnerProfiles.Add(source.Name);
-            }
-
-            runner.Description = source.Description;
-            runner.Slots = Math.Max(1, source.Slots);
-            runner.Role = role;
-            runner.AllowedPipelinesJson = role == "execution"
-                ? Engine.Scheduling.JobGraphJson.SerializeAllowedPipelines(source.AllowedPipelineKeys.Where(pipelineByKey.ContainsKey).Select(key => pipelineByKey[key].Id).ToList())
-                : null;
-            // Compose imported labels with the runner's other capabilities; replacing the
-            // whole set here would silently withdraw non-label capabilities from a runner.
-            var runnerCapabilities = new Dictionary<string, string>(Engine.Scheduling.JobGraphJson.ParseCapabilities(runner.CapabilitiesJson), StringComparer.OrdinalIgnoreCase);
-            foreach (var key in runnerCapabilities.Keys.Where(key => key.StartsWith("label:", StringComparison.OrdinalIgnoreCase)).ToList())
-                runnerCapabilities.Remove(key);
-            foreach (var (key, value) in source.Capabilities.Where(item => item.Key.StartsWith("label:", StringComparison.OrdinalIgnoreCase)))
-                runnerCapabilities[key] = value;
-            runner.CapabilitiesJson = Engine.Scheduling.JobGraphJson.SerializeCapabilities(runnerCapabilities);
-            appliedRunnerProfiles++;
-        }
-
-        // Snapshot the resident provisioner topology in this same unit of work. If the
-        // database transaction fails, the in-memory update is disposed before apply.
-        RunnerProvisioningOptions.StagedPortableSettings? stagedProvisioning = null;
-        RunnerProvisioningOptions.RunnerProvisioningTopologyUpdate? topologyUpdate = null;
-        RunnerProvisioningTopologyIntent? topologyImportIntent = null;
-        try
-        {
-            if (request.Bundle.RunnerProvisioning is { } runnerProvisioning)
-            {
-                topologyUpdate = provisioningOptions.BeginTopologyUpdate();
-                var current = topologyUpdate.Snapshot;
-                if (runnerProvisioning.Targets is null)
-                {
-                    stagedProvisioning = topologyUpdate.Stage(runnerProvisioning.RemoteProvisionerName, runnerProvisioning.AllowedRemoteVmNames);
-                }
-                else
-                {
-                    var unknownPipelines = runnerProvisioning.Targets
-                        .SelectMany(target => target.AllowedPipelineKeys)
-                        .Where(key => !pipelineByKey.ContainsKey(key))
-                        .Distinct(StringComparer.OrdinalIgnoreCase)
-                        .OrderBy(key => key, StringComparer.OrdinalIgnoreCase)
-                        .ToList();
-                    if (unknownPipelines.Count > 0)
-                    {
-                        return TypedResults.ValidationProblem(new Dictionary<string, string[]>
-                        {
-                            ["runnerProvisioning.targets"] = ["Unknown pipeline keys: " + string.Join(", ", unknownPipelines)]
-                        });
-                    }
-
-                    var pipelineIdsByKey = pipelineByKey.Values.Select(pipeline => pipeline.Id).ToHashSet();
-                    var importedTargets = runnerProvisioning.Targets.Select(target => new RunnerProvisioningTargetRequest(
-                        target.VmName,
-                        target.RunnerName,
-                        target.OperatingSystem,
-                        target.Slots,
-                        target.Description,
-                        target.Labels,
-                        target.WorkRoot,
-                        target.AllowedPipelineKeys.Select(key => pipelineByKey[key].Id).ToList(),
-                        target.GuestUser,
-                        target.BuildMaxCpu,
-                        target.VmCpuCount,
-                        target.VmMemoryMiB)).ToList();
-                    // The bundle carries this project's desired supply contract, not the
-                    // host-global graph.  It therefore replaces entries owned only by this
-                    // exact create-or-attach target identity and inherits compatible host
-                    // data; unrelated entries owned by other projects/runners survive.
-                    if (!TryMergeProjectScopedProvisioningTargets(current.Targets, importedTargets, pipelineIdsByKey, out var mergedTargets, out var remoteTopologyChanged, out var mergeError))
-                    {
-                        return TypedResults.ValidationProblem(new Dictionary<string, string[]>
-                        {
-                            ["runnerProvisioning.targets"] = [mergeError!]
-                        });
-                    }
-                    var remoteProvisionerName = remoteTopologyChanged ? current.RemoteProvisionerName : runnerProvisioning.RemoteProvisionerName;
-                    var allowedRemoteVmNames = remoteTopologyChanged
-                        ? current.AllowedRemoteVmNames
-                        : Array.Empty<string>();
-                    var allowedVmNames = allowedRemoteVmNames
-                        .Concat(runnerProvisioning.AllowedRemoteVmNames)
-                        .Concat(mergedTargets.Select(target => target.VmName).OfType<string>())
-                        .Distinct(StringComparer.OrdinalIgnoreCase)
-                        .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)
-                        .ToList();
-                    stagedProvisioning = topologyUpdate.Stage(remoteProvisionerName, allowedVmNames, mergedTargets);
-                }
-            }
-
-            if (stagedProvisioning is not null && stagedProvisioning.UsesDurableTopology)
-            {
-                var intentId = Guid.NewGuid();
-                var topologyPayload = stagedProvisioning.ArmCommittedImportRecovery(intentId);
-                topologyImportIntent = new RunnerProvisioningTopologyIntent
-                {
-                    Id = intentId,
-                    TopologyJson = JsonSerializer.Serialize(topologyPayload),
-                    CreatedAt = DateTimeOffset.UtcNow
-                };
-                db.RunnerProvisioningTopologyIntents.Add(topologyImportIntent);
-            }
-
-            await db.SaveChangesAsync(ct);
-            await transaction.CommitAsync(ct);
-            if (topologyImportIntent is not null)
-                stagedProvisioning!.MarkTopologyImportDatabaseCommitted();
-            stagedProvisioning?.Commit();
-            if (topologyImportIntent is not null)
-            {
-                db.RunnerProvisioningTopologyIntents.Remove(topologyImportIntent);
-                await db.SaveChangesAsync(ct);
-                stagedProvisioning!.CompleteTopologyImportRecovery();
-            }
-        }
-        finally
-        {
-            stagedProvisioning?.Dispose();
-            topologyUpdate?.Dispose();
-        }
-
-        var pendingSecrets = request.Bundle.Parameters
-            .Where(parameter => parameter.Required && parameter.Kind.Contains("secret", StringComparison.OrdinalIgnoreCase))
-            .Where(parameter => parameter.Kind == "secret"
-                ? request.EnvironmentSecrets?.TryGetValue(parameter.Scope, out var suppliedSecrets) != true || !suppliedSecrets.ContainsKey(parameter.Name)
-                : request.IntegrationSecrets?.ContainsKey(parameter.Name) != true)
-            .Select(parameter => parameter.Scope + ":" + parameter.Name)
-            .Concat(environmentSecretNameReferences.SelectMany(pair => pair.Value
-                .Where(name => request.EnvironmentSecrets?.TryGetValue(pair.Key, out var suppliedSecrets) != true || !suppliedSecrets.ContainsKey(name))
-                .Select(name => pair.Key + ":" + name)))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .OrderBy(name => name, StringComparer.OrdinalIgnoreCase)
-            .ToList();
-        return TypedResults.Ok(new DeployCenterBundleImportResult(project.Id, environmentByKey.Count, pipelineByKey.Count, importedTriggerCount, request.Bundle.Stores.Count, request.Bundle.Monitors.Count, pendingSecrets, importedTemplateCount, appliedRunnerProfiles, pendingRunnerProfiles));
+        var group = app.MapGroup("/api/manage").RequireAuthorization("DeveloperOrAdmin");
+        group.MapGet("/projects/{projectId:guid}/bundle", BundleAsync);
+        group.MapPost("/bundles/import", ImportAsync);
+        return app;
     }
 
+    private static async Task<bool> IsAdministratorAsync(HttpContext httpContext)
+    {
+        var authorization = httpContext.RequestServices.GetRequiredService<IAuthorizationService>();
+        return (await authorization.AuthorizeAsync(httpContext.User, httpContext, "AdminOnly").ConfigureAwait(false)).Succeeded;
+    }
+
+    private static void ApplyProject(Project project, BundleProject source)
+    {
+        project.Name = source.Name;
+        project.Description = source.Description;
+        project.ProjectType = string.IsNullOrWhiteSpace(source.ProjectType) ? project.ProjectType : source.ProjectType;
+        project.IsActive = source.IsActive;
+    }
+
+    private static string Slug(string value) =>
+        Regex.Replace(value.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+
+    private static JsonObject ParseObject(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return [];
+        try { return JsonNode.Parse(json) as JsonObject ?? []; }
+        catch (JsonException) { return []; }
+    }
+
+    private static IReadOnlyList<string> FindEnvironmentSecretNameReferences(JsonObject settings) =>
+        Placeholders.SecretNames(settings.ToJsonString());
+
+    private static readonly string[] SecretNameParts = ["password", "passwd", "secret", "token", "apikey", "privatekey", "accesskey", "credential", "passphrase", "connectionstring"];
+    private static readonly string[] NonSecretSuffixes = ["name", "names", "ref", "url", "uri", "path", "file", "id", "ids", "type", "env", "header", "configured"];
+
+    /// <summary>
+    /// Plain values where a secret belongs: a secret-like property (password, token, apiKey, ...) holding text that is not a
+    /// <c>{{ secret:NAME }}</c> reference, a URL with a password in it, and (unless allowed) a literal webhook URL.
+    /// </summary>
+    private static List<string> FindLiteralSecrets(JsonNode? node, string context, bool allowLegacyWebhookUrl = false)
+    {
+        var found = new List<string>();
+        void Walk(JsonNode? current, string path, string property)
+        {
+            switch (current)
+            {
+                case JsonObject obj:
+                    foreach (var (name, child) in obj) Walk(child, path.Length == 0 ? name : path + "." + name, name);
+                    break;
+                case JsonArray array:
+                    for (var i = 0; i < array.Count; i++) Walk(array[i], $"{path}[{i}]", property);
+                    break;
+                case JsonValue value when value.TryGetValue<string>(out var text) && !string.IsNullOrWhiteSpace(text) && !Placeholders.Pattern().IsMatch(text):
+                    var key = property.Replace("_", "").Replace("-", "").ToLowerInvariant();
+                    var isUrl = Uri.TryCreate(text, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https" or "ftp" or "ssh";
+                    if (isUrl && uri!.UserInfo.Contains(':'))
+                        found.Add($"{context}: '{path}' has a password in its URL.");
+                    else if (key.Contains("webhook") && isUrl && !allowLegacyWebhookUrl)
+                        found.Add($"{context}: '{path}' is a literal webhook URL; use a {{{{ secret:NAME }}}} reference.");
+                    else if (SecretNameParts.Any(key.Contains) && !NonSecretSuffixes.Any(key.EndsWith))
+                        found.Add($"{context}: '{path}' holds a literal secret; use a {{{{ secret:NAME }}}} reference.");
+                    break;
+            }
+        }
+        Walk(node, "", "");
+        return found;
+    }
+
+    private static List<string> FindLiteralSecrets(string? json, string context)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return [];
+        try { return FindLiteralSecrets(JsonNode.Parse(json), context); }
+        catch (JsonException) { return []; }
+    }
+
+    private static List<string> FindLiteralSecrets(IEnumerable<PipelineStep> steps) =>
+        steps.SelectMany(step => FindLiteralSecrets(step.HandlerConfigJson, $"step '{step.Name}' config")
+            .Concat(FindLiteralSecrets(step.AssertionsJson, $"step '{step.Name}' assertions"))).ToList();
+
+    private static readonly string[] ProbeAppKeys = ["externalAppId", "applicationIdentifier"];
+
+    /// <summary>A monitor belongs to a project when a probe names one of its pipelines or store apps.</summary>
+    private static bool ReferencesProjectMonitor(JsonObject probes, IReadOnlySet<Guid> pipelineIds, IReadOnlySet<string> externalAppIds) =>
+        Values(probes).Any(pair =>
+            (pair.Key == "pipelineId" && Guid.TryParse(pair.Value, out var id) && pipelineIds.Contains(id))
+            || (ProbeAppKeys.Contains(pair.Key) && externalAppIds.Contains(pair.Value)));
+
+    private static JsonObject ReplacePipelineIdsWithKeys(JsonObject probes, IReadOnlyDictionary<Guid, string> keysById) =>
+        Rename(probes, "pipelineId", "pipelineKey", value => Guid.TryParse(value, out var id) && keysById.TryGetValue(id, out var key) ? key : null);
+
+    private static JsonObject ReplacePipelineKeysWithIds(JsonObject probes, IReadOnlyDictionary<string, Pipeline> pipelinesByKey) =>
+        Rename(probes, "pipelineKey", "pipelineId", value => pipelinesByKey.TryGetValue(value, out var pipeline) ? pipeline.Id.ToString() : null);
+
+    private static IEnumerable<KeyValuePair<string, string>> Values(JsonNode? node) => node switch
+    {
+        JsonObject obj => obj.SelectMany(pair => pair.Value is JsonValue value && value.TryGetValue<string>(out var text)
+            ? [new KeyValuePair<string, string>(pair.Key, text)] : Values(pair.Value)),
+        JsonArray array => array.SelectMany(Values),
+        _ => [],
+    };
+
+    /// <summary>Copy of <paramref name="root"/> where every <paramref name="from"/> property that maps becomes <paramref name="to"/>.</summary>
+    private static JsonObject Rename(JsonObject root, string from, string to, Func<string, string?> map)
+    {
+        var copy = (JsonObject)root.DeepClone();
+        void Walk(JsonNode? node)
+        {
+            if (node is JsonArray array) { foreach (var item in array) Walk(item); return; }
+            if (node is not JsonObject obj) return;
+            if (obj[from] is JsonValue value && value.TryGetValue<string>(out var text) && map(text) is { } mapped)
+            {
+                obj.Remove(from);
+                obj[to] = mapped;
+            }
+            foreach (var (_, child) in obj.ToList()) Walk(child);
+        }
+        Walk(copy);
+        return copy;
+    }
+
+    /// <summary>
+    /// Replaces the host's targets that share an identity (VM and runner name) with an imported target, keeps the others,
+    /// and lets an imported target inherit host data it leaves unset. A target bound to pipelines of other projects, or
+    /// with another operating system, cannot be taken over.
+    /// </summary>
+    private static bool TryMergeProjectScopedProvisioningTargets(
+        IReadOnlyList<RunnerProvisioningTargetRequest> current,
+        IReadOnlyList<RunnerProvisioningTargetRequest> imported,
+        IReadOnlySet<Guid> projectPipelineIds,
+        out IReadOnlyList<RunnerProvisioningTargetRequest> merged,
+        out bool remoteTopologyChanged,
+        out string? error)
+    {
+        static bool Same(RunnerProvisioningTargetRequest a, RunnerProvisioningTargetRequest b) =>
+            string.Equals(a.VmName, b.VmName, StringComparison.OrdinalIgnoreCase) && string.Equals(a.RunnerName, b.RunnerName, StringComparison.OrdinalIgnoreCase);
+
+        var result = new List<RunnerProvisioningTargetRequest>();
+        foreach (var target in imported)
+        {
+            var existing = current.FirstOrDefault(item => Same(item, target));
+            if (existing is not null)
+            {
+                if (!string.Equals(existing.OperatingSystem, target.OperatingSystem, StringComparison.OrdinalIgnoreCase))
+                {
+                    (merged, remoteTopologyChanged, error) = ([], false, $"Target '{target.RunnerName}' on '{target.VmName}' runs {existing.OperatingSystem}, not {target.OperatingSystem}.");
+                    return false;
+                }
+                if ((existing.AllowedPipelineIds ?? []).Any(id => !projectPipelineIds.Contains(id)))
+                {
+                    (merged, remoteTopologyChanged, error) = ([], false, $"Target '{target.RunnerName}' on '{target.VmName}' also serves pipelines of other projects.");
+                    return false;
+                }
+            }
+            result.Add(existing is null ? target : target with
+            {
+                GuestUser = target.GuestUser ?? existing.GuestUser,
+                WorkRoot = target.WorkRoot ?? existing.WorkRoot,
+                BuildMaxCpu = target.BuildMaxCpu > 0 ? target.BuildMaxCpu : existing.BuildMaxCpu,
+                VmCpuCount = target.VmCpuCount > 0 ? target.VmCpuCount : existing.VmCpuCount,
+                VmMemoryMiB = target.VmMemoryMiB > 0 ? target.VmMemoryMiB : existing.VmMemoryMiB,
+            });
+        }
+
+        var kept = current.Where(item => !imported.Any(target => Same(item, target))).ToList();
+        merged = kept.Concat(result).ToList();
+        remoteTopologyChanged = kept.Count > 0;
+        error = null;
+        return true;
+    }
 }
