@@ -133,8 +133,6 @@ public static partial class DeployCenterBundleEndpoints
 
         public BundleImportRepositories(DeployCenterDbContext db) => this.db = db;
 
-        private DeployCenterDbContext bhh => db;
-
         /// <summary>Rows this unit of work already tracks (added or loaded, not deleted), so lookups see unsaved imports.</summary>
         private IEnumerable<T> Current<T>(DbSet<T> set) where T : class => set.Local.Where(IsTracked);
 
