@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using BrinoRex.DeployCenter.Storage;
 using System.IO.Compression;
-using STJ = System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace BrinoRex.DeployCenter.Web;
