@@ -371,7 +371,7 @@ public static partial class DeployCenterBundleEndpoints
                         });
                     }
 
-                    var pipelineIdsByKey = pipelineByKey.Values.Select(pipeline => pipeline.Id).ToHashSet();
+                    var projectPipelineIds = pipelineByKey.Values.Select(pipeline => pipeline.Id).ToHashSet();
                     var importedTargets = runnerProvisioning.Targets.Select(target => new RunnerProvisioningTargetRequest(
                         target.VmName,
                         target.RunnerName,
@@ -389,7 +389,7 @@ public static partial class DeployCenterBundleEndpoints
                     // host-global graph.  It therefore replaces entries owned only by this
                     // exact create-or-attach target identity and inherits compatible host
                     // data; unrelated entries owned by other projects/runners survive.
-                    if (!TryMergeProjectScopedProvisioningTargets(current.Targets, importedTargets, pipelineIdsByKey, out var mergedTargets, out var remoteTopologyChanged, out var mergeError))
+                    if (!TryMergeProjectScopedProvisioningTargets(current.Targets, importedTargets, projectPipelineIds, out var mergedTargets, out var remoteTopologyChanged, out var mergeError))
                     {
                         return TypedResults.ValidationProblem(new Dictionary<string, string[]>
                         {
