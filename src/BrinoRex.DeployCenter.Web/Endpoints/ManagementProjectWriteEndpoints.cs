@@ -116,8 +116,8 @@ public static class ManagementProjectWriteEndpoints
         if (pipeline.ProjectId != projectId)
             return TypedResults.BadRequest(new ApiMessage("Pipeline does not belong to project."));
 
-        var hasExecutions = await executions.GetRecentByPipelineAsync(pipelineId, 1, ct);
-        if (hasExecutions.Any())
+        var recentExecutions = await executions.GetRecentByPipelineAsync(pipelineId, 1, ct);
+        if (recentExecutions.Any())
             return TypedResults.BadRequest(new ApiMessage("Cannot delete pipeline that has deployment executions."));
 
         var pipelineSteps = await steps.GetByPipelineAsync(pipelineId, ct);
