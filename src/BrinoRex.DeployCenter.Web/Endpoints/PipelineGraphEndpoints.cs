@@ -172,8 +172,8 @@ public static class PipelineGraphEndpoints
             ArtifactInputJobKeys: (n.ArtifactInputs ?? Array.Empty<ArtifactInputDefinition>())
                 .Select(i => i.FromJob)
                 .ToList(),
-            StepHandlerTypes: stepsByJobKey.TryGetValue(n.Key, out List<PipelineStep>? assignedCalc)
-                ? assignedCalc.Select(step => step.HandlerType).ToList()
+            StepHandlerTypes: stepsByJobKey.TryGetValue(n.Key, out List<PipelineStep>? assignedSteps)
+                ? assignedSteps.Select(step => step.HandlerType).ToList()
                 : new List<string>(),
             StepHandlerConfigs: stepsByJobKey.TryGetValue(n.Key, out List<PipelineStep>? assignedCfg)
                 ? assignedCfg.Select(step => step.HandlerConfigJson).ToList()
