@@ -111,7 +111,7 @@ public static class PipelineYamlEndpoints
                     Id = stepId,
                     PipelineId = pipelineId,
                     JobId = null,
-                    Order = stepYaml.Order ?? nextStepOrder!,
+                    Order = stepYaml.Order ?? nextStepOrder,
                     Name = stepYaml.Name,
                     HandlerType = stepYaml.Handler,
                     HandlerConfigJson = stepYaml.Config?.ToJsonString(),
