@@ -287,7 +287,7 @@ public static class PipelineYamlSerializer
                 j.DependsOn ?? [],
                 (j.ArtifactInputs ?? []).Select(i => i.FromJob).ToList(),
                 j.Steps.Select(s => s.Handler ?? string.Empty).ToList(),
-                j.Steps.Select(s => (string?)s.Config?.ToJsonString()).ToList(),
+                j.Steps.Select(s => s.Config?.ToJsonString()).ToList(),
                 j.Requirements))
             .ToList();
         foreach (var error in PipelineGraphValidator.Validate(graphJobs))
