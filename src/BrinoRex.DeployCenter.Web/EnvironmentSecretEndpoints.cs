@@ -4,9 +4,9 @@ using BrinoRex.DeployCenter.Domain;
 namespace BrinoRex.DeployCenter.Web;
 
 /// <summary>
-/// Manage-console API for per-environment runtime secrets (items 4.10 / 5.4). The value is accepted
+/// Manage-console API for per-environment runtime secrets. The value is accepted
 /// in cleartext for one-way persistence — only its name and timestamps are ever emitted, so a secret never appears
-/// in a response body (US-14). All operations require <c>DeveloperOrAdmin</c>.
+/// in a response body. All operations require <c>DeveloperOrAdmin</c>.
 /// </summary>
 public static class EnvironmentSecretEndpoints
 {
@@ -86,7 +86,7 @@ public static class EnvironmentSecretEndpoints
            && name.All(c => char.IsLetterOrDigit(c) || c == '-' || c == '.' || c == '_');
 }
 
-/// <summary>Write payload — the cleartext value is accepted one-way and never echoed back (US-14).</summary>
+/// <summary>Write payload — the cleartext value is accepted one-way and never echoed back.</summary>
 public sealed record SetEnvironmentSecretRequest(string Value);
 
 /// <summary>
