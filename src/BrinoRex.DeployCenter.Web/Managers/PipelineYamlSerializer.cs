@@ -10,7 +10,7 @@ using BrinoRex.DeployCenter.Engine.Scheduling;
 namespace BrinoRex.DeployCenter.Web;
 
 /// <summary>
-/// Serializes pipeline design trees to/from the YAML document (§19.2.8). The document mirrors
+/// Serializes pipeline design trees to/from the YAML document. The document mirrors
 /// the design tree: jobs in execution order, and the steps assigned to each job nested under
 /// that job. Serialization is deterministic: fixed key order, jobs sorted by (Order, Key),
 /// steps emitted in step-Order order, block style, LF line endings, and exactly one trailing
@@ -76,7 +76,7 @@ public static class PipelineYamlSerializer
 
     /// <summary>
     /// Portable export: environment is referenced by the env's human Key (not the install-local
-    /// Guid), so the YAML round-trips between environments (§19.2.8 portable exchange).
+    /// Guid), so the YAML round-trips between environments.
     /// </summary>
     public static string ExportPortable(
         Pipeline pipeline,
@@ -206,7 +206,7 @@ public static class PipelineYamlSerializer
     // ---- Import -----------------------------------------------------------------------
 
     /// <summary>
-    /// Parses and validates a pipeline YAML document (§19.3.4). Returns the parsed document
+    /// Parses and validates a pipeline YAML document. Returns the parsed document
     /// plus an error map that is empty when the document validates.
     /// </summary>
     public static (PipelineYaml? Document, IReadOnlyDictionary<string, string[]> Errors) Import(
@@ -280,7 +280,7 @@ public static class PipelineYamlSerializer
             Jobs = jobs
         };
 
-        // Graph validation (§19.4) over the jobs and their steps.
+        // Graph validation over the jobs and their steps.
         var graphJobs = jobs
             .Select(j => new GraphJobDefinition(
                 j.Key ?? string.Empty,
@@ -295,7 +295,7 @@ public static class PipelineYamlSerializer
             Add(error.Field, error.Message);
         }
 
-        // Handler registry validation (§13.2.5): unknown handler types are reported per job.
+        // Handler registry validation: unknown handler types are reported per job.
         foreach (var job in jobs)
         {
             var groupKey = string.IsNullOrWhiteSpace(job.Key) ? FSteps : job.Key!;
