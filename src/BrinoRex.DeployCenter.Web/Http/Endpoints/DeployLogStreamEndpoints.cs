@@ -6,7 +6,7 @@ using BrinoRex.DeployCenter.Domain;
 namespace BrinoRex.DeployCenter.Web;
 
 /// <summary>
-/// Streams a deploy's step logs to the CLI as server-sent events (HST-02).
+/// Streams a deploy's step logs to the CLI as server-sent events.
 ///
 /// One connection per active execution — never per log line — so a fleet of
 /// concurrent deploys costs one cheap, ~1 Hz polling loop each, independent
