@@ -18,21 +18,21 @@ public static class RunnerAdminEndpoints
         var group = app.MapGroup("/api/manage").RequireAuthorization("DeveloperOrAdmin");
 
         // Fleet visibility: every runner plus the jobs it currently holds.
-        group.MapGet("/runners", (Delegate)ListRunnersAsync);
+        group.MapGet("/runners", ListRunnersAsync);
         group.MapPost("/runners/{id:guid}/enable", async (Guid id, IRunnerRepository runners, CancellationToken ct) =>
             await SetEnabledAsync(id, true, runners, ct));
         group.MapPost("/runners/{id:guid}/disable", async (Guid id, IRunnerRepository runners, CancellationToken ct) =>
             await SetEnabledAsync(id, false, runners, ct));
-        group.MapPost("/runners/{id:guid}/revoke-access", (Delegate)RevokeRunnerAccessAsync)
+        group.MapPost("/runners/{id:guid}/revoke-access", RevokeRunnerAccessAsync)
             .RequireAuthorization("AdminOnly");
-        group.MapDelete("/runners/{id:guid}", (Delegate)DeleteRunnerAsync);
+        group.MapDelete("/runners/{id:guid}", DeleteRunnerAsync);
         group.MapPut("/runners/{id:guid}/acl", async (Guid id, SetRunnerAclRequest request,
             IRunnerRepository runners, CancellationToken ct) =>
             await SetRunnerAclAsync(id, request, runners, ct));
 
-        group.MapGet("/runner-tokens", (Delegate)ListTokensAsync);
-        group.MapPost("/runner-tokens", (Delegate)CreateTokenAsync).RequireAuthorization("AdminOnly");
-        group.MapDelete("/runner-tokens/{id:guid}", (Delegate)RevokeTokenAsync).RequireAuthorization("DeveloperOrAdmin");
+        group.MapGet("/runner-tokens", ListTokensAsync);
+        group.MapPost("/runner-tokens", CreateTokenAsync).RequireAuthorization("AdminOnly");
+        group.MapDelete("/runner-tokens/{id:guid}", RevokeTokenAsync).RequireAuthorization("DeveloperOrAdmin");
 
         return app;
     }
