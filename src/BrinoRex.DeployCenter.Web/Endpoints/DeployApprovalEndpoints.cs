@@ -67,7 +67,7 @@ public static class DeployApprovalEndpoints
 
             // Without a gate job the execution is requeued directly; otherwise only if the job update wins.
             // While another gate still waits, the execution stays WaitingForApproval.
-            var noMorePending = gateJob is null || jobExecutions is null;
+            var mayRequeue = gateJob is null || jobExecutions is null;
             if (gateJob is not null && jobExecutions is not null && gateJob.Status == JobExecutionStatus.WaitingApproval)
             {
                 // Resume the gated job: with no runner it is finished; otherwise it goes back to Queued.
@@ -78,10 +78,10 @@ public static class DeployApprovalEndpoints
                 // If another actor won the conditional update, it owns the transition and the
                 // execution must not be flipped back to Queued here.
                 var swapped = await jobExecutions.TryUpdateAsync(gateJob, ct);
-                noMorePending = swapped;
+                mayRequeue = swapped;
             }
 
-            if (noMorePending && pending.Count == 1)
+            if (mayRequeue && pending.Count == 1)
             {
                 execution.Status = DeploymentStatus.Queued;
                 execution.FinishedAt = null;
