@@ -77,8 +77,7 @@ public static class DeployApprovalEndpoints
                     { gateJob.Status = JobExecutionStatus.Queued; gateJob.LeaseUntil = null; }
                 // If another actor won the conditional update, it owns the transition and the
                 // execution must not be flipped back to Queued here.
-                var swapped = await jobExecutions.TryUpdateAsync(gateJob, ct);
-                mayRequeue = swapped;
+                mayRequeue = await jobExecutions.TryUpdateAsync(gateJob, ct);
             }
 
             if (mayRequeue && pending.Count == 1)
