@@ -183,22 +183,22 @@ public static class DeployOperationsEndpoints
         }
 
         var jobSteps = JobScheduler.StepsForJob(execution, job, pipelineSteps);
-        var scopeMatched = withRequirements;
+        var transportEligible = withRequirements;
         if (JobSecretTransportPolicy.RequiresSecureRunnerTransport(jobSteps))
         {
-            scopeMatched = withRequirements
+            transportEligible = withRequirements
                 .Where(runner => RunnerTransportSecurity.IsSecure(runner.Capabilities))
                 .ToList();
-            if (scopeMatched.Count == 0)
+            if (transportEligible.Count == 0)
             {
                 return "secureTransport";
             }
         }
 
-        var strategyEligible = scopeMatched;
+        var strategyEligible = transportEligible;
         if (jobSteps.Any(step => DeploymentStrategyHandlerBase.IsStrategyHandler(step.HandlerType)))
         {
-            strategyEligible = scopeMatched
+            strategyEligible = transportEligible
                 .Where(runner => runner.Capabilities.ContainsKey("label:embedded"))
                 .ToList();
             if (strategyEligible.Count == 0)
