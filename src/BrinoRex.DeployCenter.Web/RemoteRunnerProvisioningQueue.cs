@@ -136,7 +136,7 @@ public sealed class RemoteRunnerProvisioningQueue : IRemoteRunnerProvisioningQue
         {
             if (!leases.TryGetValue(operationId, out var lease))
             {
-                return (lease: (DurableLease?)null, revoke: false);
+                return (lease: null, revoke: false);
             }
 
             // Keep an already applied or deliberately decided result untouched.
