@@ -205,7 +205,7 @@ public static class RunnerProvisioningEndpoints
         }
 
         return runner.IsEnabled &&
-               string.Equals(RunnerRole.Normalize(runner.Role), "provisioner", StringComparison.Ordinal)
+               string.Equals(RunnerRole.Normalize(runner.Role), RunnerRole.Provisioner, StringComparison.Ordinal)
             ? runner
             : null;
     }
