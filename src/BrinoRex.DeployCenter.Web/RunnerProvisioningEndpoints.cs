@@ -1,8 +1,6 @@
 using System.Security.Claims;
 using BrinoRex.DeployCenter.Application;
 using BrinoRex.DeployCenter.Domain;
-using Results = Microsoft.AspNetCore.Http.Results;
-using TypedResults = Microsoft.AspNetCore.Http.TypedResults;
 
 namespace BrinoRex.DeployCenter.Web;
 
