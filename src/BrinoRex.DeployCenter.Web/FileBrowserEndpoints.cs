@@ -18,17 +18,17 @@ public static class FileBrowserEndpoints
         {
             try
             {
-                string defaultPath;
+                string directoryPath;
                 if (string.IsNullOrWhiteSpace(path))
                 {
                     var allowedRootsDefault = ResolveAllowedRoots(configuration);
-                    defaultPath = allowedRootsDefault[0];
+                    directoryPath = allowedRootsDefault[0];
                 }
                 else
                 {
                     try
                     {
-                        defaultPath = Path.IsPathRooted(path)
+                        directoryPath = Path.IsPathRooted(path)
                             ? Path.GetFullPath(path)
                             : Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, path));
                     }
@@ -40,14 +40,14 @@ public static class FileBrowserEndpoints
 
                 // Security: Only allow paths within allowed roots (or the current directory when none configured).
                 var allowedRoots = ResolveAllowedRoots(configuration);
-                if (!IsPathAllowed(defaultPath, allowedRoots))
+                if (!IsPathAllowed(directoryPath, allowedRoots))
                 {
                     return Results.BadRequest(new { error = "Path is not allowed. Only paths within the current working directory or system root are allowed." });
                 }
 
-                if (!Directory.Exists(defaultPath))
+                if (!Directory.Exists(directoryPath))
                 {
-                    return Results.NotFound(new { error = $"Directory not found: {defaultPath}" });
+                    return Results.NotFound(new { error = $"Directory not found: {directoryPath}" });
                 }
 
                 var items = new List<FileBrowserItem>();
@@ -55,7 +55,7 @@ public static class FileBrowserEndpoints
                 // Get directories
                 try
                 {
-                    var directories = Directory.GetDirectories(defaultPath);
+                    var directories = Directory.GetDirectories(directoryPath);
                     foreach (var dir in directories)
                     {
                         var dirInfo = new DirectoryInfo(dir);
@@ -78,7 +78,7 @@ public static class FileBrowserEndpoints
                 // Get files
                 try
                 {
-                    var files = Directory.GetFiles(defaultPath);
+                    var files = Directory.GetFiles(directoryPath);
                     foreach (var file in files)
                     {
                         var fileInfo = new FileInfo(file);
@@ -106,9 +106,9 @@ public static class FileBrowserEndpoints
 
                 return Results.Ok(new
                 {
-                    currentPath = defaultPath,
+                    currentPath = directoryPath,
                     items = items,
-                    parentPath = Directory.GetParent(defaultPath)?.FullName
+                    parentPath = Directory.GetParent(directoryPath)?.FullName
                 });
             }
             catch (Exception ex)
