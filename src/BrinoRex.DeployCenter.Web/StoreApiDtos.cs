@@ -30,7 +30,7 @@ public sealed record StoreAccountDetailsDto(
     StoreCredentialsStatusDto Credentials);
 
 /// <summary>
-/// Mirrors <see cref="BrinoRex.DeployCenter.Domain.StoreAccountKind"/> for the platform field on
+/// Mirrors <see cref="BrinoRex.DeployCenter.Domain.StorePlatform"/> for the platform field on
 /// a create request — binding as its raw string keeps the API contract stable if a new
 /// platform member is added later (validated server-side via <c>Enum.TryParse</c>).
 /// </summary>
