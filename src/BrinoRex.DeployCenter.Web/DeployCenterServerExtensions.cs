@@ -70,7 +70,7 @@ public static class DeployCenterServerExtensions
         services.AddDataProtection()
             .SetApplicationName("BrinoRex.DeployCenter")
             .PersistKeysToFileSystem(keysDir);
-        services.AddSingleton<BrinoRex.DeployCenter.Web.Services.StoreSecretsEncryption>();
+        services.AddSingleton<StoreSecretsEncryption>();
 
         services.AddBrinoRexDeployCenterStorage(storage =>
         {
@@ -82,15 +82,15 @@ public static class DeployCenterServerExtensions
 
         services.AddScoped<IStoreCredentialsProvider, DatabaseStoreCredentialsProvider>();
         services.AddScoped<IStorePublisherConnectorFactory, StorePublisherConnectorFactory>();
-        services.AddScoped<BrinoRex.DeployCenter.Engine.StoreConnectors.AppleAppStoreConnector>();
-        services.AddScoped<BrinoRex.DeployCenter.Engine.StoreConnectors.GooglePlayConnector>();
-        services.AddScoped<BrinoRex.DeployCenter.Engine.StoreConnectors.MicrosoftStoreConnector>();
-        services.AddScoped<IStorePublisherConnector>(sp => sp.GetRequiredService<BrinoRex.DeployCenter.Engine.StoreConnectors.AppleAppStoreConnector>());
-        services.AddScoped<IStorePublisherConnector>(sp => sp.GetRequiredService<BrinoRex.DeployCenter.Engine.StoreConnectors.GooglePlayConnector>());
-        services.AddScoped<IStorePublisherConnector>(sp => sp.GetRequiredService<BrinoRex.DeployCenter.Engine.StoreConnectors.MicrosoftStoreConnector>());
+        services.AddScoped<AppleAppStoreConnector>();
+        services.AddScoped<GooglePlayConnector>();
+        services.AddScoped<MicrosoftStoreConnector>();
+        services.AddScoped<IStorePublisherConnector>(sp => sp.GetRequiredService<AppleAppStoreConnector>());
+        services.AddScoped<IStorePublisherConnector>(sp => sp.GetRequiredService<GooglePlayConnector>());
+        services.AddScoped<IStorePublisherConnector>(sp => sp.GetRequiredService<MicrosoftStoreConnector>());
         services.AddHttpClient("service-monitor");
         services.AddHttpClient("store-publisher", client =>
-            client.Timeout = BrinoRex.DeployCenter.Engine.Workers.StorePublisherHttpClientPolicy.RequestTimeout);
+            client.Timeout = StorePublisherHttpClientPolicy.RequestTimeout);
         services.AddHttpClient("bitbucket-server-webhook", client =>
         {
             client.Timeout = TimeSpan.FromSeconds(30);
@@ -104,7 +104,7 @@ public static class DeployCenterServerExtensions
         {
             client.Timeout = TimeSpan.FromSeconds(10);
         });
-        services.AddScoped<BrinoRex.DeployCenter.Application.IDeploymentService, BrinoRex.DeployCenter.Engine.Services.DeploymentService>();
+        services.AddScoped<IDeploymentService, DeploymentService>();
         services.AddSingleton<JobPlanner>();
         services.AddSingleton<JobScheduler>();
         services.AddScoped<ExecutionEnvironmentContextLoader>();
@@ -397,7 +397,7 @@ public static class DeployCenterServerExtensions
                 .ConfigureAwait(false);
             var protectionMigration = app.Services.GetRequiredService<DeployCenterDataProtectionMigration>();
             await protectionMigration.MigrateAsync().ConfigureAwait(false);
-            var redactor = app.Services.GetRequiredService<Storage.DeployCenterPersistentTextRedactor>();
+            var redactor = app.Services.GetRequiredService<DeployCenterPersistentTextRedactor>();
             await redactor.RedactAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
