@@ -17,7 +17,7 @@ public static class GoogleAuthOptions
 
     public const string ProviderKey = "google";
 
-    public static bool IsConfigured(Microsoft.Extensions.Configuration.IConfiguration config)
+    public static bool IsConfigured(IConfiguration config)
     {
         var clientId = config["Authentication:Google:ClientId"];
         var clientSecret = config["Authentication:Google:ClientSecret"];
@@ -25,9 +25,9 @@ public static class GoogleAuthOptions
             && !string.IsNullOrWhiteSpace(clientSecret);
     }
 
-    public static string? GetClientId(Microsoft.Extensions.Configuration.IConfiguration config) =>
+    public static string? GetClientId(IConfiguration config) =>
         config["Authentication:Google:ClientId"];
 
-    public static string? GetClientSecret(Microsoft.Extensions.Configuration.IConfiguration config) =>
+    public static string? GetClientSecret(IConfiguration config) =>
         config["Authentication:Google:ClientSecret"];
 }
