@@ -7,7 +7,7 @@ public static class DevSecretFiles
 {
     public const string RelativePath = ".dev/auth-secrets.json";
 
-    /// <summary>Pre-`DeployCenter/.dev` location under <c>DeployCenter.Web</c> — merged then migrated to <see cref="RelativePath"/>.</summary>
+    /// <summary>Former location under the content root (<c>src/.dev/</c>) — merged then migrated to <see cref="RelativePath"/>.</summary>
     public const string LegacyRelativePathUnderContentRoot = ".dev/auth-secrets.json";
 
     public static string GetAbsolutePath(IWebHostEnvironment env)
