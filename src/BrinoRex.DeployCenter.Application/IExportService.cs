@@ -1,6 +1,6 @@
 namespace BrinoRex.DeployCenter.Application;
 
-/// <summary>Registered by the composition root; no caller uses a member yet (DESIGN: declared with no members).</summary>
+/// <summary>Registered by the composition root; no caller uses a member yet.</summary>
 public interface IExportService
 {
 }
