@@ -38,7 +38,7 @@ public sealed class StoreJobRepository(IDbContextFactory<DeployCenterDbContext> 
             .ExecuteUpdateAsync(s => s
                 .SetProperty(j => j.Status, StoreJobStatus.Running)
                 .SetProperty(j => j.Attempt, j => j.Attempt + 1)
-                .SetProperty(j => j.StartedAt, (DateTimeOffset?)now)
+                .SetProperty(j => j.StartedAt, now)
                 .SetProperty(j => j.UpdatedAt, now), ct);
         return claimed == 1 ? await db.StoreJobs.AsNoTracking().FirstAsync(j => j.Id == id, ct) : null;
     }
