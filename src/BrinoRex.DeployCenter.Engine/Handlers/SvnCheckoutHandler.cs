@@ -22,11 +22,11 @@ public sealed class SvnCheckoutHandler : IDeploymentHandler
         var password = HandlerSettings.Text(config, "password");
         if (password is not null) common.Add("--password-from-stdin");
 
-        var update = Directory.Exists(Path.Combine(target, ".svn"));
-        List<string> arguments = update ? ["switch", .. common, url, target] : ["checkout", .. common, url, target];
+        var isWorkingCopy = Directory.Exists(Path.Combine(target, ".svn"));
+        List<string> arguments = isWorkingCopy ? ["switch", .. common, url, target] : ["checkout", .. common, url, target];
         var code = await HandlerSettings.RunProcessAsync(context, "svn", arguments, context.WorkDirectory, ct, input: password);
         return code == 0
             ? HandlerResult.Ok()
-            : HandlerResult.Fail($"svn.checkout: {(update ? "switch" : "checkout")} of {url} at revision {revision} failed (svn exit code {code}); see the log.");
+            : HandlerResult.Fail($"svn.checkout: {(isWorkingCopy ? "switch" : "checkout")} of {url} at revision {revision} failed (svn exit code {code}); see the log.");
     }
 }
