@@ -1,6 +1,5 @@
 using BrinoRex.DeployCenter.Application;
 using Renci.SshNet;
-using ConnectionInfo = Renci.SshNet.ConnectionInfo;
 
 namespace BrinoRex.DeployCenter.Engine.Handlers;
 
