@@ -203,7 +203,7 @@ public static class RunnerProvisioningEndpoints
         }
 
         return runner.IsEnabled &&
-               string.Equals(RunnerRole.Normalize(runner.Role), RunnerRole.Provisioner, StringComparison.Ordinal)
+               string.Equals(RunnerRole.Normalize(runner.Role), "provisioner", StringComparison.Ordinal)
             ? runner
             : null;
     }
