@@ -25,7 +25,7 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     ];
 
     [Fact]
-    public async Task Job13_PublishedArtifacts_AreListed_Downloaded_PassedAsInputs_AndSurviveRetryFailedJobs()
+    public async Task PublishedArtifacts_AreListed_Downloaded_PassedAsInputs_AndSurviveRetryFailedJobs()
     {
         var client = app.CreateClient();
         var marker = Path.Combine(app.DataDirectory, "ship-ok-" + Guid.NewGuid().ToString("N"));
@@ -58,7 +58,7 @@ public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     }
 
     [Fact]
-    public async Task Job13_S3Backend_StoresObjectsInBucket_AndRedirectsToWorkingPresignedUrl()
+    public async Task S3Backend_StoresObjectsInBucket_AndRedirectsToWorkingPresignedUrl()
     {
         var port = FreePort();
         using var moto = Process.Start(new ProcessStartInfo("bash", [Path.Combine(DeployCenterApp.RepositoryRoot, ".ci", "moto-server"), "-H", "127.0.0.1", "-p", port.ToString()])

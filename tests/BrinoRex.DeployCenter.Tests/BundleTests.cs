@@ -67,7 +67,7 @@ public class BundleTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
     }
 
     [Fact]
-    public async Task Job26_ExportImportIntoFreshServer_SameConfigurationBack()
+    public async Task ExportImportIntoFreshServer_SameConfigurationBack()
     {
         var source = await SourceProject();
         var bundle = await client.Get($"/api/manage/projects/{source.ProjectId}/bundle");

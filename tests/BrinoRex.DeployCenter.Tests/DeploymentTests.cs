@@ -17,7 +17,7 @@ public class DeploymentTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
 
 
     [Fact]
-    public async Task Job9_ManualDeploy_RunsOnEmbeddedRunner_MasksSecrets_ListsRecent()
+    public async Task ManualDeploy_RunsOnEmbeddedRunner_MasksSecrets_ListsRecent()
     {
         var (_, _, pipelineId, _) = await Pipeline(client,
             ("mock", "{\"message\":\"mock says hi\"}"),
@@ -44,7 +44,7 @@ public class DeploymentTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job10_FailRetryRetryFromStepCancelArchiveDelete()
+    public async Task FailRetryRetryFromStepCancelArchiveDelete()
     {
         var (_, _, pipelineId, stepIds) = await Pipeline(client,
             ("mock", "{}"),
@@ -94,7 +94,7 @@ public class DeploymentTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job11_ApprovalGate_ApproveContinues_RejectFails()
+    public async Task ApprovalGate_ApproveContinues_RejectFails()
     {
         var (_, _, pipelineId, _) = await Pipeline(client,
             ("mock", "{}"), ("manual.approval", "{}"), ("mock", "{\"message\":\"after gate\"}"));
@@ -128,7 +128,7 @@ public class DeploymentTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job12_LogStream_SendsLinesThenDone()
+    public async Task LogStream_SendsLinesThenDone()
     {
         var (_, _, pipelineId, _) = await Pipeline(client,
             ("delay", "{\"milliseconds\":300}"), ("local.shell", "{\"script\":\"echo streamed-line\"}"));

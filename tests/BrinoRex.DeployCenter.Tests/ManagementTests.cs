@@ -33,7 +33,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job3_ProjectsAndEnvironments()
+    public async Task ProjectsAndEnvironments()
     {
         var key = Unique("shop");
         var a = await client.Post("/api/manage/projects", new { key, name = "Shop", projectType = "Web" });
@@ -63,7 +63,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job4_EnvironmentSecrets_ValueNeverReturned()
+    public async Task EnvironmentSecrets_ValueNeverReturned()
     {
         var (_, envId, _, _) = await PipelineWithThreeSteps();
         var url = $"/api/manage/environments/{envId}/secrets";
@@ -84,7 +84,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job5_PipelinesAndSteps()
+    public async Task PipelinesAndSteps()
     {
         var (projectId, envId, pipelineId, stepIds) = await PipelineWithThreeSteps();
         await client.Put($"/api/manage/pipelines/{pipelineId}", new { name = "Web renamed", key = Unique("pl"), targetEnvironmentId = envId, isEnabled = false });
@@ -106,7 +106,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job6_JobGraph()
+    public async Task JobGraph()
     {
         var (_, _, pipelineId, s) = await PipelineWithThreeSteps();
         var url = $"/api/manage/pipelines/{pipelineId}/graph";
@@ -139,7 +139,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job7_YamlExportImport()
+    public async Task YamlExportImport()
     {
         var (_, _, pipelineId, _) = await PipelineWithThreeSteps();
         var url = $"/api/manage/pipelines/{pipelineId}/yaml";
@@ -160,7 +160,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job8_StepTemplates()
+    public async Task StepTemplates()
     {
         var key = Unique("tpl");
         var created = await client.Post("/api/manage/step-templates/", new { key, name = "Approve", handlerType = "manual.approval", defaultStepName = "approve", handlerConfigJson = "{}", timeoutMinutes = 5 });
@@ -180,7 +180,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job9_DashboardSummaryCounts()
+    public async Task DashboardSummaryCounts()
     {
         var before = await client.Get("/api/dashboard/summary");
         await client.Post("/api/manage/projects", new { key = Unique("dash"), name = "Dash" });
@@ -190,7 +190,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job22_Publishers()
+    public async Task Publishers()
     {
         var shortName = Unique("pub");
         object Body(string s, string? pass, bool? isActive = null) => new { fullName = "Publisher " + s, shortName = s, miFtpHost = "127.0.0.1", miFtpUser = "ftp", miFtpPass = pass, groupId = 1, groupLevel = 2, isActive };
@@ -212,7 +212,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job23_ExportBlacklists()
+    public async Task ExportBlacklists()
     {
         async Task<string> NewPublisher() => (string)(await client.Post("/api/manage/publishers/", new { fullName = "F", shortName = Unique("bl"), miFtpHost = "h", miFtpUser = "u" }))["id"]!;
         var pub = await NewPublisher();
@@ -237,7 +237,7 @@ public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterAp
     }
 
     [Fact]
-    public async Task Job24_FileBrowser_ConfiguredRootsOnly()
+    public async Task FileBrowser_ConfiguredRootsOnly()
     {
         var root = Directory.CreateTempSubdirectory("fb-root").FullName;
         Directory.CreateDirectory(Path.Combine(root, "specs"));

@@ -111,7 +111,7 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     private async Task<JsonNode> Test(JsonNode channel) => await client.Post($"/api/manage/notification-channels/{channel["id"]}/test", null);
 
     [Fact]
-    public async Task Job20_TestSendAndDeploymentOutcomesReachSubscribedChannelsOnly()
+    public async Task TestSendAndDeploymentOutcomesReachSubscribedChannelsOnly()
     {
         using var target = new Listener();
         var (projectId, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
@@ -145,7 +145,7 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     }
 
     [Fact]
-    public async Task Job20_RejectedAndCancelledRunsNotifyTheirEnding()
+    public async Task RejectedAndCancelledRunsNotifyTheirEnding()
     {
         using var target = new Listener();
         var (projectId, _, pipelineId, _) = await Pipeline(client, ("manual.approval", "{}"), ("mock", "{}"));
@@ -164,7 +164,7 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     }
 
     [Fact]
-    public async Task Job20_EmailAndInboxChannelsDeliverAndReturnReceipts()
+    public async Task EmailAndInboxChannelsDeliverAndReturnReceipts()
     {
         using var smtp = new SmtpSink();
         var (projectId, _, _, _) = await Pipeline(client, ("mock", "{}"));
@@ -246,7 +246,7 @@ public class NotificationTests(NotificationApp fixture) : IClassFixture<Notifica
     }
 
     [Fact]
-    public async Task Job21_MonitorRecordsProbesAndNotifiesOnChange()
+    public async Task MonitorRecordsProbesAndNotifiesOnChange()
     {
         using var service = new Listener();
         using var inbox = new Stub("brinorex-inbox", "--client", "deploy-center:client-secret");

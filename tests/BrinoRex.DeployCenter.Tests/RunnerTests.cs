@@ -94,7 +94,7 @@ public class RunnerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
         runner.Post("/api/runner/heartbeat", new { activeJobIds, performance = new { cpuPercent = 12.5 } }, HttpStatusCode.OK);
 
     [Fact]
-    public async Task Job16_RemoteRunnerRegistersClaimsReportsAndCompletes()
+    public async Task RemoteRunnerRegistersClaimsReportsAndCompletes()
     {
         var pipelineId = await RemotePipeline();
         var (runnerId, name, runner) = await Runner(pipelineId);

@@ -128,7 +128,7 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
     }
 
     [Fact]
-    public async Task Job25_StoreAdminCrud()
+    public async Task StoreAdminCrud()
     {
         var apple = await AppleAccount();
         var google = await GoogleAccount();
@@ -161,7 +161,7 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
     }
 
     [Fact]
-    public async Task Job25_JobsRunThroughTheWorker_TestConnectionSyncAppsSyncReleaseStatus()
+    public async Task JobsRunThroughTheWorker_TestConnectionSyncAppsSyncReleaseStatus()
     {
         var apple = await AppleAccount();
         var appId = Unique("1");
@@ -184,7 +184,7 @@ public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
     }
 
     [Fact]
-    public async Task Job25_PublishStepReportsCheckpoint_FollowUpJobMovesRelease_VerificationPasses()
+    public async Task PublishStepReportsCheckpoint_FollowUpJobMovesRelease_VerificationPasses()
     {
         var project = await Project();
         var google = await GoogleAccount(project.ProjectId);

@@ -54,7 +54,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     }
 
     [Fact]
-    public async Task Job18_SignedGitHubPushStartsOneRunCarryingRefAndCommit()
+    public async Task SignedGitHubPushStartsOneRunCarryingRefAndCommit()
     {
         var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var (triggerId, hook) = await WebhookTrigger(pipelineId, new { secret = "hook-secret", refPattern = "refs/heads/main" });
@@ -101,7 +101,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     }
 
     [Fact]
-    public async Task Job18_DueScheduleStartsRunAndMovesNextDueAt()
+    public async Task DueScheduleStartsRunAndMovesNextDueAt()
     {
         var (_, _, pipelineId, _) = await Pipeline(client, ("mock", "{}"));
         var created = await client.Post($"/api/manage/pipelines/{pipelineId}/triggers", new { kind = "schedule", cronExpression = "*/5 * * * *" });
@@ -124,7 +124,7 @@ public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
     }
 
     [Fact]
-    public async Task Job19_SynchronizeCreatesThenUpdatesBitbucketServerWebhook()
+    public async Task SynchronizeCreatesThenUpdatesBitbucketServerWebhook()
     {
         using var bitbucket = new Stub("bitbucket-server", "--user", "deploy:app-password", "--repo", "SHOP/web");
         var settings = $$"""{"gitRepo":"http://127.0.0.1:{{bitbucket.Port}}/scm/shop/web.git","gitWebhookPublicBaseUrl":"https://deploy.example/"}""";
