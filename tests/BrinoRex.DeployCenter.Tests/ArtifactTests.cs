@@ -8,7 +8,7 @@ using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
-/// <summary>Job 13 (artifacts: publish, list, download, inputs between jobs, retries, S3, retention), then the rules.</summary>
+/// <summary>Artifacts (publish, list, download, inputs between jobs, retries, S3, retention), then the rules.</summary>
 public class ArtifactTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 {
     private static string Shell(string script) => new JsonObject { ["script"] = script }.ToJsonString();

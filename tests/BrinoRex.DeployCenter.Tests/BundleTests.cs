@@ -9,7 +9,7 @@ using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
-/// <summary>Job 26 (configuration bundle export and import) through the real program, then its rules.</summary>
+/// <summary>Configuration bundle export and import through the real program, then its rules.</summary>
 public class BundleTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 {
     private readonly HttpClient client = app.CreateClient();

@@ -10,7 +10,7 @@ using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
-/// <summary>Jobs 9–12 (deploy, execution operations, approvals, live logs) through the real program, then the scheduling rules.</summary>
+/// <summary>Deploy, execution operations, approvals and live logs through the real program, then the scheduling rules.</summary>
 public class DeploymentTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 {
     private readonly HttpClient client = app.CreateClient();

@@ -8,7 +8,7 @@ using static BrinoRex.DeployCenter.Tests.TestApi;
 namespace BrinoRex.DeployCenter.Tests;
 
 /// <summary>
-/// Job 15's file, shell and remote-target handlers and job 14's release strategies, each through a pipeline run on the
+/// The file, shell and remote-target handlers and the release strategies, each through a pipeline run on the
 /// embedded runner against a local service (sshd/vsftpd from .ci/handler-services, svn, git, stubs/docker, an HTTP listener).
 /// </summary>
 public class HandlerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>

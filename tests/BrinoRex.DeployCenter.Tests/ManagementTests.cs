@@ -9,7 +9,7 @@ using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
-/// <summary>Jobs 3–8, the dashboard, and 22–24 through the real program, then the rules they rest on.</summary>
+/// <summary>Projects, environments, secrets, pipelines and steps, the job graph, YAML, step templates, the dashboard, publishers, export blacklists and the file browser through the real program, then the rules they rest on.</summary>
 public class ManagementTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 {
     private readonly HttpClient client = app.CreateClient();

@@ -15,7 +15,7 @@ public sealed class NotificationApp : IDisposable
     public void Dispose() => App.Dispose();
 }
 
-/// <summary>Jobs 20–21 (notification channels and deployment notifications, service monitors), then their rules.</summary>
+/// <summary>Notification channels and deployment notifications, and service monitors, then their rules.</summary>
 public class NotificationTests(NotificationApp fixture) : IClassFixture<NotificationApp>
 {
     private readonly HttpClient client = fixture.App.CreateClient();

@@ -6,7 +6,7 @@ using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
-/// <summary>Job 17: runner provisioning on Parallels VMs through the remote provisioner stand-in.</summary>
+/// <summary>Runner provisioning on Parallels VMs through the remote provisioner stand-in.</summary>
 public sealed class ProvisioningTests
 {
     private const string Base = "/api/manage/runner-provisioning";

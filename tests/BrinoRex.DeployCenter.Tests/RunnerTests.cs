@@ -13,7 +13,7 @@ using static BrinoRex.DeployCenter.Tests.TestApi;
 
 namespace BrinoRex.DeployCenter.Tests;
 
-/// <summary>Job 16 (remote runners, runner admin, tokens, lease monitor): the test plays the runner over HTTP with real tokens.</summary>
+/// <summary>Remote runners, runner admin, tokens and the lease monitor: the test plays the runner over HTTP with real tokens.</summary>
 public class RunnerTests(DeployCenterApp app) : IClassFixture<DeployCenterApp>
 {
     private const string Secret = "hunter2-very-secret";

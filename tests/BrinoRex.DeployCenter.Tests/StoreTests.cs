@@ -58,7 +58,7 @@ public sealed class StoreStandIns : IDisposable
     }
 }
 
-/// <summary>Job 25 (store accounts, credentials, apps, jobs, workers, checkpoints) and the BrinoRex app steps of job 15, then their rules.</summary>
+/// <summary>Store accounts, credentials, apps, jobs, workers and checkpoints, and the BrinoRex app steps, then their rules.</summary>
 public class StoreTests(StoreStandIns stores) : IClassFixture<StoreStandIns>
 {
     private readonly HttpClient client = stores.App.CreateClient();

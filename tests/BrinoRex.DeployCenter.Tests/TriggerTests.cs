@@ -16,7 +16,7 @@ public sealed class TriggerApp : IDisposable
     public void Dispose() => App.Dispose();
 }
 
-/// <summary>Jobs 18–19 (webhook triggers, schedules, Bitbucket Server webhook sync), then the rules they rest on.</summary>
+/// <summary>Webhook triggers, schedules and Bitbucket Server webhook sync, then the rules they rest on.</summary>
 public class TriggerTests(TriggerApp fixture) : IClassFixture<TriggerApp>
 {
     private readonly DeployCenterApp app = fixture.App;
