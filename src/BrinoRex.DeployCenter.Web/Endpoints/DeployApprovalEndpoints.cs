@@ -97,7 +97,7 @@ public static class DeployApprovalEndpoints
             if (gateJob is not null && jobExecutions is not null)
             {
                 // Cancel the gated job and skip its dependents. The gate job is only cancelled while it is
-                // still AwaitingApproval and the update wins; then the full job set is re-read, skips are
+                // still WaitingApproval and the update wins; then the full job set is re-read, skips are
                 // propagated against it, and the execution status is recomputed from the jobs.
                 if (gateJob.Status == JobExecutionStatus.WaitingApproval)
                 {
